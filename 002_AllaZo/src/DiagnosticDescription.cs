@@ -1,0 +1,2 @@
+namespace AllaZo;
+public sealed record DiagnosticDescription(string Code,string Message,string Action);
