@@ -27,7 +27,7 @@ internal static class Setup {
   /// </summary>
   void Run(){string target=null;try{string root=Path.Combine(Path.GetTempPath(),"GarmevexProSetup");Plain(root);Directory.CreateDirectory(root);target=Path.Combine(root,Guid.NewGuid().ToString("N"));Extract(target);
    Action hide=delegate{status.Text="Подтвердите установку в открывшемся окне…";Hide();};BeginInvoke(hide);
-   using(Process p=Process.Start(new ProcessStartInfo(Path.Combine(target,"GarmevexLocalVirtual.exe"),"--install"){UseShellExecute=false,WorkingDirectory=target}))
+   using(Process p=Process.Start(new ProcessStartInfo(Path.Combine(target,"VallaLix.exe"),"--install"){UseShellExecute=false,WorkingDirectory=target}))
    {if(p==null)throw new IOException("Не удалось запустить установку.");p.WaitForExit();ExitCode=p.ExitCode;}
   }catch(Exception e){ExitCode=1;Invoke(new Action(delegate{Show();MessageBox.Show(this,"Установка не завершена.\n"+e.Message,"ЯчейкаПро",MessageBoxButtons.OK,MessageBoxIcon.Error);}));}finally{if(target!=null)try{Plain(target);if(Directory.Exists(target))Directory.Delete(target,true);}catch{}BeginInvoke(new Action(delegate{done=true;Close();}));}}
  }
@@ -55,7 +55,7 @@ internal static class Setup {
   // ".", ".." or colon segment, no trailing dot or space, at most 240 chars, and no duplicate
   // under case-insensitive comparison, so every entry lands under target as a distinct file.
   using(ZipArchive z=new ZipArchive(input,ZipArchiveMode.Read)){long total=0;var names=new HashSet<string>(StringComparer.OrdinalIgnoreCase);if(z.Entries.Count>1000)throw new IOException("Неверный состав программы.");foreach(ZipArchiveEntry e in z.Entries){string n=e.FullName;if(n.Length==0||n.Length>240||n.Contains("\\")||Path.IsPathRooted(n)||!names.Add(n))throw new IOException("Неверный путь файла.");foreach(string part in n.Split(new[]{'/'})){if(part.Length==0||part=="."||part==".."||part.Contains(":")||part.EndsWith(".")||part.EndsWith(" "))throw new IOException("Неверный путь файла.");}total+=e.Length;if(total>800000000||e.Length<0)throw new IOException("Неверный размер программы.");}
-  foreach(string required in new[]{"GarmevexLocalVirtual.exe","GarmevexLocalVirtual.dll","installation-files.json"})if(!names.Contains(required))throw new IOException("Неполный установочный файл.");
+  foreach(string required in new[]{"VallaLix.exe","VallaLix.exe.config","installation-files.json"})if(!names.Contains(required))throw new IOException("Неполный установочный файл.");
   Directory.CreateDirectory(target);foreach(ZipArchiveEntry e in z.Entries){string dest=Path.Combine(target,e.FullName);Directory.CreateDirectory(Path.GetDirectoryName(dest));using(Stream s=e.Open())using(FileStream f=new FileStream(dest,FileMode.CreateNew,FileAccess.Write))s.CopyTo(f);}
   }}}
 }

@@ -214,7 +214,7 @@ public sealed class Coordinator
             if (row.Decision == "ready") RememberCell(row.Card);
             Queue.Accept(row.Card, automaticEligible, row.Decision);
             MarkStorageRecovered();
-            Journal.Record(row.Decision == "repeat" ? "job_repeat" : row.Decision == "older" ? "job_superseded" : "job_accepted", "program", itemId: row.Card.Id, cell: row.Card.Cell);
+            Journal.Record(row.Decision == "repeat" ? "job_repeat" : row.Decision == "older" ? "job_superseded" : "job_accepted", "program", labelId: row.Card.Id, cell: row.Card.Cell);
             Touch();
             return "accepted";
         }

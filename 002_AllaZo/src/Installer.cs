@@ -138,7 +138,7 @@ public static class Installer
         }
         // The required names are matched against manifest entries, not the file system, so they
         // must be listed at the package root.
-        foreach (string required in new[] { "VallaLix.exe", "VallaLix.dll", "VallaLix.runtimeconfig.json" })
+        foreach (string required in new[] { "VallaLix.exe", "VallaLix.exe.config" })
             if (!seen.Contains(required)) throw new IOException("Неполный пакет программы.");
         return paths.ToArray();
     }
@@ -286,9 +286,9 @@ Remove-Item -LiteralPath $PSCommandPath -Force
         if (replaceExisting && Directory.EnumerateFileSystemEntries(target).Any())
         {
             RequireOwnedInstallation(target);
-            Version current = AssemblyName.GetAssemblyName(Path.Combine(target, "VallaLix.dll")).Version
+            Version current = AssemblyName.GetAssemblyName(Path.Combine(target, "VallaLix.exe")).Version
                 ?? throw new IOException("Версия установленной программы неизвестна.");
-            Version incoming = AssemblyName.GetAssemblyName(Path.Combine(source, "VallaLix.dll")).Version
+            Version incoming = AssemblyName.GetAssemblyName(Path.Combine(source, "VallaLix.exe")).Version
                 ?? throw new IOException("Версия пакета неизвестна.");
             // Equal versions pass, so reinstalling the same build is allowed; only a strictly
             // lower assembly version is refused.

@@ -189,7 +189,7 @@ public sealed class LicenseService : IDisposable {
  /// These statuses are treated as a definitive refusal and revoke the permit. All other failures
  /// count as temporary and leave an existing permit in place.
  /// </summary>
- private static bool Permanent(HttpStatusCode code) => code is HttpStatusCode.BadRequest or HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden or HttpStatusCode.NotFound or HttpStatusCode.Conflict or HttpStatusCode.UnprocessableEntity;
+ private static bool Permanent(HttpStatusCode code) => code is HttpStatusCode.BadRequest or HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden or HttpStatusCode.NotFound or HttpStatusCode.Conflict or (HttpStatusCode)422;
  private async Task<JsonDocument> Post(string route, object body, CancellationToken cancellation) {
   using var response = await http.PostAsJsonAsync("https://print-test.license-service.example" + Prefix + route, body, cancellation);
   if (!response.IsSuccessStatusCode) {
@@ -208,7 +208,7 @@ public sealed class LicenseService : IDisposable {
    throw new LicenseException("invalid_response");
   }
 
-  await using var input = await response.Content.ReadAsStreamAsync(cancellation);
+  using var input = await response.Content.ReadAsStreamAsync(cancellation);
   using var output = new MemoryStream();
   var buffer = new byte[4096];
   int read;

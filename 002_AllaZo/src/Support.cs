@@ -115,7 +115,7 @@ public static partial class StartupPreferences {
     /// </summary>
     public static bool ResolveInstallChoice(bool? savedChoice, bool previousInstallation, bool runEnabled) => savedChoice ?? (runEnabled || !previousInstallation);
     public static bool IsEnabled() => ReadStatus().EffectiveEnabled == true;
-    static bool? InstalledVersionMatches() { try { return StartupStatus.SameVersion(System.Diagnostics.FileVersionInfo.GetVersionInfo(Path.ChangeExtension(InstalledExecutable, ".dll")).FileVersion, BuildVersion.Text); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception or ArgumentException) { return null; } }
+    static bool? InstalledVersionMatches() { try { return StartupStatus.SameVersion(System.Diagnostics.FileVersionInfo.GetVersionInfo(InstalledExecutable).FileVersion, BuildVersion.Text); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception or ArgumentException) { return null; } }
     public static StartupStatus ReadStatus() => StartupStatus.Evaluate(ReadSnapshot() with { VersionMatches = InstalledVersionMatches() }, InstalledExecutable, Environment.ProcessPath ?? Application.ExecutablePath, File.Exists);
     /// <summary>
     /// The method refuses to act when either value can't be read, so an unknown earlier choice is
@@ -128,7 +128,7 @@ public static partial class StartupPreferences {
         if (!Path.IsPathFullyQualified(executable) || !StartupStatus.SamePath(executable, InstalledExecutable)) throw new IOException("Для автозапуска используется только установленная копия TeltaTec.");
         // The check covers only enabling; disabling is allowed even when the files are gone, so a
         // removed install can still be cleaned up.
-        if (enabled && (!File.Exists(executable) || !File.Exists(Path.ChangeExtension(executable, ".dll")) || !File.Exists(Path.Combine(Path.GetDirectoryName(executable)!, "VallaLix.runtimeconfig.json")))) throw new IOException("Сначала установите полную программу в постоянную папку пользователя.");
+        if (enabled && (!File.Exists(executable) || !File.Exists(executable + ".config"))) throw new IOException("Сначала установите полную программу в постоянную папку пользователя.");
         using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RunPath);
         // With no old value, String is taken as the kind to restore, because GetValueKind can't be
         // asked about a value that doesn't exist.
@@ -136,5 +136,19 @@ public static partial class StartupPreferences {
         if (enabled) key.SetValue(RunName, "\"" + executable + "\" --background", Microsoft.Win32.RegistryValueKind.String); else key.DeleteValue(RunName, false);
         try { using var prefKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(PreferencePath); prefKey.SetValue(PreferenceName, enabled ? 1 : 0, Microsoft.Win32.RegistryValueKind.DWord); }
         catch { if (oldValue is null) key.DeleteValue(RunName, false); else key.SetValue(RunName, oldValue, oldKind); throw; }
+    }
+}
+
+/// <summary>
+/// One ZIP for support: the state snapshot, the connection journal and the safe error records.
+/// Keys and barcodes are not part of any of them. Any failure throws to the caller.
+/// </summary>
+public static class SupportArchive {
+    public static void Write(Stream output, object snapshot, EventJournal journal, string logsFolder) {
+        using var zip = new System.IO.Compression.ZipArchive(output, System.IO.Compression.ZipArchiveMode.Create, true);
+        void Add(string name, object value) { using var entry = zip.CreateEntry(name).Open(); JsonSerializer.Serialize(entry, value, value.GetType(), StateStore.Json); }
+        Add("snapshot.json", snapshot);
+        Add("journal.json", new { status = journal.Status, events = journal.Snapshot() });
+        Add("errors.json", StartupLog.ReadSafe(logsFolder));
     }
 }

@@ -88,7 +88,7 @@ public static class Updates
             if(entry.FullName.Length>240||entry.FullName.Contains('\\')||entry.FullName.Split('/').Any(n=>n is "."or".."||!System.Text.RegularExpressions.Regex.IsMatch(n,@"^[\p{L}\p{N}_. ()-]{1,150}$")||n.EndsWith('.')||n.EndsWith(' '))||!names.Add(entry.FullName)||((entry.ExternalAttributes>>16)&0xF000)==0xA000||(entry.ExternalAttributes&0x400)!=0||entry.Length<0||(total+=entry.Length)>800_000_000)
                 throw new InvalidDataException("Недопустимый файл пакета");
         }
-        foreach(var required in new[]{"VallaLix.exe","VallaLix.dll","VallaLix.runtimeconfig.json"})
+        foreach(var required in new[]{"VallaLix.exe","VallaLix.exe.config"})
             if(!names.Contains(required))throw new InvalidDataException("Неполный пакет");
         foreach(var entry in archive.Entries)
         {
@@ -188,7 +188,7 @@ public static class Updates
             throw new InvalidDataException("Недопустимая папка установки");
         for(var d=new DirectoryInfo(target);d!=null;d=d.Parent)
             if(d.Exists&&d.Attributes.HasFlag(FileAttributes.ReparsePoint))throw new InvalidDataException("Ссылки в пути установки запрещены");
-        if(!File.Exists(Path.Combine(target,"VallaLix.exe"))||!File.Exists(Path.Combine(target,"VallaLix.dll")))
+        if(!File.Exists(Path.Combine(target,"VallaLix.exe"))||!File.Exists(Path.Combine(target,"VallaLix.exe.config")))
             throw new InvalidDataException("Программа в папке не найдена");
         var probe=Path.Combine(target,".update-write-"+Guid.NewGuid().ToString("N"));
         // Writes and deletes a probe file to prove the target is writable before the program is
@@ -235,12 +235,12 @@ public static class Updates
                 throw new InvalidDataException("Неверная папка обновлятора");
             CheckPackage(Path.Combine(stage,"package.zip"),manifest);
             var verified=Path.Combine(stage,"verified");Extract(Path.Combine(stage,"package.zip"),verified);
-            var current=FileVersionInfo.GetVersionInfo(Path.Combine(plan.Target,"VallaLix.dll"));
+            var current=FileVersionInfo.GetVersionInfo(Path.Combine(plan.Target,"VallaLix.exe"));
             var oldVersion=new Version(current.FileMajorPart,current.FileMinorPart,current.FileBuildPart);
             // Compares against the file version of the installed DLL rather than the running
             // build, so the package cannot install an older or equal version over what is on disk.
             if(Version.Parse(manifest.Version)<=oldVersion)throw new InvalidDataException("Откат версии через обновление запрещён");
-            var next=FileVersionInfo.GetVersionInfo(Path.Combine(verified,"VallaLix.dll"));
+            var next=FileVersionInfo.GetVersionInfo(Path.Combine(verified,"VallaLix.exe"));
             if(new Version(next.FileMajorPart,next.FileMinorPart,next.FileBuildPart)!=Version.Parse(manifest.Version))
                 throw new InvalidDataException("Версия DLL не совпала с манифестом");
             // Launch polls for this file. It is written only after every check has passed, so the

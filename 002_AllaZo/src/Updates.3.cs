@@ -21,7 +21,7 @@ public static class UpdateSmoke
         var m = new UpdateManifest(
             "garmevex-local-print-win-x64",
             "0.7.3",
-            "https://print-test.example/extension-lab/local-program-update/packages/0.7.3.zip",
+            "https://updates.example/extension-lab/local-program-update/packages/0.7.3.zip",
             new string('a', 64), 2000,
             now.ToString("O"), now.AddDays(30).ToString("O"));
         byte[] envelope = Envelope(m);
@@ -47,7 +47,7 @@ public static class UpdateSmoke
 
         // These three names must be present for a package to be accepted, as the "missing" case
         // shows.
-        string [] required = ["VallaLix.exe", "VallaLix.dll", "VallaLix.runtimeconfig.json"];
+        string [] required = ["VallaLix.exe", "VallaLix.exe.config", "System.Text.Json.dll"];
         string valid = Package("flat", required);
         Updates.Extract(valid, Path.Combine(root, "flat"));
         Check(File.Exists(Path.Combine(root, "flat", required[0])));
@@ -190,8 +190,8 @@ public sealed class SlowUpdateStream : Stream
     public override bool CanWrite => false;
     public override long Length => 0;
     public override long Position { get => 0; set => throw new NotSupportedException(); }
-    public override async ValueTask<int> ReadAsync(Memory<byte> buffer,
-        CancellationToken cancellationToken = default)
+    public override async Task<int> ReadAsync(byte[] buffer, int offset, int count,
+        CancellationToken cancellationToken)
     {
         await Task.Delay(Timeout.Infinite, cancellationToken);
         return 0;
