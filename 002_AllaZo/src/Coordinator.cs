@@ -205,8 +205,9 @@ public sealed class Coordinator
             while (store.State.Latest.Count > 20) { var bounded = store.State.Latest; var oldest = store.State.Latest.MinBy(x => x.Value.At); bounded.Remove(oldest.Key); }
             store.State.Jobs.Add(row);
             store.State.Seen.Add(key, hash);
-            // Seen is capped at 5000 by removing the first key the dictionary enumerates.
-            if (store.State.Seen.Count > 5000) store.State.Seen.Remove(store.State.Seen.Keys.First());
+            // Seen is capped at 5000 by dropping the oldest key; the map is rebuilt without it, so no
+            // freed slot can put a newer key ahead of older ones.
+            if (store.State.Seen.Count > 5000) store.State.Seen = store.State.Seen.Skip(1).ToDictionary(p => p.Key, p => p.Value);
             // All three collections are restored together, so a failed save leaves no partial
             // record.
             try { TrimHistory(); store.Save(); } catch { store.State.Jobs = oldJobs; store.State.Seen = oldSeen; store.State.Latest = oldLatest; throw; }

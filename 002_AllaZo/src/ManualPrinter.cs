@@ -238,7 +238,7 @@ public sealed class ManualPrinter
             try
             {
                 using var gen = new QRCoder.QRCodeGenerator();
-                using var qr = gen.CreateQrCode(card.Barcode, QRCoder.QRCodeGenerator.ECCLevel.M);
+                using var qr = gen.CreateQrCode(card.Barcode, QRCoder.QRCodeGenerator.ECCLevel.M, true);
                 // QR side in mm is capped by the space under the top offset less 8 mm and shrinks
                 // as the cell text gets longer. Example: 40 mm width, cell "12" gives 16 mm.
                 var qrSize = Math.Min(settings.Height - settings.Top - 8, card.Cell.Length <= 3 ? settings.Width * .40

@@ -13,7 +13,7 @@ public sealed record PrinterHealth(bool Unavailable, string Text, uint Jobs = 0)
             (flags & 0x10u) != 0 ? "нет бумаги" :
             (flags & 0x8u) != 0 ? "замятие бумаги" :
             (flags & 0x400000u) != 0 ? "открыта крышка" :
-            (flags & 0x100102u) != 0 ? "ошибка принтера" : null;
+            (flags & 0x101002u) != 0 ? "ошибка принтера" : null;
         // No flag set means only that Windows reports no error; the job count is added when
         // nonzero.
         return problem is null

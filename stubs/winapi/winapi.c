@@ -124,10 +124,11 @@ static BOOL seal(const DATA_BLOB *in, const DATA_BLOB *entropy, DATA_BLOB *out, 
         && (!encrypt || EVP_CIPHER_CTX_ctrl(c, EVP_CTRL_GCM_GET_TAG, TAG, text + n) == 1);
     OPENSSL_cleanse(key, KEY);
     EVP_CIPHER_CTX_free(c);
+    if (!buf) return fail(ERROR_NOT_ENOUGH_MEMORY);
     if (!ok) {
-        if (buf) OPENSSL_cleanse(buf, total);
+        OPENSSL_cleanse(buf, total);
         free(buf);
-        return fail(buf ? ERROR_INVALID_DATA : ERROR_NOT_ENOUGH_MEMORY);
+        return fail(ERROR_INVALID_DATA);
     }
     out->cbData = encrypt ? HEAD + n + TAG : n;
     out->pbData = buf;
@@ -235,7 +236,8 @@ static printer_t *printer(void *h)
 static void end_doc(printer_t *p) /* closes and deletes the open document's file */
 {
     if (!p->title) return;
-    close(p->fd);
+    if (p->fd >= 0) close(p->fd);
+    p->fd = -1;
     unlink(p->spool);
     free(p->title);
     p->title = NULL;
@@ -398,9 +400,7 @@ API BOOL EndDocPrinter(void *h)
     char *untitled[] = { "lp", "-d", p->name, "-o", "raw", p->spool, NULL };
     int status = close(p->fd) == 0 ? run(*p->title ? with_title : untitled, NULL, 0, 1) : -1;
     p->fd = -1;
-    unlink(p->spool);
-    free(p->title);
-    p->title = NULL;
+    end_doc(p);
     return status == 0 ? 1 : fail(ERROR_NOT_READY);
 }
 

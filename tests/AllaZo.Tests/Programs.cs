@@ -52,6 +52,6 @@ static class Programs
     public static VirtualCard Card(string cell = "325-11") => new()
     {
         Id = Guid.NewGuid().ToString(), Device = Guid.NewGuid().ToString(), ItemHash = new string('a', 64), Cell = cell, Barcode = "61305972-0133-1",
-        PreparedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), ObservedAt = DateTimeOffset.UtcNow,
+        PreparedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), ObservedAt = DateTimeOffset.UtcNow, CodeKind = "product_barcode", BarcodeSource = "request_and_response",
     };
 }
