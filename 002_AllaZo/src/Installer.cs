@@ -211,7 +211,7 @@ public static class Installer
         using (JsonDocument marker = JsonDocument.Parse(File.ReadAllText(Path.Combine(installed, ".garmevexpro-install.json"))))
             if (marker.RootElement.GetProperty("product").GetString() != Product) throw new IOException("Папка установки не подтверждена.");
         CollectFiles(installed);
-        using Mutex exclusive = new(true, "Local\\VallaLix_03", out bool owned);
+        using Mutex exclusive = new(true, InstanceActivation.MutexName, out bool owned);
         if (!owned)
         {
             _ = MessageBox.Show("Сначала полностью завершите ЯчейкаПро через значок возле часов → Выйти.");

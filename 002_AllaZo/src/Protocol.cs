@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 
 namespace AllaZo;
 
-public sealed record Point(string Id, string Name);
+public sealed record PickupPoint(string Id, string Name);
 
 /// <summary>Размеры, отступы, поворот и положение QR на этикетке.</summary>
 public sealed class LabelSettings
@@ -37,7 +37,7 @@ public sealed class VirtualCard
     public string Device { get; set; } = "";
     public string ItemHash { get; set; } = "";
     public string Cell { get; set; } = "";
-    public Point? Pvz { get; set; }
+    public PickupPoint? Pvz { get; set; }
     public DateTimeOffset ObservedAt { get; set; }
     public long PreparedAt { get; set; }
     public string Barcode { get; set; } = "";

@@ -258,7 +258,7 @@ public static class Updates
             // With Probe off, the mutex must be acquired here, which proves no other copy of the
             // program is running. It is released at once because only the check is needed, not the
             // lock.
-            using var singleton=new Mutex(true,"Local\\VallaLix_03",out var lockedByOther);
+            using var singleton=new Mutex(true,InstanceActivation.MutexName,out var lockedByOther);
             if(!plan.Probe&&!lockedByOther)throw new IOException("Другая копия программы запущена");
             if(lockedByOther)singleton.ReleaseMutex();
             var backup=Path.Combine(stage,"previous");Directory.CreateDirectory(backup);
