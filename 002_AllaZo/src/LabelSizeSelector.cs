@@ -44,6 +44,11 @@ internal sealed class LabelSizeSelector : FlowLayoutPanel
         };
         LoadSize();
     }
+    /// <summary>
+    /// A selector over its own fields, showing the preset that width × height matches.
+    /// </summary>
+    public static LabelSizeSelector Detect(int width, int height) =>
+        new(new ScrollSafeNumber { Minimum = 30, Maximum = 100, Value = width }, new ScrollSafeNumber { Minimum = 20, Maximum = 100, Value = height });
     public void LoadSize()
     {
         syncing = true;

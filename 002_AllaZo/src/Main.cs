@@ -4,7 +4,7 @@ namespace AllaZo;
 /// Dispatches the switches that the program starts itself with: the print worker, the update
 /// helper and its probe, the installer and the update self-test.
 /// </summary>
-internal static class Program
+internal static partial class Program
 {
     [STAThread]
     static int Main(string[] args)

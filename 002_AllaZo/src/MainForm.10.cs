@@ -101,8 +101,8 @@ public sealed partial class MainForm : Form
         }
     }
     /// <summary>
-    /// Lets the operator settle one uncertain number per opening, either as already on paper
-    /// (skipped) or cleared for a new send (planned). With no uncertain items it returns true at
+    /// Lets the operator settle the uncertain numbers, either as already on paper (skipped) or
+    /// cleared for a new send (planned, with a new card). With no uncertain items it returns true at
     /// once.
     /// </summary>
     bool ResolveRangeUnknown(RangeOperation op)
@@ -115,15 +115,16 @@ public sealed partial class MainForm : Form
         var buttons=new FlowLayoutPanel{Dock=DockStyle.Bottom,Height=100,Padding=new Padding(12)};
         var exists=new Button{Text="Уже есть — пропустить",AutoSize=true};var retry=new Button{Text="После сверки разрешить повтор",AutoSize=true};var close=new Button{Text="Закрыть",AutoSize=true};
         buttons.Controls.AddRange(new Control[]{exists,retry,close});d.Controls.Add(list);d.Controls.Add(warning);d.Controls.Add(buttons);
-        exists.Click+=(_,_)=>{items[list.SelectedIndex].State="skipped";RangeJournal().Save(op);d.Close();};
-        retry.Click+=(_,_)=>{items[list.SelectedIndex].State="planned";RangeJournal().Save(op);d.Close();};
-        // No button sets DialogResult, and Close leaves it at Cancel, so after at least one
-        // uncertain item this returns false and the caller stops. The operator has to start the
-        // range again, which then runs the uncertainty check once more.
-        close.Click+=(_,_)=>d.Close();return d.ShowDialog(this)==DialogResult.OK;
+        var q=new dq{list=list,items=items,d=d,op=op,akv=this};
+        exists.Click+=q.akx;
+        retry.Click+=q.aky;
+        // The dialog closes with OK once no item is uncertain; closing earlier leaves it at Cancel,
+        // so this returns false and the caller stops. The operator has to start the range again,
+        // which then runs the uncertainty check once more.
+        close.Click+=q.akz;return d.ShowDialog(this)==DialogResult.OK;
     }
     /// <summary>
-    /// Range printing dialog: either starts a selected unfinished journal entry or resumes one, and
+    /// Range printing dialog: either starts a new range or resumes an unfinished journal entry, and
     /// can also close the remaining numbers without printing.
     /// </summary>
     void ShowRangeDialog()
@@ -140,7 +141,7 @@ public sealed partial class MainForm : Form
             // ones included.
             var unfinished=allOperations.Where(x=>x.State!="complete").ToArray();
             foreach(var old in unfinished)ReconcileRange(old);
-            RangeOperation? selectedOperation = null;
+            var r=new RangeDialog{owner=new dr{name=name,form=this},allOperations=allOperations,unfinished=unfinished,settings=settings};
             using var d=new Form{Text="Печать диапазона ячеек",ClientSize=new Size(540,500),StartPosition=FormStartPosition.CenterParent,FormBorderStyle=FormBorderStyle.FixedDialog,MaximizeBox=false,MinimizeBox=false,ShowInTaskbar=false,Font=Font,BackColor=Canvas};
             var header=Heading("Нумерация ячеек склада",17); header.SetBounds(24,20,492,34);
             var from=new Label{Text="Начальный номер",Location=new Point(24,70),Size=new Size(230,24)};
@@ -158,85 +159,28 @@ public sealed partial class MainForm : Form
             StyleButton(abandon,false);
             var go=new Button{Text="Напечатать диапазон",Location=new Point(24,430),Size=new Size(302,44)};var close=new Button{Text="Закрыть",Location=new Point(342,430),Size=new Size(174,44)};
             StyleButton(go,true);StyleButton(close,false);
-            bool running=false,stop=false;start.ValueChanged+=(_,_)=>Range();count.ValueChanged+=(_,_)=>Range();
-            recovery.SelectedIndexChanged+=(_,_)=>{
-                // This depends on the index mapping described above.
-                selectedOperation=recovery.SelectedIndex==0?null:unfinished[recovery.SelectedIndex-1];
-                // When resuming, start and count are fixed to the stored values and the inputs are
-                // disabled, so an existing operation cannot be renumbered.
-                if(selectedOperation!=null){start.Value=selectedOperation.Start;count.Value=selectedOperation.Count;}
-                start.Enabled=count.Enabled=selectedOperation==null;Range();
-            };
+            r.dialog=d;r.start=start;r.count=count;r.summary=summary;r.info=info;r.state=state;r.recovery=recovery;r.abandon=abandon;r.go=go;r.close=close;start.ValueChanged+=r.alf;count.ValueChanged+=r.alg;
+            // This depends on the index mapping described above. When resuming, start and count
+            // are fixed to the stored values and the inputs are disabled, so an existing operation
+            // cannot be renumbered.
+            recovery.SelectedIndexChanged+=r.alh;
             // Preselects the operation the ledger marks as active, so after a restart the
             // unfinished range is offered rather than a new one.
-            Range();int recoveryIndex=Array.FindIndex(unfinished,x=>x.Id==rangeLedger?.ActiveId);
+            r.ale();int recoveryIndex=Array.FindIndex(unfinished,x=>x.Id==rangeLedger?.ActiveId);
             if(recoveryIndex>=0)recovery.SelectedIndex=recoveryIndex+1;
-            abandon.Click+=(_,_)=>{
-             if(selectedOperation!=null){
-                if(running)return;if(MessageBox.Show(d,$"Завершить {selectedOperation.Count-selectedOperation.Submitted} оставшихся номеров без печати? Уже распечатанные номера останутся отмеченными.","Диапазоны ячеек",MessageBoxButtons.YesNo)!=DialogResult.Yes)return;
-                // Already submitted items keep their state; only the open ones become skipped, so
-                // the journal still records what was actually printed.
-                var op=selectedOperation;if(op.State!="complete"){foreach(var i in op.Items)if(i.State is not "submitted" and not "skipped")i.State="skipped";op.State="complete";RangeJournal().Save(op);}
-                go.Enabled=true;close.Enabled=true;start.Enabled=true;count.Enabled=true;UpdatePrintButton();Range();}};
-            go.Click+=async(_,_)=>{
-                if(LicensePauseReason() is {} pause){state.Text=pause;return;}
-                // With nothing selected the button does not start a run and only shows a prompt.
-                if(!running){if(selectedOperation==null){state.Text="Выберите новый или незавершённый диапазон.";return;}int readyAlready=selectedOperation.Items.Count(x=>x.State is "submitted" or "skipped");if(readyAlready==selectedOperation.Count){state.Text="Незавершённый диапазон уже готов; продолжение без печати сохранено.";return;}
-                 // The mounted printer profile must match the saved label settings byte for byte.
-                 // An empty profile key is always refused, so an unknown profile never counts as a
-                 // match.
-                 var m=manual.MountResult(name);if(!m.Accepted){state.Text=m.Message;return;}if(settings.ProfileKey.Length==0||!settings.ProfileKey.SequenceEqual(m.ProfileKey!)){state.Text="Параметры этикетки отличаются от выбранного принтера. Повторите поиск принтера.";return;}
-                // Every control, the stop button included, is disabled here. Closing the form is
-                // refused while running is true.
-                try{foreach(Control control in d.Controls)control.Enabled=false;d.Text="Диапазон выполняется — Esc заблокирован";d.Refresh();stop=false;running=true;go.Enabled=false;
-                    // Uncertain numbers have to be resolved before SendRangeOperation; otherwise
-                    // it would throw.
-                    var op=selectedOperation;state.Text="Проверяю принтер…";state.Refresh();if(!ResolveRangeUnknown(op)){state.Text="Остановлено: есть неизвестный номер. Не повторяйте вручную.";return;}
-                    var sent=await SendRangeOperation(op,()=>emergencyStopped||stop,i=>state.Text=$"Отправлено запланированных заданий: {i} из {op.Count}");
-                    state.Text=op.Items.Count(x=>x.State is "submitted" or "skipped")==op.Count?$"Готово: {op.Count} номеров.":$"Остановлено после подтверждённой задачи. Повтор с первой ячейки запрещён; продолжайте с проверкой.";
-                }catch{state.Text="Диапазон поставлен на паузу: неизвестный результат. Повтор запрещён.";}finally{running=false;foreach(Control control in d.Controls)control.Enabled=true;d.Text="Печать диапазона ячеек";stop=false;go.Enabled=true;Range();if(!printing){manual.Sweep();RefreshJobs();UpdatePrintButton();}}
-                    
-                }else{
-                    if(DialogResult.Yes!=MessageBox.Show(d,"Остановить запланированную печать диапазона?\nУже отправленное задание может напечататься.","Диапазоны ячеек",MessageBoxButtons.YesNo))return;
-                    // The stop flag is read by the loop only between jobs, so the job in progress
-                    // finishes first. manual.Cancel is best effort and its failures are ignored.
-                    stop = true;
-                    try{manual.Cancel(name);}catch{}running=false;state.Text="Остановка обнаружена после текущего задания.";if(selectedOperation!=null){selectedOperation.State="paused";RangeJournal().Save(selectedOperation);}go.Text="Напечатать диапазон";
-                }
-            };close.Click+=(_,_)=>d.Close();
+            // Already submitted items keep their state; only the open ones become skipped, so
+            // the journal still records what was actually printed.
+            abandon.Click+=r.ali;
+            // Uncertain numbers have to be resolved before SendRangeOperation; otherwise
+            // it would throw.
+            go.Click+=r.SendRange;
+            // The stop flag is read by the loop only between jobs, so the job in progress
+            // finishes first.
+            close.Click+=r.alj;
             // Closing is blocked while a range runs, so the journal can never be left in
             // submitting because the dialog closed.
-            d.FormClosing+=(_,e)=>{if(running){state.Text="Нажмите «Остановить», чтобы закрыть окно.";e.Cancel=true;}};
+            d.FormClosing+=r.alk;
             d.Controls.AddRange(new Control[]{header,from,n,start,count,summary,info,state,recovery,abandon,go,close});d.CancelButton=close;d.ShowDialog(this);
-            // Rebuilds the preview cards for the current start and count, checks every card
-            // against the printer compatibility policy, and updates the state text and the
-            // buttons.
-            void Range()
-            {
-                // The post-printer profile is forced to the Windows method with the saved profile
-                // key, so the compatibility check uses the same settings that get printed.
-                var post = PrinterGeometryValidator.ToPostPrinter(settings) with { Method="windows", VendorStatus=null, Supported=true, Model=settings.Key, Kind="dymo", ProfileKey=settings.ProfileKey, DymoXmlName=settings.DymoXmlName };
-                // Numbers are computed as long, so start plus count never overflows: the largest
-                // case is 999999 + 999.
-                var cards=Enumerable.Range(0,(int)count.Value).Select(i=>(long)start.Value+i).Select(number=>{
-                    var code=$"TEST{number}";
-                    return new VirtualCard
-                    {
-                        Id=VirtualCard.PickupId(code), Cell=number.ToString(), ProviderCell="Тестовый диапазон", PvzAddress="", PvzPhone="",
-                        Code=code, CodeKind="test", Source="range", Path="station://range-print", SuccessWordUsed=false,
-                        Printer=name, SelectedTemplate="A", PrinterReady=true,
-                        LabelSettings=settings, PrinterSettings=post,
-                    };
-                }).ToList();
-                // One incompatible card blocks the whole range; a range is never printed only in
-                // part.
-                if(cards.Any(card=>!PrintSettingsPolicy.Compatibility(card,post).Allowed))
-                {
-                    state.Text="Диапазон недоступен фейковому или отсутствующему принтеру. Калибровка сохранена.";return;
-                }
-                // Abandoning is offered only after at least one number was submitted.
-                state.Text="Готово: каждый номер будет печататься отдельной этикеткой.";go.Enabled=!running;abandon.Enabled=selectedOperation!=null&&selectedOperation.Submitted>0;
-            }
         }
         catch (Exception)
         {
@@ -322,25 +266,18 @@ public sealed partial class MainForm : Form
             var dismiss=new Button{Text="Не нужна",Width=145,Height=42};
             var close=new Button{Text="Закрыть",Width=120,Height=42};
             foreach(var button in new[]{send,exists,dismiss,close}){StyleButton(button,button==send);button.Margin=new Padding(0,4,10,4);actions.Controls.Add(button);}
-            bool busy=false;
-            exists.Click+=(_,_)=>{if(busy||list.SelectedItems.Count!=1)return;var selected=(AttentionItem)list.SelectedItems[0].Tag!;var nested=new Form{Text="Отметить этикетку",ClientSize=new Size(470,220),StartPosition=FormStartPosition.CenterParent,Font=dialog.Font,FormBorderStyle=FormBorderStyle.FixedDialog,MaximizeBox=false,MinimizeBox=false};var label=new Label{Text="Подтвердите, что на этикетке есть код. Физическая этикетка печататься не будет.",Location=new Point(18,18),Size=new Size(434,42)};var confirm=new Button{Text="Этикетка есть",DialogResult=DialogResult.No,Location=new Point(18,74),Size=new Size(130,38)};var cancel=new Button{Text="Отмена",DialogResult=DialogResult.Cancel,Location=new Point(168,74),Size=new Size(120,38)};nested.Controls.AddRange(new Control[]{label,confirm,cancel});nested.CancelButton=cancel;if(nested.ShowDialog(dialog)!=DialogResult.No)return;try{AttentionStore().Resolve(selected.Card,"paper_exists");}catch{MessageBox.Show(dialog,"Не удалось сохранить решение. Файл защищён; печать не выполнялась.");return;}CaptureAutomaticJobs();Refresh();};
-            dismiss.Click+=(_,_)=>{if(busy||list.SelectedItems.Count!=1)return;var selected=(AttentionItem)list.SelectedItems[0].Tag!;var nested=new Form{Text="Не печатать этикетку",ClientSize=new Size(470,220),StartPosition=FormStartPosition.CenterParent,Font=dialog.Font,FormBorderStyle=FormBorderStyle.FixedDialog,MaximizeBox=false,MinimizeBox=false};var label=new Label{Text="Отмена запишет, что печатать не нужно. Запись переживает перезапуск; повтор автоматически не будет.",Location=new Point(18,18),Size=new Size(434,42)};var confirm=new Button{Text="Не печатать",DialogResult=DialogResult.Yes,Location=new Point(18,74),Size=new Size(130,38)};var cancel=new Button{Text="Отмена",DialogResult=DialogResult.Cancel,Location=new Point(168,74),Size=new Size(120,38)};nested.Controls.AddRange(new Control[]{label,confirm,cancel});nested.CancelButton=cancel;if(nested.ShowDialog(dialog)!=DialogResult.Yes)return;try{AttentionStore().Resolve(selected.Card,"not_needed");}catch{MessageBox.Show(dialog,"Не удалось сохранить решение. Файл защищён; печать не выполнялась.");return;}CaptureAutomaticJobs();Refresh();};
-            // manualEntryOpen stays set while one row is selected, so automatic printing does not
+            var attention=new AttentionDialog{list=list,send=send,exists=exists,dismiss=dismiss,explanation=explanation,note=note,dialog=dialog,close=close,form=this};
+            exists.Click+=attention.Exists_Click;
+            dismiss.Click+=attention.Dismiss_Click;
+            // manualEntryOpen stays set while the dialog is open, so automatic printing does not
             // start while the operator is deciding.
-            list.SelectedIndexChanged+=(_,_)=>{bool one=list.SelectedItems.Count==1;send.Enabled=!busy&&one&&((AttentionItem)list.SelectedItems[0].Tag!).CanReprint;manualEntryOpen=busy||one;};
-            send.Click+=async(_,_)=>{if(busy||list.SelectedItems.Count!=1)return;var selected=(AttentionItem)list.SelectedItems[0].Tag!;string first=selected.State=="uncertain"?"Сначала проверьте бумагу напротив этикетки и очередь Windows. Если бумаги нет, программа отправит одно задание и обязательно закроет это окно.":"Программа отправит одно задание и обязательно закроет это окно.";if(MessageBox.Show(dialog,first,"Повторить этикетку",MessageBoxButtons.OKCancel,MessageBoxIcon.Question)!=DialogResult.OK)return;
-                // recoveryPrinting and busy block other print paths and the dialog closing while
-                // the single reprint runs.
-                busy=recoveryPrinting=true;manualEntryOpen=true;
-                try{send.Enabled=false;await SendOne(selected.Card,selected.Printer,selected.CellNumber,true);}
-                catch(Exception ex){manualEntryOpen=false;MessageBox.Show(dialog,BrowserPrintText.Polish(ex.Message.Replace("Обычная печать остановлена. ","")),"Не удалось повторить");}
-                finally{if(!IsDisposed){busy=recoveryPrinting=false;dialog.Close();RefreshJobs();}}};
-            close.Click+=(_,_)=>dialog.Close();
-            dialog.FormClosing+=(_,e)=>{if(busy)e.Cancel=true;};
-            Refresh();dialog.ShowDialog(this);
-            // Rebuilds the list from the stores and restores the selection by reference; a row
-            // whose object was recreated will not stay selected.
-            void Refresh(){if(dialog.IsDisposed)return;var selected=list.SelectedItems.Count==1?list.SelectedItems[0].Tag:null;list.BeginUpdate();list.Items.Clear();foreach(var r in AttentionRows()){string status=r.State=="uncertain"?"Нужна сверка":r.State=="superseded"?"Позже обновлена":r.State=="paper_exists"?"Уже есть":r.State=="not_needed"?"Не нужна":"Не напечатана";var item=new ListViewItem(r.At.ToLocalTime().ToString("dd.MM.yyyy H:mm"));item.SubItems.Add(string.IsNullOrWhiteSpace(r.Printer)?"не сохранён":r.Printer);item.SubItems.Add(r.Cell);item.SubItems.Add(status);item.Tag=r;item.Selected=ReferenceEquals(r,selected);list.Items.Add(item);}list.EndUpdate();close.Enabled=!busy;send.Enabled=false;explanation.Text="Выберите пропуск. Отмена не печатает; «Этикетка уже есть» записывает подтверждение.";}
+            list.SelectedIndexChanged+=attention.List_SelectedIndexChanged;
+            // recoveryPrinting and busy block other print paths and the dialog closing while
+            // the single reprint runs.
+            send.Click+=attention.Send_Click;
+            close.Click+=attention.Close_Click;
+            dialog.FormClosing+=attention.Dialog_FormClosing;
+            attention.Reload();dialog.ShowDialog(this);
         }
         finally{manualEntryOpen=false;recoveryRevision=-1;UpdatePrintButton();CaptureAutomaticJobs();}
     }

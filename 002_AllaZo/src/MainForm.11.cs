@@ -10,11 +10,11 @@ namespace AllaZo;
 
 public sealed partial class MainForm : Form
 {
-    static readonly Color Ink = Color.FromArgb(27, 35, 43);
+    internal static readonly Color Ink = Color.FromArgb(27, 35, 43);
     static readonly Color Muted = Color.FromArgb(103, 115, 126);
-    static readonly Color Teal = Color.FromArgb(15, 114, 111);
-    static readonly Color Line = Color.FromArgb(222, 229, 227);
-    static readonly Color Canvas = Color.FromArgb(246, 248, 250);
+    internal static readonly Color Teal = Color.FromArgb(15, 114, 111);
+    internal static readonly Color Line = Color.FromArgb(222, 229, 227);
+    internal static readonly Color Canvas = Color.FromArgb(246, 248, 250);
     static readonly Color Amber = Color.FromArgb(164, 101, 17);
 
     void BuildSettingsAppearance(Button pairing, CheckBox startup)
@@ -34,7 +34,7 @@ public sealed partial class MainForm : Form
             os.Margin = new(0, 0, 8, 0); qr.Margin = new(8, 0, 0, 0); grid.Controls.Add(os, 0, 0); grid.Controls.Add(qr, 1, 0); return grid;
         }
         var scroll = new Panel { Dock = DockStyle.Fill, AutoScroll = true, AccessibleName = "Настройки программы" };
-        settingsScroll = scroll; settingsView.Controls.Add(scroll);
+        var layout = new SettingsLayout { form = this, scroll = scroll }; settingsView.Controls.Add(scroll);
         var content = new TableLayoutPanel { ColumnCount = 2, RowCount = 2, Location = Point.Empty, Margin = new(0) };
         content.ColumnStyles.Add(new(SizeType.Percent, 54F)); content.ColumnStyles.Add(new(SizeType.Percent, 46F));
         content.RowStyles.Add(new(SizeType.Absolute, 46F)); content.RowStyles.Add(new(SizeType.Percent, 100F));
@@ -43,6 +43,7 @@ public sealed partial class MainForm : Form
         var left = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, Margin = new(0, 0, 14, 0) };
         var right = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, Margin = new(0) };
         content.Controls.Add(left, 0, 1); content.Controls.Add(right, 1, 1);
+        layout.content = content; layout.left = left; layout.right = right;
         foreach (var combo in new ComboBox[] { printer, transportMode, transportDpi, transportSpeed, labelRotation })
         {
             combo.Font = new("Segoe UI", 10F);
@@ -61,17 +62,17 @@ public sealed partial class MainForm : Form
             number.Font = new("Segoe UI", 12F);
             number.BorderStyle = BorderStyle.FixedSingle;
         }
-        Card(left, "Принтер и автопечать", 354, out var printerCard);
-        AddRow(printerCard, Field("Принтер для этикеток", printer), 66);
+        EntityPanel(left, "Принтер и автопечать", 354, out var printerCard);
+        EntityAdd(printerCard, EntityField("Принтер для этикеток", printer), 66);
         var toggleGrid = new TableLayoutPanel { ColumnCount = 2, RowCount = 1 };
         toggleGrid.ColumnStyles.Add(new(SizeType.Percent, 100));
         toggleGrid.ColumnStyles.Add(new(SizeType.Absolute, 66));
         toggleGrid.Controls.Add(new Label { Text = "Автоматическая печать", Dock = DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.MiddleLeft, ForeColor = Ink, Font = new("Segoe UI", 11F) }, 0, 0);
         automaticToggle.Dock = DockStyle.Fill; toggleGrid.Controls.Add(automaticToggle, 1, 0);
-        AddRow(printerCard, toggleGrid, 40);
-        printerCard.Controls.Add(Space("", 40));
-        AddRow(printerCard, new Label { Text = "Для другой марки установите драйвер производителя и выберите принтер в списке.", AutoSize = false, Height = 42 }, 42);
-        var drivers = new Button { Text = "Скачать драйвер Xprinter" }; StyleButton(drivers, false); AddRow(printerCard, drivers, 34);
+        EntityAdd(printerCard, toggleGrid, 40);
+        printerCard.Controls.Add(EntityText("", 40));
+        EntityAdd(printerCard, new Label { Text = "Для другой марки установите драйвер производителя и выберите принтер в списке.", AutoSize = false, Height = 42 }, 42);
+        var drivers = new Button { Text = "Скачать драйвер Xprinter" }; StyleButton(drivers, false); EntityAdd(printerCard, drivers, 34);
         drivers.Click += (_, _) => { try { Process.Start(new ProcessStartInfo("https://downloads.example/extension-lab/local-program-update/packages/Xprinter_12.6-driver.zip") { UseShellExecute = true }); } catch { MessageBox.Show("Не удалось открыть скачивание. Драйвер также доступен в админке, раздел «Хром расширение»."); } };
         labelPreset = new(labelWidth, labelHeight);
         foreach (Control child in labelPreset.Controls)
@@ -86,92 +87,85 @@ public sealed partial class MainForm : Form
                 check.Margin = new(2, 10, 0, 0);
             }
         }
-        Card(left, "Этикетка", 310, out var labelCard);
-        AddRow(labelCard, labelPreset, 42);
-        AddRow(labelCard, Pair("Ширина, мм", labelWidth, "Высота, мм", labelHeight), 68);
+        EntityPanel(left, "Этикетка", 310, out var labelCard);
+        EntityAdd(labelCard, labelPreset, 42);
+        EntityAdd(labelCard, EntityTwoFields("Ширина, мм", labelWidth, "Высота, мм", labelHeight), 68);
         labelQr.AutoSize = false; labelQr.Font = new("Segoe UI", 10F);
-        AddRow(labelCard, labelQr, 32);
-        labelCard.Controls.Add(Space("", 44));
-        Card(left, "Повторное сканирование", core.RepeatPolicyWarning == null ? 222 : 354, out var repeatCard);
-        repeatWindow = new AppearanceCombo { DropDownStyle = ComboBoxStyle.DropDownList, AccessibleName = "Защита от повторного сканирования" };
-        repeatWindow.Items.AddRange(new object[] { "Выключена", "3 секунды", "10 секунд", "20 секунд" });
-        intervals = new[] { 0, 3, 10, 20 };
-        repeatWindow.SelectedIndex = Array.IndexOf(intervals, core.RepeatWindowSeconds);
-        AddRow(repeatCard, Field("Одинаковая полная ячейка", repeatWindow), 66);
-        repeatHelp = Space((core.RepeatPolicyWarning != null ? core.RepeatPolicyWarning + "\n" : "") + "После интервала новый скан печатается снова. Пробел и кнопка повтора работают сразу.", core.RepeatPolicyWarning == null ? 58 : 136);
-        repeatCard.Controls.Add(repeatHelp);
-        repeatSync = false;
-        repeatWindow.SelectedIndexChanged += (_, _) => Dispatcher(async () =>
-        {
-            if (repeatSync || repeatWindow.SelectedIndex < 0) return;
-            try
-            {
-                await core.SaveRepeatPreferencesAsync(intervals[repeatWindow.SelectedIndex]);
-            }
-            catch { repeatSync = true; repeatWindow.SelectedIndex = Array.IndexOf(intervals, core.RepeatWindowSeconds); repeatSync = false; MessageBox.Show("Не удалось сохранить настройку повторения. Попробуйте ещё раз."); }
-        });
+        EntityAdd(labelCard, labelQr, 32);
+        labelCard.Controls.Add(EntityText("", 44));
+        EntityPanel(left, "Повторное сканирование", core.RepeatPolicyWarning == null ? 222 : 354, out var repeatCard);
+        layout.repeatWindow = new AppearanceCombo { DropDownStyle = ComboBoxStyle.DropDownList, AccessibleName = "Защита от повторного сканирования" };
+        layout.repeatWindow.Items.AddRange(new object[] { "Выключена", "3 секунды", "10 секунд", "20 секунд" });
+        layout.intervals = new[] { 0, 3, 10, 20 };
+        layout.repeatWindow.SelectedIndex = Array.IndexOf(layout.intervals, core.RepeatWindowSeconds);
+        EntityAdd(repeatCard, EntityField("Одинаковая полная ячейка", layout.repeatWindow), 66);
+        layout.repeatHelp = EntityText((core.RepeatPolicyWarning != null ? core.RepeatPolicyWarning + "\n" : "") + "После интервала новый скан печатается снова. Пробел и кнопка повтора работают сразу.", core.RepeatPolicyWarning == null ? 58 : 136);
+        repeatCard.Controls.Add(layout.repeatHelp);
+        layout.repeatSync = false;
+        layout.repeatWindow.SelectedIndexChanged += layout.RepeatWindow_Changed;
         if (core.RepeatPolicyWarning != null)
         {
             var restoreRepeat = new Button { Text = "Восстановить выбранный интервал", AccessibleName = "Восстановить настройку повторов" };
             StyleButton(restoreRepeat, false);
-            AddRow(repeatCard, restoreRepeat, 42);
-            restoreRepeat.Click += (_, _) => Dispatcher(async () =>
+            EntityAdd(repeatCard, restoreRepeat, 42);
+            var restore = new RepeatRestore { restoreRepeat = restoreRepeat, layout = layout };
+            restoreRepeat.Click += (sender, e) =>
             {
                 if (MessageBox.Show("Сохранить выбранный интервал как настройку этого ПК?", "Восстановить настройку повторов", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
-                try { await core.RestoreRepeatWindowAsync(intervals[repeatWindow.SelectedIndex]); }
-                catch { MessageBox.Show("Не удалось сохранить настройку повторов. Программа продолжит работать со значением Windows."); }
-            });
+                restore.RestoreRepeat_Click(sender, e);
+            };
         }
-        advancedCard = Card(left, "", 90, out var advancedContent);
+        layout.advancedCard = EntityPanel(left, "", 90, out var advancedContent);
         advancedContent.Controls.Clear();
-        advancedButton = new Button { Text = "Дополнительные параметры  +", AccessibleName = "Показать дополнительные параметры" };
-        StyleButton(advancedButton, false);
-        AddRow(advancedContent, advancedButton, 38);
-        advancedFields = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, Visible = false, Margin = new(0), Height = 550 };
-        AddRow(advancedFields, Field("Поворот этикетки", labelRotation), 66);
-        AddRow(advancedFields, Pair("Смещение вправо, мм", labelLeft, "Смещение вниз, мм", labelTop), 68);
-        AddRow(advancedFields, Field("Способ печати", transportMode), 66);
-        AddRow(advancedFields, Pair("Разрешение", transportDpi, "Скорость TSPL", transportSpeed), 68);
-        AddRow(advancedFields, Field("Зазор между этикетками, мм", transportGap), 66);
+        layout.advancedButton = new Button { Text = "Дополнительные параметры  +", AccessibleName = "Показать дополнительные параметры" };
+        StyleButton(layout.advancedButton, false);
+        EntityAdd(advancedContent, layout.advancedButton, 38);
+        layout.advancedFields = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, Visible = false, Margin = new(0), Height = 550 };
+        EntityAdd(layout.advancedFields, EntityField("Поворот этикетки", labelRotation), 66);
+        EntityAdd(layout.advancedFields, EntityTwoFields("Смещение вправо, мм", labelLeft, "Смещение вниз, мм", labelTop), 68);
+        EntityAdd(layout.advancedFields, EntityField("Способ печати", transportMode), 66);
+        EntityAdd(layout.advancedFields, EntityTwoFields("Разрешение", transportDpi, "Скорость TSPL", transportSpeed), 68);
+        EntityAdd(layout.advancedFields, EntityField("Зазор между этикетками, мм", transportGap), 66);
         transportHint.ForeColor = Muted; transportHint.Font = new("Segoe UI", 9F);
-        AddRow(advancedFields, transportHint, 100);
-        advancedContent.Controls.Add(advancedFields);
-        advancedFields.ClientSizeChanged += (_, _) => UpdateAdvancedVisibility();
-        Card(right, "Предпросмотр этикетки", 480, out var preview);
+        EntityAdd(layout.advancedFields, transportHint, 100);
+        advancedContent.Controls.Add(layout.advancedFields);
+        layout.advancedFields.ClientSizeChanged += layout.AdvancedFields_Resize;
+        EntityPanel(right, "Предпросмотр этикетки", 480, out var preview);
         labelPreview.AccessibleName = "Предпросмотр параметров этикетки"; labelPreview.BackColor = Color.White;
-        AddRow(preview, labelPreview, 210);
-        StyleButton(labelSave, true); AddRow(preview, labelSave, 42);
-        StyleButton(labelProbe, false); AddRow(preview, labelProbe, 38);
-        labelNote.Font = new("Segoe UI", 9F); AddRow(preview, labelNote, 64);
-        Card(right, "Связь с расширением", 378, out var connection);
-        connection.Controls.Add(Space("", 46));
-        var folder = new Button { Text = "Открыть папку расширения Хром", AccessibleName = "Открыть постоянную папку расширения Хром" }; StyleButton(folder, false); AddRow(connection, folder, 40);
-        folder.Click += (_, _) => OpenChromeExtensionFolder();
-        var refresh = new Button { Text = "Обновить расширение в Chrome", AccessibleName = "Обновить расширение ЯчейкаПро в Chrome" }; StyleButton(refresh, false); AddRow(connection, refresh, 40);
-        refresh.Click += (_, _) => RepairChromeExtension();
-        connection.Controls.Add(Space("", 46));
-        StyleButton(pairing, false); AddRow(connection, pairing, 40);
-        StyleButton(setupButton, false); AddRow(connection, setupButton, 40);
-        Card(right, "Подписка", 166, out var subscription);
-        licenseCaption.Font = new("Segoe UI", 10F); AddRow(subscription, licenseCaption, 102);
-        Card(right, "Обновление и запуск", 440, out var updates);
-        updates.Controls.Add(Space("Программа печати · " + BuildVersion.Text, 26));
-        StyleButton(update, false); AddRow(updates, update, 42);
-        startup.AutoSize = false; startup.Font = new("Segoe UI", 10F); AddRow(updates, startup, 34);
-        startupStatusNote.Font = new("Segoe UI", 9F); startupStatusNote.ForeColor = Muted; AddRow(updates, startupStatusNote, 66);
-        StyleButton(startupWindowsSettings, false); AddRow(updates, startupWindowsSettings, 40);
-        sizing = false;
-        advancedButton.Click += (_, _) => SetAdvancedExpanded(!advancedFields.Visible);
-        scroll.ClientSizeChanged += (_, _) => ResizeSettingsContent();
-        left.ClientSizeChanged += (_, _) => ResizeSettingsContent();
-        right.ClientSizeChanged += (_, _) => ResizeSettingsContent();
+        EntityAdd(preview, labelPreview, 210);
+        StyleButton(labelSave, true); EntityAdd(preview, labelSave, 42);
+        StyleButton(labelProbe, false); EntityAdd(preview, labelProbe, 38);
+        labelNote.Font = new("Segoe UI", 9F); EntityAdd(preview, labelNote, 64);
+        EntityPanel(right, "Связь с расширением", 378, out var connection);
+        connection.Controls.Add(EntityText("", 46));
+        var folder = new Button { Text = "Открыть папку расширения Хром", AccessibleName = "Открыть постоянную папку расширения Хром" }; StyleButton(folder, false); EntityAdd(connection, folder, 40);
+        folder.Click += layout.OpenExtensionFolder_Click;
+        var refresh = new Button { Text = "Обновить расширение в Chrome", AccessibleName = "Обновить расширение ЯчейкаПро в Chrome" }; StyleButton(refresh, false); EntityAdd(connection, refresh, 40);
+        refresh.Click += layout.OpenExtensionUpdates_Click;
+        connection.Controls.Add(EntityText("", 46));
+        StyleButton(pairing, false); EntityAdd(connection, pairing, 40);
+        StyleButton(setupButton, false); EntityAdd(connection, setupButton, 40);
+        EntityPanel(right, "Подписка", 166, out var subscription);
+        licenseCaption.Font = new("Segoe UI", 10F); EntityAdd(subscription, licenseCaption, 102);
+        EntityPanel(right, "Обновление и запуск", 440, out var updates);
+        updates.Controls.Add(EntityText("Программа печати · " + BuildVersion.Text, 26));
+        StyleButton(update, false); EntityAdd(updates, update, 42);
+        startup.AutoSize = false; startup.Font = new("Segoe UI", 10F); EntityAdd(updates, startup, 34);
+        startupStatusNote.Font = new("Segoe UI", 9F); startupStatusNote.ForeColor = Muted; EntityAdd(updates, startupStatusNote, 66);
+        StyleButton(startupWindowsSettings, false); EntityAdd(updates, startupWindowsSettings, 40);
+        layout.sizing = false;
+        layout.advancedButton.Click += layout.AdvancedButton_Click;
+        scroll.ClientSizeChanged += layout.Scroll_Resize;
+        left.ClientSizeChanged += layout.Left_Layout;
+        right.ClientSizeChanged += layout.Right_Layout;
+        Resize += layout.Form_Resize;
         settingsView.VisibleChanged += (_, _) =>
         {
             if (!settingsView.Visible) return;
-            ResizeSettingsContent(); BeginInvoke(() =>
+            layout.Arrange(); BeginInvoke(() =>
             {
-                ResizeSettingsContent();
-                if (advancedFields.Visible) EnsureControlVisible(advancedFields);
+                layout.Arrange();
+                if (layout.advancedFields.Visible) scroll.ScrollControlIntoView(layout.advancedFields);
             });
         };
     }
@@ -264,60 +258,9 @@ public sealed partial class MainForm : Form
         }
         try
         {
-            BeginInvoke(async () =>
-            {
-                if (simulatorRequest || printing || updating || rangePrinting || labelDraftDirty || LicensePauseReason() != null || core.Maintenance || printer.SelectedItem is not string target)
-                {
-                    completion.TrySetResult("blocked");
-                    return;
-                }
-                simulatorRequest = true;
-                UpdatePrintButton();
-                try
-                {
-                    var session = sessionId != null && simulatorSession?.Id == sessionId && simulatorSession.Device == card.Device ? simulatorSession : null;
-                    var allowedProfile = session?.Printer;
-                    var serializedProfile = JsonSerializer.Serialize(new
-                    {
-                        Label = labelPreferences?.Load(target),
-                        Transport = TransportForPrinter(target)
-                    });
-                    if (allowedProfile == null)
-                    {
-                        var allowed = simulatorSessionApprovalTest?.Invoke(card.Device, target) ?? MessageBox.Show(this, "Разрешить тренажёру печатать до 20 учебных этикеток без отдельных подтверждений?\nПринтер: " + target + "\nРазрешение действует 10 минут, только для этого тренажёра и текущих настроек.\nОстановить сессию можно в тренажёре или через значок ЯчейкаПро возле часов.", "Тестовая сессия печати", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1) == DialogResult.OK;
-                        if (!allowed) { completion.TrySetResult("cancelled"); return; }
-                    }
-                    else if (allowedProfile != target || session.Profile != serializedProfile || emergencyStopped)
-                    {
-                        completion.TrySetResult("blocked");
-                        return;
-                    }
-                    var job = new PrintJob
-                    {
-                        CardId = card.Id,
-                        Recipient = card.Recipient,
-                        PostalCode = card.PostalCode ?? "",
-                        CellCode = card.Cell,
-                        Barcode = card.Barcode,
-                        Country = card.Country ?? "",
-                        Comment = card.Comment ?? ""
-                    };
-                    var label = labelPreferences?.Load(target);
-                    var transport = TransportForPrinter(target);
-                    var pdf = await core.CreateTrialPdfAsync(job, label);
-                    core.Journal?.Record("simulator.print_attempt", "simulator", null, card.Id, card.Cell);
-                    await PrintSimulatorPdf(pdf, target, label, transport, transport.Mode == "tspl" ? await core.FetchTspl(job, label) : null);
-                    core.Journal?.Record("simulator.print_success", "simulator", null, card.Id, card.Cell);
-                    completion.TrySetResult(allowedProfile == null ? "printed" : session.Consume());
-                }
-                catch
-                {
-                    core.Journal?.Record("simulator.print_failed", "simulator", null, card.Id, card.Cell);
-                    StopSimulatorSession();
-                    completion.TrySetResult("error");
-                }
-                finally { simulatorRequest = false; UpdatePrintButton(); CaptureAutomaticJobs(); }
-            });
+            // The UI-thread body is PrintSimulatorCard; CardSession carries this call's card, session
+            // and completion to it.
+            BeginInvoke(new CardSession { form = this, completion = completion, card = card, sessionId = sessionId }.Print);
         }
         catch { completion.TrySetResult("unavailable"); }
         return completion.Task;
@@ -353,12 +296,12 @@ public sealed partial class MainForm : Form
         transportMode.Items.AddRange(new object[] { "Обычная печать Windows", "Прямая печать TSPL" });
         transportDpi.Items.AddRange(new object[] { "203 dpi", "300 dpi" });
         transportSpeed.Items.AddRange(new object[] { "Как настроено в принтере", "Около 50 мм/с (2 ips)", "Около 100 мм/с (4 ips)", "Около 150 мм/с (6 ips)" });
-        printer.SelectedIndexChanged += (_, _) => LoadPrinterTransport();
-        transportMode.SelectedIndexChanged += (_, _) => TransportChanged();
-        transportDpi.SelectedIndexChanged += (_, _) => TransportChanged();
-        transportGap.ValueChanged += (_, _) => TransportChanged();
-        transportSpeed.SelectedIndexChanged += (_, _) => TransportChanged();
-        LoadPrinterTransport();
+        printer.SelectedIndexChanged += (_, _) => StoreTransportSelection();
+        transportMode.SelectedIndexChanged += (_, _) => SaveTransport();
+        transportDpi.SelectedIndexChanged += (_, _) => SaveTransport();
+        transportGap.ValueChanged += (_, _) => SaveTransport();
+        transportSpeed.SelectedIndexChanged += (_, _) => SaveTransport();
+        StoreTransportSelection();
     }
 
     void UpdateTransportControls()
@@ -372,73 +315,12 @@ public sealed partial class MainForm : Form
 
     void InitializeStartupControl(CheckBox startup, bool test)
     {
-        var syncing = false;
-        StartupSetting? state = null;
+        var binding = new StartupSettingsBinding { test = test, form = this, startup = startup };
         StyleButton(startupWindowsSettings, false);
-        void SyncControl()
-        {
-            syncing = true;
-            try
-            {
-                var notSupported = state?.Blocked == true && state.Current == StartupState.NotSupported;
-                startup.Enabled = state?.Busy == false && state.Blocked != true;
-                startup.AccessibleName = "Запускать программу печати при входе в Windows" + (notSupported ? ". На этом ПК запуск фонового процесса отключен" : "");
-                if (state != null) startup.Checked = state.Desired;
-                startupStatusNote.Text = state?.Current switch
-                {
-                    _ when state == null => "Проверяем настройку запуска Windows…",
-                    _ when state.Busy => "Настраиваем запуск Windows…",
-                    _ when state.Barrier => "Запуск не изменили: выключение уже запущенной программы небезопасно. Закройте её и повторите.",
-                    _ when state.Error != null => "Запуск Windows временно недоступен. " + state.Error + " Настройка сохранится после восстановления.",
-                    StartupState.NotSupported when state.Blocked => "На этом ПК запуск фоновой программы отключен Windows. Включить можно здесь, а отключить нельзя. Сервисы и автоматическая печать остаются без изменений.",
-                    StartupState.NotSupported => "Windows временно не даёт выключить запуск фоновой программы. Попробуйте включить позже или проверьте настройку через «Открыть настройки Windows». Автоматическая печать не изменена.",
-                    StartupState.Pending => "Windows ещё обрабатывает изменение запуска. Папка программы не изменилась.",
-                    StartupState.Disabled when state.Desired => "После перезагрузки и входа в этот пользователь Windows программа включится сама.",
-                    _ when (state.Current == StartupState.Enabled) == state.Desired => "Автоматический запуск Windows: " + (state.Desired ? "включён" : "выключен") + ". Папка и автоматическая печать не изменены.",
-                    _ => "Store/MSIX платформа начнёт использовать эту настройку после обновления. Текущая папка не перемещена.",
-                };
-                startupWindowsSettings.Visible = state?.Current == StartupState.Pending || state?.Error != null || notSupported;
-                startupWindowsSettings.Text = notSupported ? "Включить запуск в настройках Windows" : state?.Current == StartupState.Disabled && state.Login == LoginState.AdminRequired && state.Barrier ? "Включить запуск в настройках Windows" : "Открыть настройки Windows";
-            }
-            finally { syncing = false; }
-        }
-        void Load()
-        {
-            try
-            {
-                state = startupController.Load();
-                SyncControl();
-            }
-            catch
-            {
-                startup.Enabled = false;
-                startupWindowsSettings.Visible = true;
-                startupStatusNote.Text = "Не удалось провести запущенные копии программы. Ничего в Windows и папке не изменено.";
-            }
-        }
-        void Apply(bool enable)
-        {
-            var progress = new Progress<string>(text => { if (setupOpen) settingsStatus.Text = text; else SetMessage(text, LedColors.Busy); });
-            startup.Enabled = false;
-            Dispatcher(async () =>
-            {
-                try
-                {
-                    state = await Task.Run(() => startupController.Apply(enable, progress));
-                    SyncControl();
-                }
-                catch (OperationCanceledException) { SyncControl(); }
-                catch
-                {
-                    SyncControl();
-                    startupStatusNote.Text = "Windows временно недоступен. Предыдущая настройка сохранена и будет применена после восстановления.";
-                }
-            });
-        }
-        startup.CheckedChanged += (_, _) => { if (!syncing && startup.Enabled) Apply(startup.Checked); };
-        startupWindowsSettings.Click += (_, _) => { try { Process.Start(new ProcessStartInfo("ms-settings:startupapps") { UseShellExecute = true }); } catch { } };
-        Activated += (_, _) => Load();
-        Load();
+        startup.CheckedChanged += binding.OnStartupChanged;
+        startupWindowsSettings.Click += binding.OnStartupAction;
+        Activated += binding.OnRefresh;
+        binding.Refresh();
     }
 
     void MarkLabelChanged()
@@ -460,6 +342,6 @@ public sealed partial class MainForm : Form
     bool SetupVerificationOpen() => setupState.TrialId != null && manual.Status(SetupTrial()) == "Submitted";
     bool SetupReprintQueueReady() => setupState.TrialId == null || SetupProgress.SafeTrialRetry(manual.Status(SetupTrial()), KnownQueueOutcome(SetupTrial()));
     void PersistSetupState() => setupStore?.Save(setupState);
-    void OpenSetupMarketplace() => OpenSetupUrl("https://setup.example/site/ozon");
+    void OpenSetupMarketplace() => OpenUrl("https://setup.example/site/ozon");
     void CopyPairToken() => Clipboard.SetText("YLV1." + core.Settings.PairToken);
 }

@@ -3,9 +3,6 @@ using System.Drawing.Imaging;
 using System.Drawing.Printing;
 using System.Text.Json;
 using System.Runtime.Versioning;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;
 using QRCoder;
 using WinFormsTimer = System.Windows.Forms.Timer;
@@ -16,7 +13,7 @@ namespace AllaZo;
 
 public sealed partial class MainForm : Form
 {
-    private void OpenDrivers() => OpenSetupUrl("https://print-test.labelbridge.example/extension-lab/local-program-update/packages/Xprinter_12.6-driver.zip");
+    private void OpenDrivers() => OpenUrl("https://print-test.labelbridge.example/extension-lab/local-program-update/packages/Xprinter_12.6-driver.zip");
     /// <summary>
     /// A queued entry matches only when both the device and the card id agree, so cards with the
     /// same id on different devices stay distinct.

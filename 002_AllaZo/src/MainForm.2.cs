@@ -85,7 +85,7 @@ PrintTransport transport=TransportForPrinter(name);
  // QR codes that could print as visibly different centers.
  card=ManualPrinter.PrepareForPrint(card,transport.Mode=="tspl"?transport.Dpi:203,out qrFallback);
  timing.BarcodePreparationMs=Ms();
- var health=await CheckPrinterForSubmission(name);
+ var health=await CurrentPrinterHealth(name);
  timing.PrinterCheckCached=health.Item2;
  timing.PrinterCheckMs=Ms();
  // The user may change the selected printer while Windows responds to the

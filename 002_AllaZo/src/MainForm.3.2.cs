@@ -67,6 +67,36 @@ namespace AllaZo
                     Text = "Код товара",
                     AutoSize = true, Margin = new Padding(3, 2, 3, 0)
                 });
+                TextBox code;
+                PictureBox preview;
+                Label note;
+                NumericUpDown copies;
+                Button confirm;
+                // The preview is redrawn on every edit. A code Render refuses shows Render's own
+                // reason and disables the print button.
+                void RefreshBarcodePreview()
+                {
+                    Image? old = preview.Image;
+                    try
+                    {
+                        preview.Image = CreateBarcodePrintJob(barcodeSettings, barcodeSettings.Qr != "none").Render(dpi);
+                        note.Text = $"Этикетка {barcodeSettings.Width} × {barcodeSettings.Height} мм · {name}";
+                        confirm.Enabled = true;
+                    }
+                    catch (ArgumentException exception)
+                    {
+                        preview.Image = null;
+                        note.Text = exception.Message;
+                        confirm.Enabled = false;
+                    }
+                    old?.Dispose();
+                }
+                BarcodePrintJob CreateBarcodePrintJob(LabelSettings settings, bool qr)
+                {
+                    LabelSettings copy = LabelPreferences.Copy(settings);
+                    copy.Qr = qr ? "right" : "none";
+                    return new BarcodePrintJob(code.Text, copy, (int)copies.Value);
+                }
                 // MaxLength caps typed input at 81 characters.
                 code = new()
                 {
@@ -145,7 +175,7 @@ namespace AllaZo
                 // The generation is saved so a printer change during the check can be detected
                 // afterwards.
                 long generation = printerTargetGeneration;
-                var (health, _) = await CheckPrinterForSubmission(name);
+                var (health, _) = await CurrentPrinterHealth(name);
                 // The printer may have changed, or an emergency stop occurred, while the check was
                 // awaited. In either case the barcode is not sent to a target that was not
                 // checked.

@@ -41,10 +41,10 @@ namespace AllaZo
             }
             labelRotation.Items.AddRange(new object[] { "0° — обычный", "180° — перевёрнутый" });
             foreach (var control in new[] { labelWidth, labelHeight, labelLeft, labelTop })
-                control.ValueChanged += (_, _) => LabelChanged();
-            labelQr.CheckedChanged += (_, _) => LabelChanged();
-            labelRotation.SelectedIndexChanged += (_, _) => LabelChanged();
-            labelPreset.SizeEdited += (_, _) => LabelChanged();
+                control.ValueChanged += (_, _) => MarkLabelChanged();
+            labelQr.CheckedChanged += (_, _) => MarkLabelChanged();
+            labelRotation.SelectedIndexChanged += (_, _) => MarkLabelChanged();
+            labelPreset.SizeEdited += (_, _) => MarkLabelChanged();
             labelSave.Click += (_, _) => SaveLabelDraft();
             labelProbe.Click += async (_, _) => await PrintLabelProbe();
             printer.SelectedIndexChanged += (_, _) => LoadLabelLayout();

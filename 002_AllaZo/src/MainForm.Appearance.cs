@@ -329,7 +329,7 @@ public sealed partial class MainForm
         {
             using var brush = new SolidBrush(Color.FromArgb(239, 244, 248));
             e.Graphics.FillRectangle(brush, e.Bounds);
-            TextRenderer.DrawText(e.Graphics, e.Header?.Text ?? "", jobs.Font, new(e.Bounds.X + 8, e.Bounds.Y, e.Bounds.Width - 12, e.Bounds.Height), Ink, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
+            TextRenderer.DrawText(e.Graphics, e.Header?.Text ?? "", jobs.Font, new Rectangle(e.Bounds.X + 8, e.Bounds.Y, e.Bounds.Width - 12, e.Bounds.Height), Ink, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
         };
         jobs.DrawItem += (_, e) => e.DrawDefault = true;
         jobs.DrawSubItem += (_, e) => e.DrawDefault = true;

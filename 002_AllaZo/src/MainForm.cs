@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.IO.Compression;
 using System.Text.Json;
 using System.Windows.Forms.VisualStyles;
-using ZXing.Windows.Compatibility;
 namespace AllaZo;
 public sealed partial class MainForm:Form{
  readonly ComboBox printer=new AppearanceCombo{Width=260,DropDownStyle=ComboBoxStyle.DropDownList};readonly Button print=new(){Text="Пробная печать ОДНОЙ этикетки",AutoSize=true,Enabled=false};readonly Button update=new(){Text="Проверить обновления",AutoSize=true};readonly Button reprint=new(){Text="Повтор последней (пробел в Ozon)",AutoSize=true,Enabled=false};readonly ListView jobs=new(){Dock=DockStyle.Fill,View=View.Details,FullRowSelect=true,MultiSelect=false};readonly PictureBox picture=new(){Dock=DockStyle.Fill,SizeMode=PictureBoxSizeMode.Zoom,BackColor=Color.White};readonly Label detail=new(){Dock=DockStyle.Bottom,Height=140},status=new(){Dock=DockStyle.Bottom,Height=60};readonly System.Windows.Forms.Timer timer=new(){Interval=1000};readonly NotifyIcon tray=new(){Icon=SystemIcons.Application,Text="TeltaTec · Печать",Visible=true};readonly Icon appBrandIcon=BrandAssets.AppIcon();readonly Icon trayBrandIcon=BrandAssets.TrayIcon();readonly Label connectionBadge=new(),printerBadge=new(),modeBadge=new(),selectionTitle=new(),selectionResult=new(),selectionTime=new(),footerCount=new();readonly Button settingsButton=new(),detailsButton=new(),printPageButton=new();readonly Panel viewHost=new(),mainView=new(),settingsView=new(),detailsView=new(),journalView=new();readonly Button manualMenuButton=new(),journalButton=new();readonly Label journalSelectionCaption=new();readonly Label emptyPreview=new();readonly ToolTip appearanceTip=new();
@@ -69,17 +68,17 @@ readonly Label lastCellTitle=new(),lastCellNumber=new(),observerReason=new();
   Button guide=new(){Text="Связать с расширением",AutoSize=true};guide.Click+=(_,_)=>MessageBox.Show(this,"Откройте настройки расширения TeltaTec в Хроме и нажмите «Связать с программой». Затем подтвердите запрос в этой программе. Код вручную переносить не нужно.\n\nРучной код для прежних установок доступен в мастере подключения, шаг «Расширение», дополнительные настройки.","Подключение расширения");tools.Controls.Add(guide);
   Button diagnostics=new(){Text="ZIP для поддержки",AutoSize=true};diagnostics.Click+=(_,_)=>ExportDiagnostics();tools.Controls.Add(diagnostics);
   tools.Controls.Add(update);update.Click+=async(_,_)=>await CheckUpdate(true);
-  if(testPrinter==null&&testSubmit==null){
+  var selection=new PrinterSelection{form=this};if(testPrinter==null&&testSubmit==null){
    // The first update check runs at a random moment between 1 s and 300 s after the window is
    // first shown. Later checks repeat every 6 h plus up to 15 min of jitter. None of this is
    // scheduled in test mode.
    int delay=RandomNumberGenerator.GetInt32(1000,300001);
-   System.Windows.Forms.Timer startupUpdate=new(){Interval=delay};startupUpdate.Tick+=async(_,_)=>{startupUpdate.Stop();startupUpdate.Dispose();await CheckUpdate(false);UpdateStatus();};Shown+=(_,_)=>startupUpdate.Start();
-   System.Windows.Forms.Timer updateTimer=new(){Interval=21600000+RandomNumberGenerator.GetInt32(0,900001)};updateTimer.Tick+=async(_,_)=>await CheckUpdate(false);updateTimer.Start();
-   FormClosed+=(_,_)=>{startupUpdate.Dispose();updateTimer.Dispose();};
+   var timers=new UpdateTimers{selection=selection,startupUpdate=new(){Interval=delay}};timers.startupUpdate.Tick+=timers.StartupUpdate_Tick;Shown+=timers.Form_Shown;
+   timers.updateTimer=new(){Interval=21600000+RandomNumberGenerator.GetInt32(0,900001)};timers.updateTimer.Tick+=timers.UpdateTimer_Tick;timers.updateTimer.Start();
+   FormClosed+=timers.Form_FormClosed;
   }
-  var preferences=testPrinter==null&&testSubmit==null?new PrinterPreferences(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"VallaLix")):null;
-  var installed=PrinterPolicy.Filter(PrinterSettings.InstalledPrinters.Cast<string>());foreach(var p in installed)printer.Items.Add(p);printer.SelectedIndex=PrinterPolicy.Select(installed,preferences?.Load());RefreshPrinterHealth();printer.SelectedIndexChanged+=(_,_)=>{RefreshPrinterHealth();RefreshLabelLayout();UpdatePrintButton();};tools.Controls.Add(printer);tools.Controls.Add(print);print.Click+=async(_,_)=>await PrintSelected();tools.Controls.Add(reprint);reprint.Click+=async(_,_)=>await ReprintLast();
+  selection.preferences=testPrinter==null&&testSubmit==null?new PrinterPreferences(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"VallaLix")):null;
+  var installed=PrinterPolicy.Filter(PrinterSettings.InstalledPrinters.Cast<string>());foreach(var p in installed)printer.Items.Add(p);printer.SelectedIndex=PrinterPolicy.Select(installed,selection.preferences?.Load());RefreshPrinterHealth();printer.SelectedIndexChanged+=selection.Printer_Changed;tools.Controls.Add(printer);tools.Controls.Add(print);print.Click+=async(_,_)=>await PrintSelected();tools.Controls.Add(reprint);reprint.Click+=async(_,_)=>await ReprintLast();
   var startup=new AppearanceCheck{Text="Запускать вместе с Windows",AutoSize=true};bool testMode=testPrinter!=null||testSubmit!=null;InitializeStartupControl(startup,testMode);tools.Controls.Add(startup);
   // Closing is refused while printing, updating or range printing is in progress. Otherwise a user
   // close only hides the window to the tray, and the app really exits only through the tray
@@ -127,7 +126,7 @@ readonly Label lastCellTitle=new(),lastCellNumber=new(),observerReason=new();
  void ShowReceipt(Receipt r){try{
    // The new preview is assigned before the old image is disposed, so the PictureBox never holds a
    // disposed bitmap. The measured time covers rendering only, not printing.
-   var sw=Stopwatch.StartNew();var shown=CardForPreview(r.Card);var preview=Labels.Preview(shown,PrinterTuning.WidthDots);var old=picture.Image;picture.Image=preview;old?.Dispose();sw.Stop();
+   var sw=Stopwatch.StartNew();var shown=CardForPreview(r.Card);var preview=Labels.Preview(shown,currentTransport.Mode=="tspl"?currentTransport.Dpi:203);var old=picture.Image;picture.Image=preview;old?.Dispose();sw.Stop();
    var settings=shown.LabelSettings;
    detail.Text=Result(r)+"\n"+(IsManualCell(r.Card)?"Без кода товара · ":"Код: "+r.Card.Barcode+" · ")+(IsManualCell(r.Card)?"ручная печать ячейки":BarcodePolicy.HasProductBarcode(r.Card)?"штрихкод товара":"без QR: код не подтверждён как товарный")+$"\nЯчейка: {r.Card.Cell} · {settings.Width} × {settings.Height} мм · {settings.Rotation}°\nОт подготовки до получения: {r.DeliveryMs:F0} мс (включая ожидание связи)\nОтрисовка: {sw.Elapsed.TotalMilliseconds:F0} мс. Это не время печати."+manual.Performance(r.Card);
    var diagnostic=CardDiagnostic(r.Card,r.Decision);detail.Text+="\nПричина: "+diagnostic.Message+"\nЧто сделать: "+diagnostic.Action;var fallback=manual.Fallback(r.Card);if(fallback!=null)detail.Text+="\n"+fallback;UpdatePrintButton();

@@ -142,6 +142,7 @@ public sealed partial class MainForm : Form
             SavePreference();
             form.PrinterTargetChanged();
             form.RefreshPrinterHealth();
+            form.RefreshLabelLayout();
             form.UpdatePrintButton();
         }
     }
@@ -303,7 +304,7 @@ public sealed partial class MainForm : Form
                 // change between validation and saving the decision.
                 lock (form.core.Gate)
                 {
-                    var queued = form.QueuedFor(item.Card);
+                    var queued = form.FindQueued(item.Card);
                     // The queue state may have changed while the confirmation box was open; the
                     // decision is dropped rather than applied to a stale state.
                     if (!AttentionPolicy.CanResolve(queued, form.manual.Status(item.Card)))
@@ -371,7 +372,7 @@ public sealed partial class MainForm : Form
             {
                 try
                 {
-                    var queued = form.QueuedFor(item.Card);
+                    var queued = form.FindQueued(item.Card);
                     // Restore is allowed only if the printer is unchanged and policy still permits
                     // it given the queue, manual status, any newer known position and a saved
                     // decision.
@@ -388,6 +389,11 @@ public sealed partial class MainForm : Form
                     note.Text = form.manual.Status(item.Card) == "Submitted"
                         ? "Задание передано в очередь. Выход бумаги не подтверждается."
                         : "Отправка не подтверждена. Проверьте причину в списке; автоматического повтора нет.";
+                }
+                catch (LicensePrintDeniedException ex)
+                {
+                    // A licence refusal sends nothing and is no storage failure; its reason is shown.
+                    note.Text = ex.Message;
                 }
                 catch
                 {
@@ -592,6 +598,8 @@ public sealed partial class MainForm : Form
         public TaskCompletionSource<string> completion;
         public VirtualCard card;
         public string sessionId;
+
+        internal void Print() => form.PrintSimulatorCard(card, sessionId, completion);
 
         internal bool IsCard(Receipt r)
         {

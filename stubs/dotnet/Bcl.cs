@@ -185,6 +185,14 @@ namespace System
         extension(RandomNumberGenerator)
         {
             public static byte[] GetBytes(int count) { var bytes = new byte[count]; using var random = RandomNumberGenerator.Create(); random.GetBytes(bytes); return bytes; }
+            // Uniform in [fromInclusive, toExclusive): draws that fall in the last incomplete span are drawn again.
+            public static int GetInt32(int fromInclusive, int toExclusive)
+            {
+                if (fromInclusive >= toExclusive) throw new ArgumentException("Range of random number does not contain at least one possibility.");
+                uint range = (uint)(toExclusive - fromInclusive), limit = uint.MaxValue - uint.MaxValue % range, value;
+                do value = BitConverter.ToUInt32(RandomNumberGenerator.GetBytes(4), 0); while (value >= limit);
+                return (int)(fromInclusive + value % range);
+            }
         }
     }
 }
