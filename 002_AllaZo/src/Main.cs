@@ -2,7 +2,7 @@ namespace AllaZo;
 
 /// <summary>
 /// Dispatches the switches that the program starts itself with: the print worker, the update
-/// helper and its probe, the installer and the update self-test.
+/// helper and its probe, the installer and the update self-test; anything else starts the window.
 /// </summary>
 internal static partial class Program
 {
@@ -24,7 +24,7 @@ internal static partial class Program
                 Application.EnableVisualStyles();
                 try { return Installer.RunUninstall(); }
                 catch (IOException ex) { var code = StartupLog.Write("install", ex); MessageBox.Show(ex.Message + "\nКод ошибки: " + code, "Удаление ЯчейкаПро"); return 1; }
-            default: return 2;
+            default: return StartWindow(args);
         }
     }
 }

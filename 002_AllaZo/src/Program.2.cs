@@ -11,6 +11,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
+using SaveFileDialog = System.Windows.Forms.SaveFileDialog;
 using QRCoder;
 using ZXing;
 namespace AllaZo;
@@ -278,7 +279,7 @@ static class Smoke
             check(result!=null && result.BarcodeFormat==BarcodeFormat.CODE_128 &&
                   result.Text==s.V);
             var bytes=Tspl.EncodeBitmap(image,settings,new("tspl",s.Dpi,2,0),job.Copies);
-            check(Encoding.ASCII.GetString(bytes[^13..]).EndsWith("PRINT 1,3\r\n"));
+            check(Encoding.ASCII.GetString(bytes, bytes.Length - 13, 13).EndsWith("PRINT 1,3\r\n"));
         }
         // Non-ASCII text and zero copies make a job invalid.
         check(!new BarcodePrintJob("штрихкод",new(),1).Valid());

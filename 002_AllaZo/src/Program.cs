@@ -142,7 +142,7 @@ public sealed partial class MainForm : Form
             SavePreference();
             form.PrinterTargetChanged();
             form.RefreshPrinterHealth();
-            form.RefreshLabelLayout();
+            form.LoadLabelLayout();
             form.UpdatePrintButton();
         }
     }
