@@ -18,12 +18,17 @@ public sealed partial class PairingBroker(Func<DateTimeOffset>? utcNow = null)
     /// of 32 bytes unpadded.
     /// </summary>
     public static bool Valid(PairingRequest request) => Guid.TryParseExact(request.RequestId, "D", out _) && Base64UrlSecret().IsMatch(request.Secret ?? "");
+    /// <summary>
+    /// The extension versions this program works with; the local service reports any other as an
+    /// incompatible client.
+    /// </summary>
+    public static bool SupportedVersion(string? version) => version is ("0.7.4" or "0.9.4" or "0.7.5" or "0.9.5" or "0.7.6" or "0.9.6" or "0.7.7" or "0.9.7" or "0.7.8" or "0.9.8" or "0.7.9" or "0.9.9" or "0.9.0" or "0.9.1" or "0.9.2" or "0.9.3" or "0.7.10" or "0.9.10" or "0.7.11" or "0.9.11" or "0.7.12" or "0.9.12" or "0.7.13");
     private static byte[] Hash(string secret) => SHA256.HashData(Encoding.UTF8.GetBytes(secret));
     public (string State, bool Created) Begin(string origin, PairingRequest request)
     {
         lock (gate)
         {
-            if (!ValidOrigin(origin) || !Valid(request) || request.ExtensionVersion is not ("0.7.4" or "0.9.4" or "0.7.5" or "0.9.5" or "0.7.6" or "0.9.6" or "0.7.7" or "0.9.7" or "0.7.8" or "0.9.8" or "0.7.9" or "0.9.9" or "0.9.0" or "0.9.1" or "0.9.2" or "0.9.3" or "0.7.10" or "0.9.10" or "0.7.11" or "0.9.11" or "0.7.12" or "0.9.12" or "0.7.13")) return ("invalid", false);
+            if (!ValidOrigin(origin) || !Valid(request) || !SupportedVersion(request.ExtensionVersion)) return ("invalid", false);
             foreach (var expired in entries.Where(x => x.Value.Expires <= clock()).Select(x => x.Key).ToArray()) entries.Remove(expired);
             // Repeating a request id returns its current state only with the same origin and
             // secret, compared in fixed time; any mismatch is invalid.
