@@ -72,7 +72,6 @@ static class Ui
 
     public static void Click(Control root, string text) => Find<Button>(root, text).PerformClick();
 
-
     /// <summary>Opens the button's menu (which sets its items' states) and picks one item.</summary>
     public static void Menu(Control root, string button, string item)
     {
@@ -86,9 +85,9 @@ static class Ui
            ?? string.Join("\n", All(form).OfType<Label>().Select(l => l.Text));
 
     /// <summary>One step: when the newest open dialog has this title (and the condition holds), act on it.</summary>
-    public sealed class Step(string title, Action<Form> act, Func<Form, bool>? when = null)
+    public sealed class Step(string title, Action<Form> act, Func<Form, bool>? when)
     {
-        public string Title => title; public Action<Form> Act => act; public Func<Form, bool> When => when ?? (_ => true);
+        public readonly string Title = title; public readonly Action<Form> Act = act; public readonly Func<Form, bool> When = when ?? (_ => true);
     }
 
     public static Step On(string title, Action<Form> act, Func<Form, bool>? when = null) => new(title, act, when);

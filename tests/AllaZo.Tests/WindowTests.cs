@@ -7,6 +7,8 @@ namespace AllaZo.Tests;
 /// <summary>The screen jobs, through MainForm as the program builds it.</summary>
 public class WindowTests
 {
+    static readonly Step ManualCell = On("Ручная ячейка", d => { All(d).OfType<TextBox>().Single().Text = "32-1"; Click(d, "Напечатать одну"); });
+
     [Fact]
     public void TheFourViewsSwitch() => Run(() =>
     {
@@ -30,7 +32,7 @@ public class WindowTests
     {
         var sent = new List<VirtualCard>();
         using var form = Window(Core(), (card, _) => sent.Add(card));
-        Drive(() => Menu(form, "Ручная печать ▾", "Напечатать одну ячейку"), On("Ручная ячейка", d => { Find<TextBox>(d, "").Text = "32-1"; Click(d, "Напечатать одну"); }));
+        Drive(() => Menu(form, "Ручная печать ▾", "Напечатать одну ячейку"), ManualCell);
         Pump(() => sent.Count > 0);
         Assert.Equal("32-1", Assert.Single(sent).Cell);
         Assert.Equal("none", sent[0].LabelSettings.Qr);
@@ -43,7 +45,7 @@ public class WindowTests
         using var license = Refusing(core.DataRoot);
         using var form = Window(core, (_, _) => sent++, license);
         var seen = Drive(() => Menu(form, "Ручная печать ▾", "Напечатать одну ячейку"),
-            On("Ручная ячейка", d => { Find<TextBox>(d, "").Text = "32-1"; Click(d, "Напечатать одну"); }),
+            ManualCell,
             On("", m => Click(m, "OK")));
         Assert.Equal("Ручная печать не завершена: " + license.Snapshot.Message, seen[1]);
         Assert.Equal(0, sent);
@@ -60,7 +62,7 @@ public class WindowTests
                 code.Text = "штрихкод";
                 Assert.False(Find<Button>(d, "Напечатать").Enabled);
                 code.Text = "ii0001234567";
-                Assert.True(Find<PictureBox>(d, "Предпросмотр штрихкода").Image != null, Message(d));
+                Assert.NotNull(Find<PictureBox>(d, "Предпросмотр штрихкода").Image);
                 Click(d, "Напечатать");
             }),
             On("", m => Click(m, "OK")));
@@ -94,7 +96,7 @@ public class WindowTests
         core.Queue.Set(card, "held", "Принтер недоступен");
         using var form = Window(core);
         Click(form, "Журнал");
-        var seen = Drive(() => Click(form, "Требуют внимания · 1"), On("Этикетки, требующие внимания", d =>
+        Drive(() => Click(form, "Требуют внимания · 1"), On("Этикетки, требующие внимания", d =>
         {
             var row = Assert.Single(Find<ListView>(d, "Этикетки, требующие внимания").Items.Cast<ListViewItem>());
             Assert.Equal("44-2", row.SubItems[2].Text);
@@ -115,5 +117,111 @@ public class WindowTests
         Assert.Equal(core.Journal.Snapshot().Length, rows.Count);
         Assert.Contains(rows.Cast<ListViewItem>(), r => r.SubItems[2].Text == DiagnosticCatalog.For("job_accepted").Message);
         Click(dialog, "Закрыть");
+    });
+
+    [Fact]
+    public void SupportZipIsWrittenWhereTheUserSaysAndHasNoBarcodes() => Run(() =>
+    {
+        var core = Core(); var card = Card(); core.Accept(card, false);
+        var zip = Path.Combine(Temp(), "support.zip");
+        using var form = Window(core);
+        Click(form, "Журнал");
+        var seen = Drive(() => Click(form, "ZIP для поддержки"),
+            On("Save As", d => { All(d).OfType<ComboBox>().First(c => c.Text.StartsWith("garmevex-diagnostics-")).Text = zip; Click(d, "Save"); }),
+            On("", m => Click(m, "OK")));
+        Assert.StartsWith("Единый ZIP поддержки сохранён", seen[1]);
+        using var archive = System.IO.Compression.ZipFile.OpenRead(zip);
+        Assert.Equal(["snapshot.json", "journal.json", "errors.json"], archive.Entries.Select(e => e.FullName));
+        Assert.DoesNotContain(card.Barcode, new StreamReader(archive.Entries[0].Open()).ReadToEnd());
+    });
+
+    [Fact]
+    public void SetupWizardOpensByItselfOnFirstUseAndKeepsItsStep() => Run(() =>
+    {
+        var core = Core();
+        using var form = Installed(core);
+        const string Wizard = "ЯчейкаПро · Подключение рабочего места";
+        Drive(() => Shown(form), On(Wizard, d => Click(d, "Далее"), d => Message(d).Contains("Шаг 1 из 3")),
+            On(Wizard, d => Click(d, "Сохранить и закрыть"), d => Message(d).Contains("Шаг 2 из 3")));
+        var saved = new SetupProgressStore(core.DataRoot).Load();
+        Assert.Equal((1, true, false), (saved.Step, saved.Started, saved.Completed));
+    });
+
+    [Fact]
+    public void SubscriptionDialogShowsTheLicenceState() => Run(() =>
+    {
+        var core = Core();
+        using var license = Refusing(core.DataRoot);
+        using var form = Window(core, null, license);
+        Click(form, "Настройки");
+        var seen = Drive(() => Click(form, "Подписка и оплата"), On("Подписка и оплата", d => Click(d, "Проверить подписку ещё раз")),
+            On("Подписка и оплата", d => Click(d, "Закрыть"), d => Find<Button>(d, "Закрыть").Enabled));
+        Assert.Contains(license.Snapshot.Message, seen[1]);
+        Assert.False(license.CanPrint);
+    });
+
+    [Fact]
+    public void StartupCheckboxInTestModeLeavesWindowsAlone() => Run(() =>
+    {
+        using var form = Window(Core());
+        Click(form, "Настройки");
+        var before = StartupPreferences.ReadSnapshot();
+        var startup = Find<CheckBox>(form, "Запускать вместе с Windows");
+        startup.Checked = !startup.Checked;
+        Assert.Equal(before, StartupPreferences.ReadSnapshot());
+        Assert.True(Find<Label>(form, "Изолированная проверка: настройки автозапуска Windows не изменяются.").Visible);
+    });
+
+    [Fact]
+    public void LabelApplySavesTheLayoutAndTheProbePrintsWithIt() => Run(() =>
+    {
+        var sent = new List<VirtualCard>();
+        using var form = Window(Core(), (card, _) => sent.Add(card));
+        Click(form, "Настройки");
+        Find<NumericUpDown>(form, "Ширина этикетки, миллиметры").Value = 58;
+        Click(form, "Применить параметры");
+        Assert.True(Find<Label>(form, "Параметры этикетки сохранены для этого принтера.").Visible);
+        Drive(() => Click(form, "Пробная этикетка"), On("Пробная этикетка", m => Click(m, "Yes")));
+        Pump(() => sent.Count > 0);
+        Assert.Equal(("26-1", 58), (sent[0].Cell, sent[0].LabelSettings.Width));
+    });
+
+    [Fact]
+    public void RepeatIntervalGoesToTheCoordinator() => Run(() =>
+    {
+        var core = Core();
+        using var form = Window(core);
+        Click(form, "Настройки");
+        Find<ComboBox>(form, "Защита от повторного сканирования").SelectedItem = "10 секунд";
+        Assert.Equal(10, core.RepeatWindowSeconds);
+        Assert.Equal(10, new Coordinator(new StateStore(core.DataRoot)).RepeatWindowSeconds);
+    });
+
+    [Fact]
+    public void PrinterAndPrintMethodAreKeptAfterARestart() => Run(() =>
+    {
+        using (var form = Installed(Core()))
+        {
+            var printer = Find<ComboBox>(form, "Выбор принтера этикеток");
+            printer.SelectedIndex = -1;
+            printer.SelectedItem = Printer;
+            Find<ComboBox>(form, "Способ печати").SelectedIndex = 1;
+        }
+        Assert.Equal(Printer, new PrinterPreferences(Path.Combine(Local, "VallaLix")).Load());
+        using var again = Installed(Core());
+        Assert.Equal(Printer, Find<ComboBox>(again, "Выбор принтера этикеток").SelectedItem);
+        Assert.Equal("Прямая печать TSPL", Find<ComboBox>(again, "Способ печати").SelectedItem);
+    });
+
+    [Fact]
+    public void ClosingHidesToTheTrayAndExitQuits() => Run(() =>
+    {
+        var form = Window(Core());
+        form.Close();
+        Assert.False(form.Visible);
+        Assert.False(form.IsDisposed);
+        var tray = (NotifyIcon)typeof(MainForm).GetField("tray", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(form)!;
+        tray.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Выйти").PerformClick();
+        Assert.True(form.IsDisposed);
     });
 }
