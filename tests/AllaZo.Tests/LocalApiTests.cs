@@ -144,22 +144,10 @@ public class LocalApiTests
     }
 
     /// <summary>
-    /// Runs the body on its own UI thread with a test-mode window (no licence service) and the
+    /// Runs the body on the tests' one UI thread with a test-mode window (no licence service) and the
     /// service started as the window start starts it.
     /// </summary>
-    static void Window(Action<Service> body)
-    {
-        Exception? failure = null;
-        var thread = new Thread(() =>
-        {
-            try { using var w = new Service(); body(w); }
-            catch (Exception ex) { failure = ex; }
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        if (failure != null) throw new Xunit.Sdk.XunitException(failure.ToString());
-    }
+    static void Window(Action<Service> body) => Ui.Run(() => { using var w = new Service(); body(w); });
 
     sealed class Service : IDisposable
     {
