@@ -14,8 +14,6 @@ public sealed partial class MainForm
         if(start+count-1>999999)throw new ArgumentException("Последний номер диапазона не может быть больше 999999.");
         return start+count-1;
     }
-    /// <summary>The inverse of RangeEnd: 100..150 is 51 cells, with the same limits.</summary>
-    public static int RangeCount(int first,int last){RangeEnd(first,last-first+1);return last-first+1;}
     /// <summary>
     /// The settings a range prints with on this printer: the saved layout (or the draft), always
     /// without QR, as RangeLedger.Create stores them.

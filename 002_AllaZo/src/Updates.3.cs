@@ -45,8 +45,8 @@ public static class UpdateSmoke
         Expect(() => Updates.Verify(Envelope(m with { Version = "../1" }),
             key.ExportSubjectPublicKeyInfoPem()));
 
-        // These three names must be present for a package to be accepted, as the "missing" case
-        // shows.
+        // A package needs the program's files and at least three entries to be accepted, as the
+        // "missing" case shows.
         string [] required = ["VallaLix.exe", "VallaLix.exe.config", "System.Text.Json.dll"];
         string valid = Package("flat", required);
         Updates.Extract(valid, Path.Combine(root, "flat"));
