@@ -73,7 +73,7 @@ public sealed partial class MainForm : Form
                     // manual status becomes "uncertain", so a failed send whose outcome is unknown
                     // is never put back to planned.
                     var status=manual.Status(row);
-                    item.State = status=="Submitted" ? "submitted" : status is "Submitting" or "Uncertain" ? "uncertain" : "planned";
+                    item.State = RangeItemState(status);
                     RangeJournal().Save(op);
                 }
                 // Reached only when no exception was thrown. A null status, meaning nothing was

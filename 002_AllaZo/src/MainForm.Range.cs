@@ -26,7 +26,12 @@ public sealed partial class MainForm
     void ReconcileRange(RangeOperation op)
     {
         var open=op.Items.Where(x=>x.State=="submitting").ToArray();if(open.Length==0)return;
-        foreach(var item in open){var status=manual.Status(item.Card);item.State=status=="Submitted"?"submitted":status is "Submitting" or "Uncertain"?"uncertain":"planned";}
+        foreach(var item in open)item.State=RangeItemState(manual.Status(item.Card));
         RangeJournal().Save(op);
     }
+    /// <summary>
+    /// A range item's state from the manual print status: "Submitting" or "Uncertain" is uncertain,
+    /// so a send whose outcome is unknown is never put back to planned.
+    /// </summary>
+    static string RangeItemState(string? status)=>status=="Submitted"?"submitted":status is "Submitting" or "Uncertain"?"uncertain":"planned";
 }

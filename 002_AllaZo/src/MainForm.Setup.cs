@@ -11,7 +11,9 @@ public sealed partial class MainForm:Form{
  /// </summary>
  string? LicensePauseReason()=>license==null||license.CanPrint?null:license.Snapshot.Message;
  void EnsureLicenseForPrint(VirtualCard card){if(LicensePauseReason() is{} reason)throw new LicensePrintDeniedException(reason);}
- void RefreshLicenseAppearance(){if(license==null)return;var s=license.Snapshot;licenseCaption.Text=s.Message+(s.CanPrint&&s.ExpiresAt is long until?"\nДопуск печати проверен до "+DateTimeOffset.FromUnixTimeSeconds(until).ToLocalTime().ToString("dd.MM.yyyy HH:mm")+".":"");licenseCaption.ForeColor=s.CanPrint?Ink:Amber;}
+ void RefreshLicenseAppearance(){if(license!=null)ShowLicense(licenseCaption);}
+ /// <summary>The licence status and, while printing is allowed, until when the permit holds.</summary>
+ void ShowLicense(Label target){var s=license!.Snapshot;target.Text=s.Message+(s.CanPrint&&s.ExpiresAt is long until?"\nДопуск печати проверен до "+DateTimeOffset.FromUnixTimeSeconds(until).ToLocalTime().ToString("dd.MM.yyyy HH:mm")+".":"");target.ForeColor=s.CanPrint?Ink:Amber;}
  /// <summary>
  /// One subscription dialog at a time: status, a CELL key, the account link, a new check and
  /// renewal. Closing is refused while a request runs.
@@ -26,7 +28,7 @@ public sealed partial class MainForm:Form{
   body.Controls.Add(state);body.Controls.Add(new Label{Text="Лицензия CELL",AutoSize=true,ForeColor=Muted});body.Controls.Add(key);
   foreach(var b in new[]{activate,link,check,renew,close}){StyleButton(b,b==activate);b.Width=520;b.Margin=new Padding(0,6,0,0);body.Controls.Add(b);}
   dialog.CancelButton=close;bool busy=false;
-  void ShowState(){var s=license.Snapshot;state.Text=s.Message+(s.CanPrint&&s.ExpiresAt is long until?"\nДопуск печати проверен до "+DateTimeOffset.FromUnixTimeSeconds(until).ToLocalTime().ToString("dd.MM.yyyy HH:mm")+".":"");state.ForeColor=s.CanPrint?Ink:Amber;activate.Enabled=link.Enabled=check.Enabled=renew.Enabled=key.Enabled=!busy;close.Enabled=!busy;}
+  void ShowState(){ShowLicense(state);activate.Enabled=link.Enabled=check.Enabled=renew.Enabled=key.Enabled=!busy;close.Enabled=!busy;}
   async void Run(Func<Task> work){if(busy)return;busy=true;ShowState();try{await work();}catch(LicenseException e){MessageBox.Show(dialog,e.Message,"Подписка");}catch{MessageBox.Show(dialog,"Не удалось выполнить. Проверьте интернет и повторите.","Подписка");}finally{busy=false;ShowState();RefreshLicenseAppearance();}}
   activate.Click+=(_,_)=>Run(async()=>{await license.ActivateAsync(key.Text);key.Clear();});
   link.Click+=(_,_)=>Run(async()=>OpenUrl(await license.BeginAccountLinkAsync()));
