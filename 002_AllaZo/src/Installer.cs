@@ -75,7 +75,9 @@ public static class Installer
         // Read before InstallPayload writes a new marker, so StartupPreferences can tell a first
         // install from an upgrade.
         bool wasInstalled = File.Exists(Path.Combine(target, ".garmevexpro-install.json"));
-        InstallPayload(source, target);
+        string? previous = InstallPayload(source, target);
+        // The new install is in place, so the folder it replaced is no longer needed for rollback.
+        if (previous is not null) try { _ = CollectFiles(previous); Directory.Delete(previous, recursive: true); } catch (Exception error) { _ = StartupLog.Write("install", error); }
         File.WriteAllText(Path.Combine(target, ".garmevexpro-install.json"), JsonSerializer.Serialize(new { product = Product, version = Updates.Current.ToString() }));
         using (RegistryKey key = Registry.CurrentUser.CreateSubKey(RegistryKey)!)
         {
@@ -341,6 +343,7 @@ Remove-Item -LiteralPath $PSCommandPath -Force
             // if the final move already succeeded, the new install is kept and the error still
             // propagates.
             if (moved && !Directory.Exists(target) && Directory.Exists(previous)) Directory.Move(previous!, target);
+            TryDeleteOwnStaging(incomingRoot);
             throw;
         }
     }

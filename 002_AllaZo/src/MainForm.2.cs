@@ -56,8 +56,8 @@ async Task SendOne(VirtualCard card,string name,Func<bool> beforeSubmission=null
 {
  var timing=new PrintTiming();
  var total=Stopwatch.StartNew();
- double Ms(){return(double)total.ElapsedMilliseconds;}
  double mark=0;
+ double Ms(){double now=total.Elapsed.TotalMilliseconds,lap=now-mark;mark=now;return lap;}
  // Every path that can open a physical printer must be governed by the same
  // paid entitlement. A caller may not bypass the UI check.
  EnsureLicenseForPrint(card);
@@ -167,7 +167,7 @@ else
  var n=await PrintWorker.SendAsync(card,name,transport,null,entitledPermit);
  renderMs=n.RenderMs;driverMs=n.DriverMs;timing.WorkerGateMs=n.GateMs;timing.WorkerStartMs=n.StartMs;timing.WorkerExchangeMs=n.ExchangeMs;timing.WorkerCold=n.ColdStart;
 }
-timing.WorkerMs=Ms();timing.RenderMs=renderMs;timing.DriverMs=driverMs;
+timing.WorkerMs??=Ms();timing.RenderMs=renderMs;timing.DriverMs=driverMs;
 timing.ToDriverAckMs=total.Elapsed.TotalMilliseconds;
 // The one original submission signal: the driver returned without throwing.
 RecordJobDiagnostic(card,"job_submitted",null);
@@ -234,7 +234,7 @@ if(!rangePrinting)RefreshJobs();UpdatePrintButton();timing.FinishUiMs=uiTiming.E
 async Task CheckUpdate(bool interactive)
 {
  // Never interrupt a range transaction, recovery, settings or modal manual entry.
-if(updating||checkingUpdate||rangePrinting||manualEntryOpen||setupOpen||recoveryPrinting)return;checkingUpdate=true;update.Enabled=false;try{var result=await Updates.Check();
+if(updating||checkingUpdate||rangePrinting||manualEntryOpen||setupOpen||recoveryPrinting)return;checkingUpdate=true;update.Enabled=false;bool paused=false;try{var result=await Updates.Check();
  // The state is checked again after the network await, because a modal window or range job may
  // have opened meanwhile.
  if(manualEntryOpen||setupOpen||recoveryPrinting||rangePrinting||emergencyStopped)return;
@@ -252,8 +252,8 @@ if(!interactive){await Updates.StageAutomatic(result.Item2);update.Text="Обн�
  string path=await Updates.Download(result.Item2);
  // Quiesce immediately before replacing executable code. Any extension
  // command created while downloading waits and is drained after restart.
- core.Quiesce("updating");manual.FlushTelemetry();Updates.Launch(path,AppContext.BaseDirectory);updating=false;exiting=true;Close();return;
-}catch(Exception ex){core.Resume();MessageBoxSafe(interactive,"Обновление не установлено: "+ex.Message+". Текущая версия продолжает работать.");update.Text="Проверить обновления";}finally{checkingUpdate=false;updating=false;update.Enabled=true;if(!IsDisposed)UpdatePrintButton();}
+ core.Quiesce("updating");paused=true;manual.FlushTelemetry();Updates.Launch(path,AppContext.BaseDirectory);updating=false;exiting=true;Close();return;
+}catch(Exception ex){if(paused)core.Resume();MessageBoxSafe(interactive,"Обновление не установлено: "+ex.Message+". Текущая версия продолжает работать.");update.Text="Проверить обновления";}finally{checkingUpdate=false;updating=false;update.Enabled=true;if(!IsDisposed)UpdatePrintButton();}
 }
 static void MessageBoxSafe(bool show,string text){if(show)MessageBox.Show(text);}
 }

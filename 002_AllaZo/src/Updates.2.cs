@@ -177,7 +177,7 @@ public static class Updates
 
     public static void ValidateTarget(string target,string stage)
     {
-        target=Path.GetFullPath(target);stage=Path.GetFullPath(stage);
+        target=Path.GetFullPath(target).TrimEnd(Path.DirectorySeparatorChar);stage=Path.GetFullPath(stage);
         var drive=Path.GetPathRoot(target)!;
         // Rejects a drive root as the target, and any target and stage that are the same folder or
         // nested in either direction. Otherwise the backup or extraction would land inside the

@@ -106,6 +106,52 @@ public class LocalApiTests
     });
 
     [Fact]
+    public void ReprintSendsTheLastLabelAgainAndSaysWhenNothingWasSent()
+    {
+        var sent = new List<VirtualCard>();
+        Window(w =>
+        {
+            var card = Card();
+            w.PrintAutomatically(card);
+            Ui.Pump(() => sent.Count == 1);
+            string Reprint() => w.Send("reprint", new ReprintCommand { Id = Guid.NewGuid().ToString(), Device = card.Device }).Body.GetProperty("result").GetString()!;
+            Assert.Equal("submitted", Reprint());
+            Assert.Equal((2, card.Cell), (sent.Count, sent[1].Cell));
+            Ui.Find<ComboBox>(w.Form, "Выбор принтера этикеток").SelectedIndex = -1;
+            Assert.Equal("unavailable", Reprint());
+            Assert.Equal(2, sent.Count);
+        }, (c, _) => sent.Add(c));
+    }
+
+    [Fact]
+    public void AutomaticPrintingPrintsSentCardsAndWaitsForACheckAfterAnUnknownResult()
+    {
+        var sent = new List<string>();
+        using var arrived = new ManualResetEventSlim();
+        Window(w =>
+        {
+            w.PrintAutomatically(Card("1-1"));
+            Ui.Pump(() => sent.Count == 1);
+            w.Answer(DialogResult.OK);
+            w.Send("cards", Card("1-2"));
+            w.Send("cards", Card("1-3"));
+            arrived.Set();
+            var resume = Ui.Find<Button>(w.Form, "Продолжить после проверки");
+            Ui.Pump(() => resume.Enabled);
+            Thread.Sleep(500); Application.DoEvents();
+            Assert.Equal(["1-1"], sent);
+            w.Answer(DialogResult.Yes);
+            resume.PerformClick();
+            Ui.Pump(() => sent.Count == 2);
+            Assert.Equal(["1-1", "1-3"], sent);
+        }, (card, _) =>
+        {
+            if (card.Cell == "1-2") { arrived.Wait(20000); throw new IOException("Принтер не ответил"); }
+            sent.Add(card.Cell);
+        });
+    }
+
+    [Fact]
     public void SimulatorPrintAsksTheOperatorAndARefusalPrintsNothing() => Window(w =>
     {
         var before = PrinterJobs();
@@ -147,7 +193,7 @@ public class LocalApiTests
     /// Runs the body on the tests' one UI thread with a test-mode window (no licence service) and the
     /// service started as the window start starts it.
     /// </summary>
-    static void Window(Action<Service> body) => Ui.Run(() => { using var w = new Service(); body(w); });
+    static void Window(Action<Service> body, Action<VirtualCard, string>? submit = null) => Ui.Run(() => { using var w = new Service(submit); body(w); });
 
     sealed class Service : IDisposable
     {
@@ -158,13 +204,12 @@ public class LocalApiTests
         readonly string address;
         System.Windows.Forms.Timer? answer;
 
-        public Service()
+        public Service(Action<VirtualCard, string>? submit)
         {
             var root = Temp();
             Core = new Coordinator(new StateStore(root), new EventJournal(Path.Combine(root, "journal")));
             Core.Telemetry = new TelemetryStore(root);
-            Form = new MainForm(Core, new ManualPrinter(Path.Combine(root, "manual"), Core.Telemetry));
-            _ = Form.Handle;
+            Form = Ui.Shown(new MainForm(Core, new ManualPrinter(Path.Combine(root, "manual"), Core.Telemetry), submit));
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -194,6 +239,14 @@ public class LocalApiTests
                 Application.DoEvents();
             }
             return reply.GetAwaiter().GetResult();
+        }
+
+        /// <summary>The extension reports in, the operator turns automatic printing on, and the extension sends the card.</summary>
+        public void PrintAutomatically(VirtualCard card)
+        {
+            Send("status", version: "0.9.12");
+            Ui.Find<CheckBox>(Form, "Автоматически печатать новые товары").Checked = true;
+            Send("cards", card);
         }
 
         /// <summary>Answers the next message box the window shows.</summary>

@@ -64,6 +64,19 @@ public class RuleTests
     }
 
     [Fact]
+    public void UpdateRefusesAStageInsideTheFolderItReplaces()
+    {
+        var target = Temp();
+        File.WriteAllText(Path.Combine(target, "VallaLix.exe"), "");
+        File.WriteAllText(Path.Combine(target, "VallaLix.exe.config"), "");
+        var stage = Path.Combine(target, "updates", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(stage);
+        // The program passes its own folder as AppContext.BaseDirectory gives it: with a trailing separator.
+        var refused = Assert.Throws<InvalidDataException>(() => Updates.Launch(stage, target + Path.DirectorySeparatorChar));
+        Assert.Equal("Недопустимая папка установки", refused.Message);
+    }
+
+    [Fact]
     public void StartupStatusTellsWhatTheRegistryNeeds()
     {
         const string Installed = "/opt/app/VallaLix.exe";

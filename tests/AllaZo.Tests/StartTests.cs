@@ -20,6 +20,33 @@ public class StartTests
     }
 
     [Fact]
+    public void ReinstallLeavesNeitherThePreviousNorAFailedStagingFolder()
+    {
+        var source = Path.Combine(Temp(), "package");
+        Assert.Equal(0, Run(Setup, "--verify-package-only", source));
+        var programs = Path.Combine(Ui.Local, "Programs");
+        try
+        {
+            // The desktop shortcut needs COM, which Mono lacks: the files and the marker are in place before it.
+            for (var i = 0; i < 2; i++) try { Installer.InstallFrom(source); } catch (NotImplementedException) { }
+            Assert.Equal([Installer.Target], Directory.GetDirectories(programs));
+            Assert.Throws<TimeoutException>(() => Installer.InstallPayloadCore(source, Installer.Target, () => throw new TimeoutException()));
+            Assert.Equal([Installer.Target], Directory.GetDirectories(programs));
+            Assert.True(File.Exists(Path.Combine(Installer.Target, "VallaLix.exe")));
+        }
+        finally { Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\GarmevexProLocalPrint", false); }
+    }
+
+    [Fact]
+    public void SmokeRunThatThrowsExitsWithOneEvenBesideAnEarlierResult()
+    {
+        var root = Temp();
+        File.WriteAllText(Path.Combine(root, "result.json"), "{}");
+        File.WriteAllText(Path.Combine(root, "data"), "not a folder");
+        Assert.Equal(1, Run(VallaLix, "--smoke", root));
+    }
+
+    [Fact]
     public async Task PrintWithoutLicencePermitIsRefusedBeforeAnythingReachesThePrinter()
     {
         var before = PrinterJobs();

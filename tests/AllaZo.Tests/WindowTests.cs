@@ -214,14 +214,49 @@ public class WindowTests
     });
 
     [Fact]
-    public void ClosingHidesToTheTrayAndExitQuits() => Run(() =>
+    public void PrintTimingsShowEachPhaseOnItsOwn() => Run(() =>
     {
-        var form = Window(Core());
+        using var form = Window(Core(), (_, _) => Thread.Sleep(800));
+        Drive(() => Menu(form, "Ручная печать ▾", "Напечатать одну ячейку"), ManualCell);
+        Click(form, "Журнал");
+        Label? detail = null;
+        Pump(() => (detail = All(form).OfType<Label>().FirstOrDefault(l => l.Text.Contains("Сохранение результата"))) != null);
+        double Ms(string phase) => double.Parse(System.Text.RegularExpressions.Regex.Match(detail!.Text, phase + @": (\d+)").Groups[1].Value);
+        Assert.InRange(Ms("Обработчик целиком"), 800, 5000);
+        Assert.InRange(Ms("Сохранение результата"), 0, 400);
+        Assert.InRange(Ms("До ответа обработчика"), 800, 5000);
+    });
+
+    [Fact]
+    public void AFailedUpdateCheckKeepsAPauseItDidNotSet() => Run(() =>
+    {
+        var core = Core();
+        core.Quiesce("storage_error");
+        using var form = Window(core);
+        Click(form, "Настройки");
+        var seen = Drive(() => Click(form, "Проверить обновления"), On("", m => Click(m, "OK")));
+        Assert.StartsWith("Обновление не установлено", seen[0]);
+        Assert.Equal("busy", core.Accept(Card()));
+    });
+
+    [Fact]
+    public void ClosingHidesToTheTrayAndExitQuitsOnceNothingIsPrinting() => Run(() =>
+    {
+        var sending = false;
+        using var release = new ManualResetEventSlim();
+        var form = Window(Core(), (_, _) => { sending = true; release.Wait(20000); });
+        var tray = (NotifyIcon)typeof(MainForm).GetField("tray", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(form)!;
+        var exit = tray.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Выйти");
+        Drive(() => Menu(form, "Ручная печать ▾", "Напечатать одну ячейку"), ManualCell);
+        Pump(() => sending);
+        var seen = Drive(exit.PerformClick, On("", m => Click(m, "OK")));
+        Assert.Equal("Дождитесь завершения отправки принтеру.", seen[0]);
+        release.Set();
+        Pump(() => Find<Button>(form, "Одна ячейка вручную").Enabled);
         form.Close();
         Assert.False(form.Visible);
         Assert.False(form.IsDisposed);
-        var tray = (NotifyIcon)typeof(MainForm).GetField("tray", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(form)!;
-        tray.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Выйти").PerformClick();
+        exit.PerformClick();
         Assert.True(form.IsDisposed);
     });
 }
