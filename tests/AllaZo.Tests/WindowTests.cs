@@ -259,4 +259,24 @@ public class WindowTests
         exit.PerformClick();
         Assert.True(form.IsDisposed);
     });
+
+    [Fact]
+    public void ActivationChannelBringsTheHiddenWindowBackAndAnInstallWaitsForAnOpenDialog() => Run(() =>
+    {
+        // The default channel name needs the Windows user SID, which Mono lacks; the channel takes an explicit one.
+        var pipe = "VallaLixTest_" + Guid.NewGuid().ToString("N");
+        using var form = new MainForm(Core(), new ManualPrinter(Temp()), (_, _) => { });
+        using var activation = new InstanceActivation(pipe);
+        activation.Bind(form, false, form.RequestInstallationExit, form.CompleteInstallationExit, form.CancelInstallationExit);
+        Shown(form);
+        T Ask<T>(Func<T> command) { var reply = Task.Run(command); Pump(() => reply.IsCompleted); return reply.Result; }
+        form.Close();
+        Assert.False(form.Visible);
+        Assert.True(Ask(() => InstanceActivation.TryShowExisting(TimeSpan.FromSeconds(5), pipe)));
+        Pump(() => form.Visible);
+        Click(form, "Журнал");
+        Click(form, "Журнал событий");
+        Assert.Equal("busy", Ask(() => InstanceActivation.TryRequestInstallExit(TimeSpan.FromSeconds(5), pipe)));
+        Assert.False(form.IsDisposed);
+    });
 }
