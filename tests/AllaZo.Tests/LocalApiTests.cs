@@ -21,8 +21,9 @@ public class LocalApiTests
     public void PairingAsksTheOperatorAndThePollHandsTheTokenOverOnce() => Window(w =>
     {
         var request = new { request_id = Guid.NewGuid().ToString(), secret = new string('A', 43), extension_version = "0.9.12" };
-        Assert.Equal("pending", w.Send("pair", request, Origin, token: null).Body.GetProperty("state").GetString());
+        // The prompt may open while the request is still being answered, so its answer is set first.
         w.Answer(DialogResult.Yes);
+        Assert.Equal("pending", w.Send("pair", request, Origin, token: null).Body.GetProperty("state").GetString());
         var poll = w.Send("pair/poll", request, Origin, token: null);
         for (var until = DateTime.UtcNow.AddSeconds(20); poll.Body.GetProperty("state").GetString() == "pending" && DateTime.UtcNow < until;) poll = w.Send("pair/poll", request, Origin, token: null);
         Assert.Equal("paired", poll.Body.GetProperty("state").GetString());
