@@ -621,6 +621,8 @@ public sealed class InstanceActivation : IDisposable
                     .ConfigureAwait(false);
             }
             catch (OperationCanceledException) when (stopped.IsCancellationRequested) { return; }
+            // A client that used up its two seconds is dropped; the next pass serves a new one.
+            catch (OperationCanceledException) { }
             catch (Exception ex) when
                 (ex is IOException or System.Security.SecurityException or
                     UnauthorizedAccessException or ObjectDisposedException)

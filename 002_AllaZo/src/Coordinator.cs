@@ -191,7 +191,9 @@ public sealed class Coordinator
             while (store.State.Latest.Count > 20) { var bounded = store.State.Latest; var oldest = store.State.Latest.MinBy(x => x.Value.At); bounded.Remove(oldest.Key); }
             // An older time, or the same time in a different cell, is "older"; a synthetic card
             // for the cell already known is "repeat"; anything else stays ready.
-            if (store.State.Latest.TryGetValue(key2, out var known) && known.At <= now.AddSeconds(30)) row.Decision = card.ObservedAt < known.At ? "older" : card.ObservedAt == known.At && card.Cell != known.Cell ? "older" : card.Synthetic && card.Cell == known.Cell ? "repeat" : "ready";
+            // An item pushed out of the bounded map keeps its newest known position from history.
+            var known = store.State.Latest.GetValueOrDefault(key2) ?? store.State.Jobs.Where(r => r.Decision != "older" && r.Card.Device + ":" + (r.Card.Pvz?.Id ?? "unknown") + ":" + r.Card.ItemHash == key2).Select(r => new LatestPosition { Cell = r.Card.Cell, At = r.Card.ObservedAt }).MaxBy(p => p.At);
+            if (known is not null && known.At <= now.AddSeconds(30)) row.Decision = card.ObservedAt < known.At ? "older" : card.ObservedAt == known.At && card.Cell != known.Cell ? "older" : card.Synthetic && card.Cell == known.Cell ? "repeat" : "ready";
             if (!card.Synthetic && row.Decision != "older" && recentCells.TryGetValue(CellScope(card), out var recent))
             {
                 double seconds = (card.ObservedAt - recent).TotalSeconds;

@@ -101,15 +101,18 @@ namespace AllaZo
                 Interval = 2000
             };
             poll.Tick += (_, _) => PopulateEvents(dialog, list, summary);
-            // Closing the window stops and disposes the timer, so no ticks reach a disposed list.
+            EventHandler closeWithOwner = (_, _) => dialog.Close();
+            // Closing the window stops and disposes the timer, so no ticks reach a disposed list, and
+            // drops the main form's hold on the closed window.
             dialog.FormClosed += (_, _) =>
             {
                 poll.Stop();
                 poll.Dispose();
                 eventsDialog = null;
+                Disposed -= closeWithOwner;
             };
             // If the main form is disposed first, the journal is closed too.
-            Disposed += (_, _) => dialog.Close();
+            Disposed += closeWithOwner;
             PopulateEvents(dialog, list, summary);
             poll.Start();
             dialog.Show(this);

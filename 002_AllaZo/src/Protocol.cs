@@ -140,8 +140,8 @@ public sealed class StateStore
     public void Save()
     {
         var data = Dpapi.Protect(JsonSerializer.SerializeToUtf8Bytes(State, Json));
-        using var stream = new FileStream(file + ".tmp", FileMode.Create, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough);
-        stream.Write(data); stream.Flush(true);
+        using (var stream = new FileStream(file + ".tmp", FileMode.Create, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough))
+        { stream.Write(data); stream.Flush(true); }
         File.Move(file + ".tmp", file, true);
     }
     public void BackupBeforeHistoryReduction() { if (File.Exists(file) && !File.Exists(file + ".before-0712")) File.Copy(file, file + ".before-0712"); }

@@ -10,9 +10,10 @@ public sealed class TransportPreferences{
 readonly string path;string root;
 public TransportPreferences(string root){this.root=root;path=Path.Combine(this.root,"print-transport.json");}
 /// <summary>
-/// A missing, unreadable or malformed file yields an empty map instead of an error.
+/// A missing or malformed file yields an empty map instead of an error; so does an unreadable one,
+/// except for a save, which must not rewrite the file without the other printers' entries.
 /// </summary>
-Dictionary<string,PrintTransport> Read(){try{return !File.Exists(path)?[]:System.Text.Json.JsonSerializer.Deserialize<Dictionary<string,PrintTransport>>(File.ReadAllBytes(path))??[];}catch(Exception ex) when(ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException){return[];}}
+Dictionary<string,PrintTransport> Read(bool saving=false){try{return !File.Exists(path)?[]:System.Text.Json.JsonSerializer.Deserialize<Dictionary<string,PrintTransport>>(File.ReadAllBytes(path))??[];}catch(Exception ex) when(ex is System.Text.Json.JsonException||!saving&&ex is IOException or UnauthorizedAccessException){return[];}}
 /// <summary>
 /// Printer names match case-insensitively; an invalid stored entry falls back to defaults.
 /// </summary>
@@ -20,5 +21,5 @@ public PrintTransport Load(string printer){PrintTransport? value=Read().FirstOrD
 /// <summary>
 /// Removes every case variant of the name before storing, so each printer keeps a single entry.
 /// </summary>
-public void Save(string printer,PrintTransport value){if(!PrinterPolicy.IsSupportedPrinter(printer)||!value.Valid())throw new InvalidDataException("Некорректные параметры печати.");Directory.CreateDirectory(root);var all=Read();foreach(var k in all.Keys.Where(x=>string.Equals(x,printer,StringComparison.OrdinalIgnoreCase)).ToArray())all.Remove(k);all[printer]=value;using(var f=new FileStream(path+".tmp",FileMode.Create,FileAccess.Write,FileShare.None,4096,FileOptions.WriteThrough)){f.Write(System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(all));f.Flush(true);}File.Move(path+".tmp",path,true);}
+public void Save(string printer,PrintTransport value){if(!PrinterPolicy.IsSupportedPrinter(printer)||!value.Valid())throw new InvalidDataException("Некорректные параметры печати.");Directory.CreateDirectory(root);var all=Read(true);foreach(var k in all.Keys.Where(x=>string.Equals(x,printer,StringComparison.OrdinalIgnoreCase)).ToArray())all.Remove(k);all[printer]=value;using(var f=new FileStream(path+".tmp",FileMode.Create,FileAccess.Write,FileShare.None,4096,FileOptions.WriteThrough)){f.Write(System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(all));f.Flush(true);}File.Move(path+".tmp",path,true);}
 }

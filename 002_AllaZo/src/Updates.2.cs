@@ -248,13 +248,13 @@ public static class Updates
             File.WriteAllText(Path.Combine(stage,"prepared.txt"),"ready");
             try
             {
-                // ArgumentException means the parent has already exited, which is the expected
-                // case. A different start time means the PID was reused by another process, so
-                // nothing is touched.
+                // ArgumentException, or InvalidOperationException once the process is found, means the
+                // parent has already exited, which is the expected case. A different start time
+                // means the PID was reused by another process, so nothing is touched.
                 using var parent=Process.GetProcessById(plan.ParentPid);
                 if(parent.StartTime.ToUniversalTime().Ticks!=plan.ParentStarted)throw new InvalidDataException("Процесс изменился");
                 if(!parent.WaitForExit(60000))throw new IOException("Программа не завершилась; файлы не менялись");
-            }catch(ArgumentException){}
+            }catch(Exception exited) when(exited is ArgumentException or InvalidOperationException){}
             // With Probe off, the mutex must be acquired here, which proves no other copy of the
             // program is running. It is released at once because only the check is needed, not the
             // lock.
@@ -302,7 +302,8 @@ public static class Updates
                 var deadline=DateTime.UtcNow.AddSeconds(plan.Probe?8:40);var confirmed=false;
                 while(DateTime.UtcNow<deadline)
                 {
-                    if(File.Exists(readyFile)&&File.ReadAllText(readyFile)==token){confirmed=true;break;}
+                    // The new version may be writing the file at this moment; the next pass reads it again.
+                    try{if(File.Exists(readyFile)&&File.ReadAllText(readyFile)==token){confirmed=true;break;}}catch(IOException){}
                     if(started.HasExited)break;Thread.Sleep(100);
                 }
                 if(!confirmed)throw new IOException("Новая версия не подтвердила запуск");

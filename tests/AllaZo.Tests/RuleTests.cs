@@ -22,6 +22,22 @@ public class RuleTests
     }
 
     [Fact]
+    public void ALateCardFromAnOlderCellStaysOlderAfterTwentyOtherItems()
+    {
+        var core = new Coordinator(new StateStore(Temp()));
+        var start = DateTimeOffset.UtcNow.AddMinutes(-1); var device = Guid.NewGuid().ToString();
+        VirtualCard Seen(int item, string cell, int second)
+        {
+            var card = Card(cell); card.Device = device; card.ItemHash = item.ToString("x64"); card.ObservedAt = start.AddSeconds(second);
+            return card;
+        }
+        core.Accept(Seen(0, "1-2", 10));
+        for (var item = 1; item <= 20; item++) core.Accept(Seen(item, "2-" + item, 10 + item));
+        Assert.Equal("accepted", core.Accept(Seen(0, "1-1", 5)));
+        Assert.Equal("older", core.Jobs()[0].Decision);
+    }
+
+    [Fact]
     public void ProtectedDataFromAnotherKeyOrGarbageIsRefused()
     {
         var sealedBytes = Dpapi.Protect(Encoding.UTF8.GetBytes("secret"));

@@ -211,6 +211,12 @@ public class WindowTests
         using var again = Installed(Core());
         Assert.Equal(Printer, Find<ComboBox>(again, "Выбор принтера этикеток").SelectedItem);
         Assert.Equal("Прямая печать TSPL", Find<ComboBox>(again, "Способ печати").SelectedItem);
+        // A method saved while the file cannot be read is refused, and another printer's method stays.
+        var folder = Path.Combine(Local, "GarmevexLocalVirtual");
+        new TransportPreferences(folder).Save("XP-370B", new("tspl", 300, 2, 0));
+        using (File.Open(Path.Combine(folder, "print-transport.json"), FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.StartsWith("Не удалось сохранить способ печати", Drive(() => Find<ComboBox>(again, "Способ печати").SelectedIndex = 0, On("", m => Click(m, "OK")))[0]);
+        Assert.Equal("tspl", new TransportPreferences(folder).Load("XP-370B").Mode);
     });
 
     [Fact]
@@ -270,6 +276,8 @@ public class WindowTests
         activation.Bind(form, false, form.RequestInstallationExit, form.CompleteInstallationExit, form.CancelInstallationExit);
         Shown(form);
         T Ask<T>(Func<T> command) { var reply = Task.Run(command); Pump(() => reply.IsCompleted); return reply.Result; }
+        // A client that connects and says nothing past its two seconds leaves the channel serving.
+        using (var silent = new System.IO.Pipes.NamedPipeClientStream(".", pipe, System.IO.Pipes.PipeDirection.InOut)) { silent.Connect(5000); Thread.Sleep(2500); }
         form.Close();
         Assert.False(form.Visible);
         Assert.True(Ask(() => InstanceActivation.TryShowExisting(TimeSpan.FromSeconds(5), pipe)));
