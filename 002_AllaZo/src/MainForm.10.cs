@@ -115,13 +115,13 @@ public sealed partial class MainForm : Form
         var buttons=new FlowLayoutPanel{Dock=DockStyle.Bottom,Height=100,Padding=new Padding(12)};
         var exists=new Button{Text="Уже есть — пропустить",AutoSize=true};var retry=new Button{Text="После сверки разрешить повтор",AutoSize=true};var close=new Button{Text="Закрыть",AutoSize=true};
         buttons.Controls.AddRange(new Control[]{exists,retry,close});d.Controls.Add(list);d.Controls.Add(warning);d.Controls.Add(buttons);
-        var q=new dq{list=list,items=items,d=d,op=op,akv=this};
-        exists.Click+=q.akx;
-        retry.Click+=q.aky;
+        var resolve=new RangeResolveDialog{list=list,items=items,d=d,op=op,form=this};
+        exists.Click+=resolve.Exists_Click;
+        retry.Click+=resolve.Retry_Click;
         // The dialog closes with OK once no item is uncertain; closing earlier leaves it at Cancel,
         // so this returns false and the caller stops. The operator has to start the range again,
         // which then runs the uncertainty check once more.
-        close.Click+=q.akz;return d.ShowDialog(this)==DialogResult.OK;
+        close.Click+=resolve.Close_Click;return d.ShowDialog(this)==DialogResult.OK;
     }
     /// <summary>
     /// Range printing dialog: either starts a new range or resumes an unfinished journal entry, and
@@ -141,7 +141,7 @@ public sealed partial class MainForm : Form
             // ones included.
             var unfinished=allOperations.Where(x=>x.State!="complete").ToArray();
             foreach(var old in unfinished)ReconcileRange(old);
-            var r=new RangeDialog{owner=new dr{name=name,form=this},allOperations=allOperations,unfinished=unfinished,settings=settings};
+            var r=new RangeDialog{owner=new RangePrinter{name=name,form=this},allOperations=allOperations,unfinished=unfinished,settings=settings};
             using var d=new Form{Text="Печать диапазона ячеек",ClientSize=new Size(540,500),StartPosition=FormStartPosition.CenterParent,FormBorderStyle=FormBorderStyle.FixedDialog,MaximizeBox=false,MinimizeBox=false,ShowInTaskbar=false,Font=Font,BackColor=Canvas};
             var header=Heading("Нумерация ячеек склада",17); header.SetBounds(24,20,492,34);
             var from=new Label{Text="Начальный номер",Location=new Point(24,70),Size=new Size(230,24)};
@@ -159,27 +159,27 @@ public sealed partial class MainForm : Form
             StyleButton(abandon,false);
             var go=new Button{Text="Напечатать диапазон",Location=new Point(24,430),Size=new Size(302,44)};var close=new Button{Text="Закрыть",Location=new Point(342,430),Size=new Size(174,44)};
             StyleButton(go,true);StyleButton(close,false);
-            r.dialog=d;r.start=start;r.count=count;r.summary=summary;r.info=info;r.state=state;r.recovery=recovery;r.abandon=abandon;r.go=go;r.close=close;start.ValueChanged+=r.alf;count.ValueChanged+=r.alg;
+            r.dialog=d;r.start=start;r.count=count;r.summary=summary;r.info=info;r.state=state;r.recovery=recovery;r.abandon=abandon;r.go=go;r.close=close;start.ValueChanged+=r.Start_ValueChanged;count.ValueChanged+=r.Count_ValueChanged;
             // This depends on the index mapping described above. When resuming, start and count
             // are fixed to the stored values and the inputs are disabled, so an existing operation
             // cannot be renumbered.
-            recovery.SelectedIndexChanged+=r.alh;
+            recovery.SelectedIndexChanged+=r.Recovery_SelectedIndexChanged;
             // Preselects the operation the ledger marks as active, so after a restart the
             // unfinished range is offered rather than a new one.
-            r.ale();int recoveryIndex=Array.FindIndex(unfinished,x=>x.Id==rangeLedger?.ActiveId);
+            r.UpdateSummary();int recoveryIndex=Array.FindIndex(unfinished,x=>x.Id==rangeLedger?.ActiveId);
             if(recoveryIndex>=0)recovery.SelectedIndex=recoveryIndex+1;
             // Already submitted items keep their state; only the open ones become skipped, so
             // the journal still records what was actually printed.
-            abandon.Click+=r.ali;
+            abandon.Click+=r.Abandon_Click;
             // Uncertain numbers have to be resolved before SendRangeOperation; otherwise
             // it would throw.
             go.Click+=r.SendRange;
             // The stop flag is read by the loop only between jobs, so the job in progress
             // finishes first.
-            close.Click+=r.alj;
+            close.Click+=r.Close_Click;
             // Closing is blocked while a range runs, so the journal can never be left in
             // submitting because the dialog closed.
-            d.FormClosing+=r.alk;
+            d.FormClosing+=r.Dialog_FormClosing;
             d.Controls.AddRange(new Control[]{header,from,n,start,count,summary,info,state,recovery,abandon,go,close});d.CancelButton=close;d.ShowDialog(this);
         }
         catch (Exception)

@@ -116,7 +116,7 @@ public sealed partial class MainForm:Form{
   if(setupOpen||printing||updating||rangePrinting||recoveryPrinting||manualEntryOpen||installationExitPending)return;
   // Steps run 0 to 2 here; a stored later step resumes at the last one.
   if(setupState.Step>2)setupState.Step=2;
-  var w=new dk{ajj=this};
+  var w=new SetupWizard{form=this};
   w.dialog=new Form{Text="ЯчейкаПро · Подключение рабочего места",ClientSize=new Size(720,800),StartPosition=FormStartPosition.CenterParent,FormBorderStyle=FormBorderStyle.FixedDialog,MinimizeBox=false,MaximizeBox=false,ShowInTaskbar=false,Font=Font,BackColor=Canvas,Padding=new Padding(20)};
   w.steps=new Label{Dock=DockStyle.Top,Height=42,Font=new Font("Segoe UI",14F),ForeColor=Ink};
   w.body=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.TopDown,WrapContents=false,AutoScroll=true};
@@ -125,31 +125,31 @@ public sealed partial class MainForm:Form{
   StyleButton(w.next,true);StyleButton(w.save,false);StyleButton(w.back,false);w.next.Width=170;w.save.Width=210;w.back.Width=120;
   buttons.Controls.AddRange(new Control[]{w.next,w.save,w.back});
   w.dialog.Controls.Add(w.body);w.dialog.Controls.Add(buttons);w.dialog.Controls.Add(w.steps);
-  w.back.Click+=w.akc;w.save.Click+=w.akd;w.next.Click+=w.ake;w.timer.Tick+=w.akf;w.dialog.FormClosing+=w.akg;
+  w.back.Click+=w.Back_Click;w.save.Click+=w.Save_Click;w.next.Click+=w.Next_Click;w.timer.Tick+=w.Timer_Tick;w.dialog.FormClosing+=w.Dialog_FormClosing;
   setupOpen=true;UpdatePrintButton();
-  try{setupState.Started=true;PersistSetupState();w.ajt();w.timer.Start();w.dialog.ShowDialog(this);}
+  try{setupState.Started=true;PersistSetupState();w.ShowStep();w.timer.Start();w.dialog.ShowDialog(this);}
   catch{MessageBox.Show(this,"Не удалось открыть мастер подключения. Проверьте диск и подготовьте отчёт поддержки.","Подключение рабочего места");}
   finally{w.timer.Dispose();w.preview?.Image?.Dispose();w.dialog.Dispose();setupOpen=false;UpdatePrintButton();CaptureAutomaticJobs();}
  }
- sealed partial class dk{
-  internal MainForm ajj;internal Form dialog;internal FlowLayoutPanel body;internal Label steps,live;internal Button next,save,back,trial,enable;internal CheckBox paper;internal PictureBox preview;internal Action persistDraft;internal bool busy,dirty;
+ sealed partial class SetupWizard{
+  internal MainForm form;internal Form dialog;internal FlowLayoutPanel body;internal Label steps,live;internal Button next,save,back,trial,enable;internal CheckBox paper;internal PictureBox preview;internal Action persistDraft;internal bool busy,dirty;
   internal readonly System.Windows.Forms.Timer timer=new(){Interval=1000};
   /// <summary>A text line of the given height.</summary>
-  internal void ajn(string text,int height){body.Controls.Add(new Label{Text=text,Width=650,Height=height,ForeColor=MainForm.Ink});}
+  internal void AddText(string text,int height){body.Controls.Add(new Label{Text=text,Width=650,Height=height,ForeColor=MainForm.Ink});}
   /// <summary>A button running the action; a failure is shown, not thrown out of the click.</summary>
-  internal Button ajo(string text,Action onClick){var b=new Button{Text=text};MainForm.StyleButton(b,false);b.Width=650;b.Height=44;b.Click+=(_,_)=>{try{onClick();}catch(Exception ex){MessageBox.Show(dialog,"Не удалось выполнить: "+ex.Message,"Подключение рабочего места");}};body.Controls.Add(b);return b;}
+  internal Button AddButton(string text,Action onClick){var b=new Button{Text=text};MainForm.StyleButton(b,false);b.Width=650;b.Height=44;b.Click+=(_,_)=>{try{onClick();}catch(Exception ex){MessageBox.Show(dialog,"Не удалось выполнить: "+ex.Message,"Подключение рабочего места");}};body.Controls.Add(b);return b;}
   /// <summary>Captions of the step and the view scrolled back to its top.</summary>
-  internal void ajl(){next.Text=ajj.setupState.Step<2?"Далее":"Готово";body.AutoScrollPosition=new Point(0,0);}
+  internal void UpdateCaptions(){next.Text=form.setupState.Step<2?"Далее":"Готово";body.AutoScrollPosition=new Point(0,0);}
   /// <summary>
   /// Why the wizard cannot finish yet; empty when SetupProgress.CanFinish holds.
   /// </summary>
-  internal List<string> ajp(){
-   var issues=new List<string>();string? p=ajj.printer.SelectedItem as string;string? profile=ajj.SetupProfile();string? licence=ajj.LicensePauseReason();
-   bool connected=licence==null&&ajj.core.LastContact.HasValue,ready=ajj.SimulatorTargetReady(),configured=!dirty&&!ajj.labelDraftDirty&&profile!=null,sent=ajj.SetupVerificationOpen(),paperOk=ajj.setupState.PaperConfirmed,same=profile!=null&&ajj.setupState.MatchesProfile(profile);
+  internal List<string> FinishIssues(){
+   var issues=new List<string>();string? p=form.printer.SelectedItem as string;string? profile=form.SetupProfile();string? licence=form.LicensePauseReason();
+   bool connected=licence==null&&form.core.LastContact.HasValue,ready=form.SimulatorTargetReady(),configured=!dirty&&!form.labelDraftDirty&&profile!=null,sent=form.SetupVerificationOpen(),paperOk=form.setupState.PaperConfirmed,same=profile!=null&&form.setupState.MatchesProfile(profile);
    if(SetupProgress.CanFinish(connected,ready,configured,sent,paperOk,same))return issues;
    if(licence!=null)issues.Add(licence);
-   if(!ajj.core.LastContact.HasValue)issues.Add("Расширение ещё не связалось с программой.");
-   if(!ready)issues.Add(p==null?"Выберите принтер.":"Принтер не готов: "+ajj.printerHealth.Text+".");
+   if(!form.core.LastContact.HasValue)issues.Add("Расширение ещё не связалось с программой.");
+   if(!ready)issues.Add(p==null?"Выберите принтер.":"Принтер не готов: "+form.printerHealth.Text+".");
    if(!configured)issues.Add("Сохраните параметры этикетки.");
    if(!sent)issues.Add("Напечатайте пробную этикетку.");else if(!same)issues.Add("Параметры изменились после пробы. Сверьте бумагу и создайте новую пробу.");
    if(!paperOk)issues.Add("Проверьте пробную этикетку на бумаге и отметьте результат.");
@@ -158,20 +158,20 @@ public sealed partial class MainForm:Form{
   /// <summary>
   /// Refreshes buttons and the status line; runs every second.
   /// </summary>
-  internal void ajq(){
-   int step=ajj.setupState.Step;back.Enabled=!busy&&step>0;next.Enabled=save.Enabled=!busy;
-   if(paper!=null){if(paper.Checked!=ajj.setupState.PaperConfirmed)paper.Checked=ajj.setupState.PaperConfirmed;paper.Enabled=!busy&&ajj.SetupVerificationOpen();}
-   if(trial!=null)trial.Enabled=!busy&&!dirty&&ajj.printer.SelectedItem!=null&&ajj.SetupReprintQueueReady();
-   if(step<2){if(live!=null)live.Text=step==0?ajj.license?.Snapshot.Message??"":ajj.core.LastContact is{} contact?"Расширение на связи: "+MainForm.ContactAgeCaption(contact,DateTimeOffset.UtcNow)+".":"Ждём расширение. Нажмите «Связать с программой» в его настройках.";return;}
-   var issues=ajp();if(enable!=null)enable.Enabled=!busy&&issues.Count==0;
+  internal void RefreshStatus(){
+   int step=form.setupState.Step;back.Enabled=!busy&&step>0;next.Enabled=save.Enabled=!busy;
+   if(paper!=null){if(paper.Checked!=form.setupState.PaperConfirmed)paper.Checked=form.setupState.PaperConfirmed;paper.Enabled=!busy&&form.SetupVerificationOpen();}
+   if(trial!=null)trial.Enabled=!busy&&!dirty&&form.printer.SelectedItem!=null&&form.SetupReprintQueueReady();
+   if(step<2){if(live!=null)live.Text=step==0?form.license?.Snapshot.Message??"":form.core.LastContact is{} contact?"Расширение на связи: "+MainForm.ContactAgeCaption(contact,DateTimeOffset.UtcNow)+".":"Ждём расширение. Нажмите «Связать с программой» в его настройках.";return;}
+   var issues=FinishIssues();if(enable!=null)enable.Enabled=!busy&&issues.Count==0;
    if(live!=null)live.Text=issues.Count==0?"Всё проверено. Можно включить автопечать и завершить.":string.Join("\n",issues);
   }
   /// <summary>Saves a changed label draft; throws when it cannot be saved.</summary>
-  internal void ajr(){if(dirty)persistDraft?.Invoke();}
+  internal void SaveDraftIfChanged(){if(dirty)persistDraft?.Invoke();}
   /// <summary>
   /// Finishes the wizard when nothing blocks it; otherwise says what is missing.
   /// </summary>
-  internal void ajs(){ajr();var issues=ajp();if(issues.Count>0){ajq();MessageBox.Show(dialog,string.Join("\n",issues),"Настройка не завершена");return;}ajj.setupState.Completed=true;ajj.PersistSetupState();dialog.Close();}
+  internal void Finish(){SaveDraftIfChanged();var issues=FinishIssues();if(issues.Count>0){RefreshStatus();MessageBox.Show(dialog,string.Join("\n",issues),"Настройка не завершена");return;}form.setupState.Completed=true;form.PersistSetupState();dialog.Close();}
  }
  // Events dialog.
  /// <summary>One journal row as the events dialog shows it.</summary>
