@@ -40,35 +40,35 @@ else{
 MainForm.StyleButton(enable,true);}
 live=new Label{Width=650,Height=100,AutoSize=true,MaximumSize=new Size(650,0),ForeColor=MainForm.Teal,Margin=new Padding(0,12,0,18)};body.Controls.Add(live);body.Controls.SetChildIndex(live,0);UpdateCaptions();RefreshStatus();
   }
-  internal async void ConnectAccountClicked(object a,EventArgs b){
+  internal async void ConnectAccountClicked(object? sender,EventArgs e){
 if(busy||form.license==null)return;busy=true;RefreshStatus();try{string u=await form.license.BeginAccountLinkAsync();OpenUrl(u);}catch{MessageBox.Show(dialog,"Не удалось открыть подключение. Проверьте интернет и попробуйте ещё раз.");}finally{busy=false;RefreshStatus();}
   }
   internal void ShowSubscription(){form.ShowLicenseDialogOwned(dialog);}
   internal void RefreshPrinters(){SaveDraftIfChanged();string current=form.printer.SelectedItem?.ToString();var available=PrinterPolicy.Filter(PrinterSettings.InstalledPrinters.Cast<string>());form.printer.Items.Clear();form.printer.Items.AddRange(available);form.printer.SelectedIndex=PrinterPolicy.Select(available,current);form.InvalidatePrinterHealth();form.RefreshPrinterHealth();ShowStep();}
   internal void SaveDraft(){persistDraft();}
-  internal async void PrintTrialClicked(object a,EventArgs b){
+  internal async void PrintTrialClicked(object? sender,EventArgs e){
 if(busy||!form.SetupReprintQueueReady())return;string p=form.printer.SelectedItem as string;if(p==null)return;var profile=form.SetupProfile();if(profile==null)return;if(MessageBox.Show(dialog,"Напечатать ОДНУ пробную этикетку на "+p+"?","Проверка",MessageBoxButtons.YesNo)!=DialogResult.Yes)return;busy=true;RefreshStatus();try{var card=form.SetupTrial();form.setupState.TrialId=card.Id;form.setupState.TrialProfile=profile;form.setupState.PaperConfirmed=false;form.PersistSetupState();if(!form.core.Jobs().Any(r=>r.Card.Id==card.Id)&&form.core.Accept(card,false)!="accepted")throw new InvalidOperationException();await form.SendOne(card,p,null);}catch{MessageBox.Show(dialog,"Проба не завершена. Проверьте причину ниже. Если передача драйверу не начиналась, можно исправить причину и повторить эту пробу.");}finally{busy=false;RefreshStatus();}
   }
-  internal void PaperConfirmedChanged(object a,EventArgs b){form.setupState.PaperConfirmed=paper.Checked;form.PersistSetupState();RefreshStatus();}
+  internal void PaperConfirmedChanged(object? sender,EventArgs e){form.setupState.PaperConfirmed=paper.Checked;form.PersistSetupState();RefreshStatus();}
   internal void StartNewTrial(){if(form.setupState.TrialId==null)return;if(MessageBox.Show(dialog,"Сначала проверьте бумагу и очередь Windows. Прежняя этикетка могла быть отправлена и может выйти позже. Создать отдельную НОВУЮ пробу?","Новая проба после сверки",MessageBoxButtons.YesNo,MessageBoxIcon.Warning,MessageBoxDefaultButton.Button2)!=DialogResult.Yes)return;form.setupState.ResetTrial();form.PersistSetupState();ShowStep();}
   internal void EnableAutomatic(){RefreshStatus();if(FinishIssues().Count>0)return;form.SetAutomaticPrinting(true,true);if(form.automaticRequested&&!form.automaticSafetyPaused)Finish();}
-  internal void Back_Click(object a,EventArgs b){try{SaveDraftIfChanged();form.setupState.Step--;form.PersistSetupState();ShowStep();}catch{MessageBox.Show(dialog,"Не удалось сохранить параметры. Выберите принтер и проверьте свободное место.");}}
-  internal void Save_Click(object a,EventArgs b){try{SaveDraftIfChanged();form.PersistSetupState();dialog.Close();}catch{MessageBox.Show(dialog,"Не удалось сохранить параметры. Выберите принтер и проверьте свободное место.");}}
-  internal void Next_Click(object a,EventArgs b){try{if(busy)return;if(form.setupState.Step<2){form.setupState.Step++;form.PersistSetupState();ShowStep();}else{Finish();}}catch{MessageBox.Show(dialog,"Не удалось сохранить настройку. Проверьте выбранный принтер и свободное место. Данные не удалены.");}}
-  internal void Timer_Tick(object a,EventArgs b){try{RefreshStatus();}catch{timer.Stop();next.Enabled=false;MessageBox.Show(dialog,"Не удалось сохранить состояние настройки. Проверьте диск и подготовьте отчёт поддержки.");}}
-  internal void Dialog_FormClosing(object a,FormClosingEventArgs e){
+  internal void Back_Click(object? sender,EventArgs e){try{SaveDraftIfChanged();form.setupState.Step--;form.PersistSetupState();ShowStep();}catch{MessageBox.Show(dialog,"Не удалось сохранить параметры. Выберите принтер и проверьте свободное место.");}}
+  internal void Save_Click(object? sender,EventArgs e){try{SaveDraftIfChanged();form.PersistSetupState();dialog.Close();}catch{MessageBox.Show(dialog,"Не удалось сохранить параметры. Выберите принтер и проверьте свободное место.");}}
+  internal void Next_Click(object? sender,EventArgs e){try{if(busy)return;if(form.setupState.Step<2){form.setupState.Step++;form.PersistSetupState();ShowStep();}else{Finish();}}catch{MessageBox.Show(dialog,"Не удалось сохранить настройку. Проверьте выбранный принтер и свободное место. Данные не удалены.");}}
+  internal void Timer_Tick(object? sender,EventArgs e){try{RefreshStatus();}catch{timer.Stop();next.Enabled=false;MessageBox.Show(dialog,"Не удалось сохранить состояние настройки. Проверьте диск и подготовьте отчёт поддержки.");}}
+  internal void Dialog_FormClosing(object? sender,FormClosingEventArgs e){
 if(busy){e.Cancel=true;return;}
 try{if(dirty){var r=MessageBox.Show(dialog,"Сохранить изменённые параметры этикетки перед закрытием?","Параметры этикетки",MessageBoxButtons.YesNoCancel,MessageBoxIcon.Question);if(r==DialogResult.Cancel){e.Cancel=true;return;}if(r==DialogResult.Yes)SaveDraftIfChanged();else{dirty=false;form.LoadLabelLayout();}}form.PersistSetupState();}catch{e.Cancel=true;MessageBox.Show(dialog,"Не удалось сохранить настройку. Проверьте выбранный принтер и свободное место.");}
   }
  }
  sealed class LabelEditor{public bool changing;public AppearanceCombo choose;public ScrollSafeNumber width;public ScrollSafeNumber height;public AppearanceCheck qr;public SetupWizard owner;
-  internal void PrinterChanged(object a,EventArgs b){if(changing)return;if(choose.SelectedItem is string n){try{owner.SaveDraftIfChanged();owner.form.printer.SelectedItem=n;owner.form.setupState.ResetTrial();owner.form.PersistSetupState();owner.ShowStep();}catch{MessageBox.Show(owner.dialog,"Не удалось сохранить прежние параметры. Выбор принтера не изменён.");changing=true;choose.SelectedItem=owner.form.printer.SelectedItem;changing=false;}}}
+  internal void PrinterChanged(object? sender,EventArgs e){if(changing)return;if(choose.SelectedItem is string n){try{owner.SaveDraftIfChanged();owner.form.printer.SelectedItem=n;owner.form.setupState.ResetTrial();owner.form.PersistSetupState();owner.ShowStep();}catch{MessageBox.Show(owner.dialog,"Не удалось сохранить прежние параметры. Выбор принтера не изменён.");changing=true;choose.SelectedItem=owner.form.printer.SelectedItem;changing=false;}}}
   internal LabelSettings DraftSettings(){var settings=owner.form.DraftLabel();settings.Width=(int)width.Value;settings.Height=(int)height.Value;settings.Qr=qr.Checked?"right":"none";return settings;}
   internal void RenderPreview(){var bitmap=Labels.Preview(MainForm.CreateLabelProbe(DraftSettings()),203);var old=owner.preview.Image;owner.preview.Image=bitmap;old?.Dispose();}
   internal void MarkChanged(){owner.dirty=true;RenderPreview();owner.RefreshStatus();}
-  internal void WidthChanged(object a,EventArgs b){MarkChanged();}
-  internal void HeightChanged(object a,EventArgs b){MarkChanged();}
-  internal void QrChanged(object a,EventArgs b){MarkChanged();}
+  internal void WidthChanged(object? sender,EventArgs e){MarkChanged();}
+  internal void HeightChanged(object? sender,EventArgs e){MarkChanged();}
+  internal void QrChanged(object? sender,EventArgs e){MarkChanged();}
   internal void Persist(){string name=owner.form.printer.SelectedItem as string;if(name==null||owner.form.labelPreferences==null||owner.form.labelBroken)throw new InvalidOperationException("Выберите принтер и проверьте настройки");owner.form.labelPreferences.Save(name,DraftSettings());owner.form.LoadLabelLayout();owner.dirty=false;owner.form.setupState.ResetTrial();owner.form.PersistSetupState();owner.RefreshStatus();}
  }
  sealed class CardMatch{public VirtualCard card;
@@ -80,20 +80,20 @@ public ComboBox list;public RangeItem[] items;public Form d;public RangeOperatio
  if(again){if(MessageBox.Show(d,$"Разрешить повтор номера {item.Card.Cell}?\nПодтвердите: бумага НЕ вышла и в очереди Windows задания больше НЕТ. Иначе получится дубль.","Ручное решение после сверки",MessageBoxButtons.YesNo,MessageBoxIcon.Warning)!=DialogResult.Yes)return;var old=item.Card;item.Card=MainForm.CreateManualCell(old.Cell,old.Device,op.Settings);item.Card.SourceLabelId=old.Id;item.State="planned";}else item.State="skipped";
  form.RangeJournal().Save(op);list.Items[list.SelectedIndex]=item.Card.Cell+(again?" — повтор разрешён":" — пропущен после сверки");
  if(items.All(x=>x.State!="uncertain")){d.DialogResult=DialogResult.OK;d.Close();}}
- internal void Exists_Click(object a,EventArgs b){Resolve(false);}
- internal void Retry_Click(object a,EventArgs b){Resolve(true);}
- internal void Close_Click(object a,EventArgs b){d.Close();}}
+ internal void Exists_Click(object? sender,EventArgs e){Resolve(false);}
+ internal void Retry_Click(object? sender,EventArgs e){Resolve(true);}
+ internal void Close_Click(object? sender,EventArgs e){d.Close();}}
  sealed partial class RangeDialog{
 public Label summary;public NumericUpDown start,count;public Button go;public bool running;public Label state;public RangeOperation selectedOperation;
 public ComboBox recovery;public RangeOperation[] unfinished;public Button abandon;public Label info;public Form dialog;public bool stop;public Button close;
 public RangeOperation[] allOperations;public LabelSettings settings;public MainForm.RangePrinter owner;
 public Func<bool> stopped;public RangeDialog(){}
 internal void UpdateSummary(){try{summary.Text=$"Ячейки {start.Value}–{MainForm.RangeEnd((int)start.Value,(int)count.Value)} · {count.Value} этикеток";go.Enabled=!running;}catch(ArgumentException e){summary.Text="Проверьте диапазон";state.Text=e.Message;go.Enabled=false;}}
-internal void Start_ValueChanged(object a,EventArgs b){UpdateSummary();}internal void Count_ValueChanged(object a,EventArgs b){UpdateSummary();}
-internal void Recovery_SelectedIndexChanged(object a,EventArgs b){selectedOperation=recovery.SelectedIndex>0?unfinished[recovery.SelectedIndex-1]:null;abandon.Enabled=selectedOperation!=null;start.Enabled=count.Enabled=selectedOperation==null;if(selectedOperation!=null){start.Value=selectedOperation.Start;count.Value=selectedOperation.Count;state.Text=$"Сохранённый диапазон: {selectedOperation.Submitted} передано. Неизвестные номера потребуют сверки.";go.Text="Продолжить после сверки";info.Text=$"{selectedOperation.Printer} · {selectedOperation.Settings.Width} × {selectedOperation.Settings.Height} мм · без QR";}else{state.Text="";go.Text="Напечатать диапазон";info.Text=$"{owner.name} · {settings.Width} × {settings.Height} мм · без QR";}UpdateSummary();}
-internal void Abandon_Click(object a,EventArgs b){if(running||selectedOperation==null)return;if(MessageBox.Show(dialog,"Завершить этот диапазон БЕЗ отправки оставшихся этикеток?\nУже переданные задания и неизвестные результаты останутся в журнале печати. Остаток этого диапазона больше не будет предлагаться.","Не печатать остаток",MessageBoxButtons.YesNo,MessageBoxIcon.Warning)!=DialogResult.Yes)return;foreach(var i in selectedOperation.Items.Where(x=>x.State!="submitted"))i.State="skipped";selectedOperation.State="complete";owner.form.RangeJournal().Save(selectedOperation);owner.form.RangeJournal().Compact();dialog.Close();}
-internal void Close_Click(object a,EventArgs b){if(running){stop=true;close.Enabled=false;state.Text="Останавливаем после текущей этикетки…";}else dialog.Close();}
-internal void Dialog_FormClosing(object a,FormClosingEventArgs e){if(running){stop=true;e.Cancel=true;close.Enabled=false;state.Text="Останавливаем после текущей этикетки…";}}
+internal void Start_ValueChanged(object? sender,EventArgs e){UpdateSummary();}internal void Count_ValueChanged(object? sender,EventArgs e){UpdateSummary();}
+internal void Recovery_SelectedIndexChanged(object? sender,EventArgs e){selectedOperation=recovery.SelectedIndex>0?unfinished[recovery.SelectedIndex-1]:null;abandon.Enabled=selectedOperation!=null;start.Enabled=count.Enabled=selectedOperation==null;if(selectedOperation!=null){start.Value=selectedOperation.Start;count.Value=selectedOperation.Count;state.Text=$"Сохранённый диапазон: {selectedOperation.Submitted} передано. Неизвестные номера потребуют сверки.";go.Text="Продолжить после сверки";info.Text=$"{selectedOperation.Printer} · {selectedOperation.Settings.Width} × {selectedOperation.Settings.Height} мм · без QR";}else{state.Text="";go.Text="Напечатать диапазон";info.Text=$"{owner.name} · {settings.Width} × {settings.Height} мм · без QR";}UpdateSummary();}
+internal void Abandon_Click(object? sender,EventArgs e){if(running||selectedOperation==null)return;if(MessageBox.Show(dialog,"Завершить этот диапазон БЕЗ отправки оставшихся этикеток?\nУже переданные задания и неизвестные результаты останутся в журнале печати. Остаток этого диапазона больше не будет предлагаться.","Не печатать остаток",MessageBoxButtons.YesNo,MessageBoxIcon.Warning)!=DialogResult.Yes)return;foreach(var i in selectedOperation.Items.Where(x=>x.State!="submitted"))i.State="skipped";selectedOperation.State="complete";owner.form.RangeJournal().Save(selectedOperation);owner.form.RangeJournal().Compact();dialog.Close();}
+internal void Close_Click(object? sender,EventArgs e){if(running){stop=true;close.Enabled=false;state.Text="Останавливаем после текущей этикетки…";}else dialog.Close();}
+internal void Dialog_FormClosing(object? sender,FormClosingEventArgs e){if(running){stop=true;e.Cancel=true;close.Enabled=false;state.Text="Останавливаем после текущей этикетки…";}}
 internal bool IsStopped(){return stop;}
 }
  sealed class RangePrinter{public string name;public MainForm form;
