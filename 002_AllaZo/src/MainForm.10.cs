@@ -72,8 +72,7 @@ public sealed partial class MainForm : Form
                     // Runs even when Accept or SendOne throws. "Submitting" or "Uncertain" in
                     // manual status becomes "uncertain", so a failed send whose outcome is unknown
                     // is never put back to planned.
-                    var status=manual.Status(row);
-                    item.State = RangeItemState(status);
+                    item.State = RangeItemState(manual.Status(row));
                     RangeJournal().Save(op);
                 }
                 // Reached only when no exception was thrown. A null status, meaning nothing was
@@ -115,7 +114,7 @@ public sealed partial class MainForm : Form
         var buttons=new FlowLayoutPanel{Dock=DockStyle.Bottom,Height=100,Padding=new Padding(12)};
         var exists=new Button{Text="Уже есть — пропустить",AutoSize=true};var retry=new Button{Text="После сверки разрешить повтор",AutoSize=true};var close=new Button{Text="Закрыть",AutoSize=true};
         buttons.Controls.AddRange(new Control[]{exists,retry,close});d.Controls.Add(list);d.Controls.Add(warning);d.Controls.Add(buttons);
-        var resolve=new RangeResolveDialog{list=list,items=items,d=d,op=op,form=this};
+        var resolve=new RangeResolveDialog{list=list,items=items,dialog=d,op=op,form=this};
         exists.Click+=resolve.Exists_Click;
         retry.Click+=resolve.Retry_Click;
         // The dialog closes with OK once no item is uncertain; closing earlier leaves it at Cancel,
@@ -282,7 +281,7 @@ public sealed partial class MainForm : Form
         finally{manualEntryOpen=false;recoveryRevision=-1;UpdatePrintButton();CaptureAutomaticJobs();}
     }
     object AttentionDiagnostic(){try{return AttentionStore().Diagnostic();}catch{return new{error="attention_journal_unreadable"};}}
-    object RangeDiagnostic(){try{var ledger=rangeLedger;return ledger==null?null:ledger.Load().Select(r=>new{id=r.Id,start=r.Start,count=r.Count,printer=DiagnosticCatalog.SafePrinter(r.Printer),state=r.State,submitted=r.Submitted,items=r.Items.Select(i=>new{cell=i.Card.Cell,id=i.Card.Id,state=i.State})}).ToArray();}catch{return new{error="range_journal_unreadable"};}}
+    object RangeDiagnostic(){try{return rangeLedger?.Load().Select(r=>new{id=r.Id,start=r.Start,count=r.Count,printer=DiagnosticCatalog.SafePrinter(r.Printer),state=r.State,submitted=r.Submitted,items=r.Items.Select(i=>new{cell=i.Card.Cell,id=i.Card.Id,state=i.State})}).ToArray();}catch{return new{error="range_journal_unreadable"};}}
     /// <summary>
     /// Keeps only finite, non-negative timings. NaN, negative numbers and infinity become null so
     /// the JSON export does not fail.

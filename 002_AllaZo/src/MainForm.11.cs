@@ -26,12 +26,12 @@ public sealed partial class MainForm : Form
             control.Dock = DockStyle.Bottom; control.Margin = new(0); control.Height = 38;
             panel.Controls.Add(control); panel.Controls.Add(label); return panel;
         }
-        Control Pair(string a, Control op, string b, Control or)
+        Control Pair(string firstLabel, Control first, string secondLabel, Control second)
         {
             var grid = new TableLayoutPanel { ColumnCount = 2, RowCount = 1, Height = 68, Margin = new(0, 2, 0, 4) };
             grid.ColumnStyles.Add(new(SizeType.Percent, 50)); grid.ColumnStyles.Add(new(SizeType.Percent, 50));
-            var os = Field(a, op); var qr = Field(b, or); os.Dock = qr.Dock = DockStyle.Fill;
-            os.Margin = new(0, 0, 8, 0); qr.Margin = new(8, 0, 0, 0); grid.Controls.Add(os, 0, 0); grid.Controls.Add(qr, 1, 0); return grid;
+            var firstField = Field(firstLabel, first); var secondField = Field(secondLabel, second); firstField.Dock = secondField.Dock = DockStyle.Fill;
+            firstField.Margin = new(0, 0, 8, 0); secondField.Margin = new(8, 0, 0, 0); grid.Controls.Add(firstField, 0, 0); grid.Controls.Add(secondField, 1, 0); return grid;
         }
         var scroll = new Panel { Dock = DockStyle.Fill, AutoScroll = true, AccessibleName = "Настройки программы" };
         var layout = new SettingsLayout { form = this, scroll = scroll }; settingsView.Controls.Add(scroll);

@@ -75,14 +75,14 @@ try{if(dirty){var r=MessageBox.Show(dialog,"Сохранить изменённ�
   internal bool Matches(Receipt r){return r.Card.Id==card.Id;}
  }
  sealed class RangeResolveDialog{
-public ComboBox list;public RangeItem[] items;public Form d;public RangeOperation op;public MainForm form;
+public ComboBox list;public RangeItem[] items;public Form dialog;public RangeOperation op;public MainForm form;
  internal void Resolve(bool again){if(list.SelectedIndex<0)return;var item=items[list.SelectedIndex];if(item.State!="uncertain")return;
- if(again){if(MessageBox.Show(d,$"Разрешить повтор номера {item.Card.Cell}?\nПодтвердите: бумага НЕ вышла и в очереди Windows задания больше НЕТ. Иначе получится дубль.","Ручное решение после сверки",MessageBoxButtons.YesNo,MessageBoxIcon.Warning)!=DialogResult.Yes)return;var old=item.Card;item.Card=MainForm.CreateManualCell(old.Cell,old.Device,op.Settings);item.Card.SourceLabelId=old.Id;item.State="planned";}else item.State="skipped";
+ if(again){if(MessageBox.Show(dialog,$"Разрешить повтор номера {item.Card.Cell}?\nПодтвердите: бумага НЕ вышла и в очереди Windows задания больше НЕТ. Иначе получится дубль.","Ручное решение после сверки",MessageBoxButtons.YesNo,MessageBoxIcon.Warning)!=DialogResult.Yes)return;var old=item.Card;item.Card=MainForm.CreateManualCell(old.Cell,old.Device,op.Settings);item.Card.SourceLabelId=old.Id;item.State="planned";}else item.State="skipped";
  form.RangeJournal().Save(op);list.Items[list.SelectedIndex]=item.Card.Cell+(again?" — повтор разрешён":" — пропущен после сверки");
- if(items.All(x=>x.State!="uncertain")){d.DialogResult=DialogResult.OK;d.Close();}}
+ if(items.All(x=>x.State!="uncertain")){dialog.DialogResult=DialogResult.OK;dialog.Close();}}
  internal void Exists_Click(object? sender,EventArgs e){Resolve(false);}
  internal void Retry_Click(object? sender,EventArgs e){Resolve(true);}
- internal void Close_Click(object? sender,EventArgs e){d.Close();}}
+ internal void Close_Click(object? sender,EventArgs e){dialog.Close();}}
  sealed partial class RangeDialog{
 public Label summary;public NumericUpDown start,count;public Button go;public bool running;public Label state;public RangeOperation selectedOperation;
 public ComboBox recovery;public RangeOperation[] unfinished;public Button abandon;public Label info;public Form dialog;public bool stop;public Button close;

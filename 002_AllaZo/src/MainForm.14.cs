@@ -139,9 +139,9 @@ public sealed partial class MainForm : Form
         /// </summary>
         internal double Lap()
         {
-            double td = total.Elapsed.TotalMilliseconds;
-            double result = td - mark;
-            mark = td;
+            double now = total.Elapsed.TotalMilliseconds;
+            double result = now - mark;
+            mark = now;
             return result;
         }
     }
@@ -167,7 +167,7 @@ public sealed partial class MainForm : Form
             // drops below 200, e.g. client 500 with a 17 pixel scrollbar gives 467.
             int width = Math.Max(200, flow.ClientSize.Width - SystemInformation.VerticalScrollBarWidth - 16);
             title.Width = width;
-            foreach (Label control in new Label[2] { form.detail, form.status })
+            foreach (Label control in new[] { form.detail, form.status })
             {
                 // A zero maximum height lets the labels wrap to any number of lines within the
                 // fixed width.
