@@ -296,12 +296,12 @@ public sealed partial class MainForm : Form
         transportMode.Items.AddRange(new object[] { "Обычная печать Windows", "Прямая печать TSPL" });
         transportDpi.Items.AddRange(new object[] { "203 dpi", "300 dpi" });
         transportSpeed.Items.AddRange(new object[] { "Как настроено в принтере", "Около 50 мм/с (2 ips)", "Около 100 мм/с (4 ips)", "Около 150 мм/с (6 ips)" });
-        printer.SelectedIndexChanged += (_, _) => StoreTransportSelection();
+        printer.SelectedIndexChanged += (_, _) => LoadTransportSelection();
         transportMode.SelectedIndexChanged += (_, _) => SaveTransport();
         transportDpi.SelectedIndexChanged += (_, _) => SaveTransport();
         transportGap.ValueChanged += (_, _) => SaveTransport();
         transportSpeed.SelectedIndexChanged += (_, _) => SaveTransport();
-        StoreTransportSelection();
+        LoadTransportSelection();
     }
 
     void UpdateTransportControls()

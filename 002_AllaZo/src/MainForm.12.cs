@@ -65,7 +65,7 @@ public sealed partial class MainForm : Form
         row.Controls.Add(right, 1, 0);
         return row;
     }
-    private void StoreTransportSelection()
+    private void LoadTransportSelection()
     {
         // While this flag is set, SaveTransport returns early, so filling the controls below does
         // not write them back as a new choice.
@@ -88,7 +88,7 @@ public sealed partial class MainForm : Form
         if (transportSync) return;
         // During printing or updating, the controls are reset to the stored method instead of
         // saving a change.
-        if (printing || updating) { StoreTransportSelection(); return; }
+        if (printing || updating) { LoadTransportSelection(); return; }
         if (printer.SelectedItem is not string selectedPrinter) return;
         StopSimulatorSession();
         try
@@ -101,6 +101,6 @@ public sealed partial class MainForm : Form
             currentTransport = chosen;
             UpdateTransportControls();
         }
-        catch (Exception ex) { StoreTransportSelection(); MessageBox.Show("Не удалось сохранить способ печати: " + ex.Message); }
+        catch (Exception ex) { LoadTransportSelection(); MessageBox.Show("Не удалось сохранить способ печати: " + ex.Message); }
     }
 }

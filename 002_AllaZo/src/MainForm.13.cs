@@ -16,10 +16,10 @@ foreach(Control c in body.Controls.Cast<Control>().ToArray()){body.Controls.Remo
 else{
  var editor=new LabelEditor{owner=this};
  AddText("",76);
- editor.choose=new AppearanceCombo{DropDownStyle=ComboBoxStyle.DropDownList,Width=650,Height=44};
- foreach(var item in form.printer.Items)editor.choose.Items.Add(item);editor.choose.SelectedItem=form.printer.SelectedItem;editor.changing=false;
- editor.choose.SelectedIndexChanged+=editor.PrinterChanged;
- body.Controls.Add(editor.choose);
+ editor.printer=new AppearanceCombo{DropDownStyle=ComboBoxStyle.DropDownList,Width=650,Height=44};
+ foreach(var item in form.printer.Items)editor.printer.Items.Add(item);editor.printer.SelectedItem=form.printer.SelectedItem;editor.changing=false;
+ editor.printer.SelectedIndexChanged+=editor.PrinterChanged;
+ body.Controls.Add(editor.printer);
  AddButton("Обновить список и проверить принтер",RefreshPrinters);
  AddButton("Скачать драйвер Xprinter",form.OpenDrivers);
  var row=new FlowLayoutPanel{Width=650,Height=54};editor.width=new ScrollSafeNumber{Minimum=30,Maximum=100,Value=form.labelWidth.Value,Width=95};editor.height=new ScrollSafeNumber{Minimum=20,Maximum=100,Value=form.labelHeight.Value,Width=95};
@@ -61,8 +61,8 @@ if(busy){e.Cancel=true;return;}
 try{if(dirty){var r=MessageBox.Show(dialog,"Сохранить изменённые параметры этикетки перед закрытием?","Параметры этикетки",MessageBoxButtons.YesNoCancel,MessageBoxIcon.Question);if(r==DialogResult.Cancel){e.Cancel=true;return;}if(r==DialogResult.Yes)SaveDraftIfChanged();else{dirty=false;form.LoadLabelLayout();}}form.PersistSetupState();}catch{e.Cancel=true;MessageBox.Show(dialog,"Не удалось сохранить настройку. Проверьте выбранный принтер и свободное место.");}
   }
  }
- sealed class LabelEditor{public bool changing;public AppearanceCombo choose;public ScrollSafeNumber width;public ScrollSafeNumber height;public AppearanceCheck qr;public SetupWizard owner;
-  internal void PrinterChanged(object? sender,EventArgs e){if(changing)return;if(choose.SelectedItem is string n){try{owner.SaveDraftIfChanged();owner.form.printer.SelectedItem=n;owner.form.setupState.ResetTrial();owner.form.PersistSetupState();owner.ShowStep();}catch{MessageBox.Show(owner.dialog,"Не удалось сохранить прежние параметры. Выбор принтера не изменён.");changing=true;choose.SelectedItem=owner.form.printer.SelectedItem;changing=false;}}}
+ sealed class LabelEditor{public bool changing;public AppearanceCombo printer;public ScrollSafeNumber width;public ScrollSafeNumber height;public AppearanceCheck qr;public SetupWizard owner;
+  internal void PrinterChanged(object? sender,EventArgs e){if(changing)return;if(printer.SelectedItem is string n){try{owner.SaveDraftIfChanged();owner.form.printer.SelectedItem=n;owner.form.setupState.ResetTrial();owner.form.PersistSetupState();owner.ShowStep();}catch{MessageBox.Show(owner.dialog,"Не удалось сохранить прежние параметры. Выбор принтера не изменён.");changing=true;printer.SelectedItem=owner.form.printer.SelectedItem;changing=false;}}}
   internal LabelSettings DraftSettings(){var settings=owner.form.DraftLabel();settings.Width=(int)width.Value;settings.Height=(int)height.Value;settings.Qr=qr.Checked?"right":"none";return settings;}
   internal void RenderPreview(){var bitmap=Labels.Preview(MainForm.CreateLabelProbe(DraftSettings()),203);var old=owner.preview.Image;owner.preview.Image=bitmap;old?.Dispose();}
   internal void MarkChanged(){owner.dirty=true;RenderPreview();owner.RefreshStatus();}

@@ -34,16 +34,16 @@ public sealed partial class MainForm : Form
             if (active?.Decision != "ready") { completion.TrySetResult("repeat"); return; }
             // Session requests count as already approved; otherwise an injected approval test
             // decides, and null falls through to asking the user.
-            bool? seen = sessionId != null ? true : simulatorApprovalTest?.Invoke(card, target);
-            if (seen is null)
+            bool? approved = sessionId != null ? true : simulatorApprovalTest?.Invoke(card, target);
+            if (approved is null)
             {
                 Show();
                 WindowState = FormWindowState.Normal;
                 Activate();
                 // No is the default button so a stray Enter does not trigger a physical print.
-                seen = MessageBox.Show(this, $"Тренажёр просит напечатать ОДНУ этикетку {card.Cell}.\nПринтер: {target}\nКод: {card.Barcode}\nЭто физическая печать учебной этикетки.", "Печать из тренажёра", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) == DialogResult.Yes;
+                approved = MessageBox.Show(this, $"Тренажёр просит напечатать ОДНУ этикетку {card.Cell}.\nПринтер: {target}\nКод: {card.Barcode}\nЭто физическая печать учебной этикетки.", "Печать из тренажёра", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) == DialogResult.Yes;
             }
-            if (seen is not true) { completion.TrySetResult("cancelled"); return; }
+            if (approved is not true) { completion.TrySetResult("cancelled"); return; }
             // The confirmation dialog can take arbitrarily long, so the printer selection and
             // emergency stop are rechecked after it before anything is sent.
             if (target != printer.SelectedItem?.ToString() || emergencyStopped) { completion.TrySetResult("blocked"); return; }
