@@ -140,11 +140,11 @@ public sealed partial class MainForm : Form
             // ones included.
             var unfinished=allOperations.Where(x=>x.State!="complete").ToArray();
             foreach(var old in unfinished)ReconcileRange(old);
-            var r=new RangeDialog{owner=new RangePrinter{name=name,form=this},allOperations=allOperations,unfinished=unfinished,settings=settings};
+            var range=new RangeDialog{owner=new RangePrinter{name=name,form=this},allOperations=allOperations,unfinished=unfinished,settings=settings};
             using var d=new Form{Text="Печать диапазона ячеек",ClientSize=new Size(540,500),StartPosition=FormStartPosition.CenterParent,FormBorderStyle=FormBorderStyle.FixedDialog,MaximizeBox=false,MinimizeBox=false,ShowInTaskbar=false,Font=Font,BackColor=Canvas};
             var header=Heading("Нумерация ячеек склада",17); header.SetBounds(24,20,492,34);
-            var from=new Label{Text="Начальный номер",Location=new Point(24,70),Size=new Size(230,24)};
-            var n=new Label{Text="Количество этикеток",Location=new Point(282,70),Size=new Size(234,24)};
+            var startCaption=new Label{Text="Начальный номер",Location=new Point(24,70),Size=new Size(230,24)};
+            var countCaption=new Label{Text="Количество этикеток",Location=new Point(282,70),Size=new Size(234,24)};
             var start=new NumericUpDown{Minimum=1,Maximum=999999,Value=1,Location=new Point(24,100),Width=230,Font=new Font("Segoe UI",16)};
             var count=new NumericUpDown{Minimum=1,Maximum=1000,Value=220,Location=new Point(282,100),Width=234,Font=start.Font};
             var summary=new Label{Location=new Point(24,154),Size=new Size(492,54),Font=new Font("Segoe UI",13,FontStyle.Bold),ForeColor=Ink};
@@ -158,28 +158,28 @@ public sealed partial class MainForm : Form
             StyleButton(abandon,false);
             var go=new Button{Text="Напечатать диапазон",Location=new Point(24,430),Size=new Size(302,44)};var close=new Button{Text="Закрыть",Location=new Point(342,430),Size=new Size(174,44)};
             StyleButton(go,true);StyleButton(close,false);
-            r.dialog=d;r.start=start;r.count=count;r.summary=summary;r.info=info;r.state=state;r.recovery=recovery;r.abandon=abandon;r.go=go;r.close=close;start.ValueChanged+=r.Start_ValueChanged;count.ValueChanged+=r.Count_ValueChanged;
+            range.dialog=d;range.start=start;range.count=count;range.summary=summary;range.info=info;range.state=state;range.recovery=recovery;range.abandon=abandon;range.go=go;range.close=close;start.ValueChanged+=range.Start_ValueChanged;count.ValueChanged+=range.Count_ValueChanged;
             // This depends on the index mapping described above. When resuming, start and count
             // are fixed to the stored values and the inputs are disabled, so an existing operation
             // cannot be renumbered.
-            recovery.SelectedIndexChanged+=r.Recovery_SelectedIndexChanged;
+            recovery.SelectedIndexChanged+=range.Recovery_SelectedIndexChanged;
             // Preselects the operation the ledger marks as active, so after a restart the
             // unfinished range is offered rather than a new one.
-            r.UpdateSummary();int recoveryIndex=Array.FindIndex(unfinished,x=>x.Id==rangeLedger?.ActiveId);
+            range.UpdateSummary();int recoveryIndex=Array.FindIndex(unfinished,x=>x.Id==rangeLedger?.ActiveId);
             if(recoveryIndex>=0)recovery.SelectedIndex=recoveryIndex+1;
             // Already submitted items keep their state; only the open ones become skipped, so
             // the journal still records what was actually printed.
-            abandon.Click+=r.Abandon_Click;
+            abandon.Click+=range.Abandon_Click;
             // Uncertain numbers have to be resolved before SendRangeOperation; otherwise
             // it would throw.
-            go.Click+=r.SendRange;
+            go.Click+=range.SendRange;
             // The stop flag is read by the loop only between jobs, so the job in progress
             // finishes first.
-            close.Click+=r.Close_Click;
+            close.Click+=range.Close_Click;
             // Closing is blocked while a range runs, so the journal can never be left in
             // submitting because the dialog closed.
-            d.FormClosing+=r.Dialog_FormClosing;
-            d.Controls.AddRange(new Control[]{header,from,n,start,count,summary,info,state,recovery,abandon,go,close});d.CancelButton=close;d.ShowDialog(this);
+            d.FormClosing+=range.Dialog_FormClosing;
+            d.Controls.AddRange(new Control[]{header,startCaption,countCaption,start,count,summary,info,state,recovery,abandon,go,close});d.CancelButton=close;d.ShowDialog(this);
         }
         catch (Exception)
         {
