@@ -116,20 +116,20 @@ public sealed partial class MainForm:Form{
   if(setupOpen||printing||updating||rangePrinting||recoveryPrinting||manualEntryOpen||installationExitPending)return;
   // Steps run 0 to 2 here; a stored later step resumes at the last one.
   if(setupState.Step>2)setupState.Step=2;
-  var w=new SetupWizard{form=this};
-  w.dialog=new Form{Text="ЯчейкаПро · Подключение рабочего места",ClientSize=new Size(720,800),StartPosition=FormStartPosition.CenterParent,FormBorderStyle=FormBorderStyle.FixedDialog,MinimizeBox=false,MaximizeBox=false,ShowInTaskbar=false,Font=Font,BackColor=Canvas,Padding=new Padding(20)};
-  w.steps=new Label{Dock=DockStyle.Top,Height=42,Font=new Font("Segoe UI",14F),ForeColor=Ink};
-  w.body=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.TopDown,WrapContents=false,AutoScroll=true};
+  var wizard=new SetupWizard{form=this};
+  wizard.dialog=new Form{Text="ЯчейкаПро · Подключение рабочего места",ClientSize=new Size(720,800),StartPosition=FormStartPosition.CenterParent,FormBorderStyle=FormBorderStyle.FixedDialog,MinimizeBox=false,MaximizeBox=false,ShowInTaskbar=false,Font=Font,BackColor=Canvas,Padding=new Padding(20)};
+  wizard.steps=new Label{Dock=DockStyle.Top,Height=42,Font=new Font("Segoe UI",14F),ForeColor=Ink};
+  wizard.body=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.TopDown,WrapContents=false,AutoScroll=true};
   var buttons=new FlowLayoutPanel{Dock=DockStyle.Bottom,Height=54,FlowDirection=FlowDirection.RightToLeft};
-  w.next=new Button();w.save=new Button{Text="Сохранить и закрыть"};w.back=new Button{Text="Назад"};
-  StyleButton(w.next,true);StyleButton(w.save,false);StyleButton(w.back,false);w.next.Width=170;w.save.Width=210;w.back.Width=120;
-  buttons.Controls.AddRange(new Control[]{w.next,w.save,w.back});
-  w.dialog.Controls.Add(w.body);w.dialog.Controls.Add(buttons);w.dialog.Controls.Add(w.steps);
-  w.back.Click+=w.Back_Click;w.save.Click+=w.Save_Click;w.next.Click+=w.Next_Click;w.timer.Tick+=w.Timer_Tick;w.dialog.FormClosing+=w.Dialog_FormClosing;
+  wizard.next=new Button();wizard.save=new Button{Text="Сохранить и закрыть"};wizard.back=new Button{Text="Назад"};
+  StyleButton(wizard.next,true);StyleButton(wizard.save,false);StyleButton(wizard.back,false);wizard.next.Width=170;wizard.save.Width=210;wizard.back.Width=120;
+  buttons.Controls.AddRange(new Control[]{wizard.next,wizard.save,wizard.back});
+  wizard.dialog.Controls.Add(wizard.body);wizard.dialog.Controls.Add(buttons);wizard.dialog.Controls.Add(wizard.steps);
+  wizard.back.Click+=wizard.Back_Click;wizard.save.Click+=wizard.Save_Click;wizard.next.Click+=wizard.Next_Click;wizard.timer.Tick+=wizard.Timer_Tick;wizard.dialog.FormClosing+=wizard.Dialog_FormClosing;
   setupOpen=true;UpdatePrintButton();
-  try{setupState.Started=true;PersistSetupState();w.ShowStep();w.timer.Start();w.dialog.ShowDialog(this);}
+  try{setupState.Started=true;PersistSetupState();wizard.ShowStep();wizard.timer.Start();wizard.dialog.ShowDialog(this);}
   catch{MessageBox.Show(this,"Не удалось открыть мастер подключения. Проверьте диск и подготовьте отчёт поддержки.","Подключение рабочего места");}
-  finally{w.timer.Dispose();w.preview?.Image?.Dispose();w.dialog.Dispose();setupOpen=false;UpdatePrintButton();CaptureAutomaticJobs();}
+  finally{wizard.timer.Dispose();wizard.preview?.Image?.Dispose();wizard.dialog.Dispose();setupOpen=false;UpdatePrintButton();CaptureAutomaticJobs();}
  }
  sealed partial class SetupWizard{
   internal MainForm form;internal Form dialog;internal FlowLayoutPanel body;internal Label steps,live;internal Button next,save,back,trial,enable;internal CheckBox paper;internal PictureBox preview;internal Action persistDraft;internal bool busy,dirty;
