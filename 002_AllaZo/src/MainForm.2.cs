@@ -85,8 +85,8 @@ PrintTransport transport=TransportForPrinter(name);
  // QR codes that could print as visibly different centers.
  card=ManualPrinter.PrepareForPrint(card,transport.Mode=="tspl"?transport.Dpi:203,out qrFallback);
  timing.BarcodePreparationMs=Ms();
- var health=await CurrentPrinterHealth(name);
- timing.PrinterCheckCached=health.Item2;
+ var (health,reused)=await CurrentPrinterHealth(name);
+ timing.PrinterCheckCached=reused;
  timing.PrinterCheckMs=Ms();
  // The user may change the selected printer while Windows responds to the
  // first spooler check. Apply that newer intent before any queue write.
@@ -99,14 +99,14 @@ PrintTransport transport=TransportForPrinter(name);
   HoldChangedPrinterBeforeBegin(card);
   return;
  }
- if(health.Item1.Unavailable)
+ if(health.Unavailable)
  {
   timing.Result="held";
-  core.Queue.Set(card,"held","Принтер недоступен: задание не отправлено. "+health.Item1.Text);
+  core.Queue.Set(card,"held","Принтер недоступен: задание не отправлено. "+health.Text);
   RecordJobDiagnostic(card,"waiting_printer",null);
   if(automaticRequested)
-   WaitForAutomaticPrinter(health.Item1.Text);
-  ReportPrintError(health.Item1.Text+". Задание не отправлено. Проверьте подключение и выбранный принтер.");
+   WaitForAutomaticPrinter(health.Text);
+  ReportPrintError(health.Text+". Задание не отправлено. Проверьте подключение и выбранный принтер.");
   return;
  }
  // Returning here leaves no queue write. The job keeps whatever state it had before this call.
@@ -164,8 +164,8 @@ if(submit!=null)
 }
 else
 {
- var n=await PrintWorker.SendAsync(card,name,transport,null,entitledPermit);
- renderMs=n.RenderMs;driverMs=n.DriverMs;timing.WorkerGateMs=n.GateMs;timing.WorkerStartMs=n.StartMs;timing.WorkerExchangeMs=n.ExchangeMs;timing.WorkerCold=n.ColdStart;
+ var worker=await PrintWorker.SendAsync(card,name,transport,null,entitledPermit);
+ renderMs=worker.RenderMs;driverMs=worker.DriverMs;timing.WorkerGateMs=worker.GateMs;timing.WorkerStartMs=worker.StartMs;timing.WorkerExchangeMs=worker.ExchangeMs;timing.WorkerCold=worker.ColdStart;
 }
 timing.WorkerMs??=Ms();timing.RenderMs=renderMs;timing.DriverMs=driverMs;
 timing.ToDriverAckMs=total.Elapsed.TotalMilliseconds;
@@ -230,7 +230,7 @@ return;
 var uiTiming=Stopwatch.StartNew();
 // The timing caption replaces any earlier caption in the details pane, and only when the selected
 // row is this card. The match uses both Device and Id.
-if(!rangePrinting)RefreshJobs();UpdatePrintButton();timing.FinishUiMs=uiTiming.Elapsed.TotalMilliseconds;timing.OperationMs=total.Elapsed.TotalMilliseconds;manual.RecordTiming(card,timing);if(jobs.SelectedItems.Count>0&&jobs.SelectedItems[0].Tag is Receipt visibleCompleted&&visibleCompleted.Card.Device==card.Device&&visibleCompleted.Card.Id==card.Id){const string tail="\nПодробные замеры программы 0.9:";int feature=detail.Text.IndexOf(tail,StringComparison.Ordinal);detail.Text=(feature>=0?detail.Text[..feature]:detail.Text)+timing.Caption();}}}
+if(!rangePrinting)RefreshJobs();UpdatePrintButton();timing.FinishUiMs=uiTiming.Elapsed.TotalMilliseconds;timing.OperationMs=total.Elapsed.TotalMilliseconds;manual.RecordTiming(card,timing);if(jobs.SelectedItems.Count>0&&jobs.SelectedItems[0].Tag is Receipt visibleCompleted&&visibleCompleted.Card.Device==card.Device&&visibleCompleted.Card.Id==card.Id){const string tail="\nПодробные замеры программы 0.9:";int previousTiming=detail.Text.IndexOf(tail,StringComparison.Ordinal);detail.Text=(previousTiming>=0?detail.Text[..previousTiming]:detail.Text)+timing.Caption();}}}
 async Task CheckUpdate(bool interactive)
 {
  // Never interrupt a range transaction, recovery, settings or modal manual entry.
@@ -239,17 +239,17 @@ if(updating||checkingUpdate||rangePrinting||manualEntryOpen||setupOpen||recovery
  // have opened meanwhile.
  if(manualEntryOpen||setupOpen||recoveryPrinting||rangePrinting||emergencyStopped)return;
  // The versions are compared with Version.Parse, so for example 1.10 counts as newer than 1.9.
- if(Version.Parse(result.Item1.Version)<=Updates.Current){update.Text="Обновлений нет";if(interactive)MessageBox.Show("Установлена актуальная Программа печати версия "+Updates.Current);return;}
-update.Text="Обновить до "+result.Item1.Version;
+ if(Version.Parse(result.Manifest.Version)<=Updates.Current){update.Text="Обновлений нет";if(interactive)MessageBox.Show("Установлена актуальная Программа печати версия "+Updates.Current);return;}
+update.Text="Обновить до "+result.Manifest.Version;
 // A background check is not permission to interrupt work. The verified
 // update is staged for the next start.
-if(!interactive){await Updates.StageAutomatic(result.Item2);update.Text="Обновление готово — установится при запуске";return;}
+if(!interactive){await Updates.StageAutomatic(result.Envelope);update.Text="Обновление готово — установится при запуске";return;}
  // A deliberate update still cannot preempt work that begins before confirmation.
  if(printing){MessageBox.Show("Дождитесь завершения отправки принтеру.");return;}
- if(MessageBox.Show("Установить версию "+result.Item1.Version+"? На время перезапуска остановите сканирование. Настройки, код связи и журнал сохранятся. Новые задания расширение доставит после запуска.","Обновление программы",MessageBoxButtons.YesNo)!=DialogResult.Yes)return;
+ if(MessageBox.Show("Установить версию "+result.Manifest.Version+"? На время перезапуска остановите сканирование. Настройки, код связи и журнал сохранятся. Новые задания расширение доставит после запуска.","Обновление программы",MessageBoxButtons.YesNo)!=DialogResult.Yes)return;
  updating=true;core.SetRuntimeStatus("updating");core.AutomaticPrinting=false;UpdatePrintButton();
  update.Text="Скачивание обновления…";
- string path=await Updates.Download(result.Item2);
+ string path=await Updates.Download(result.Envelope);
  // Quiesce immediately before replacing executable code. Any extension
  // command created while downloading waits and is drained after restart.
  core.Quiesce("updating");paused=true;manual.FlushTelemetry();Updates.Launch(path,AppContext.BaseDirectory);updating=false;exiting=true;Close();return;
