@@ -135,7 +135,7 @@ public sealed partial class MainForm : Form
         lastCellTitle.Text = "Последняя ячейка";
         Receipt? receipt = jobs.SelectedItems.Count > 0 ? (Receipt?)jobs.SelectedItems[0].Tag : null;
         selectionTitle.Text = receipt == null ? "Нет этикеток" : "Ячейка " + receipt.Card.Cell;
-        selectionResult.Text = receipt == null ? "Ожидаем данные от расширения" : Result(receipt);
+        selectionResult.Text = receipt == null ? "Ожидаем данные от расширения" : ResultCaption(receipt);
         selectionTime.Text = receipt?.Received.ToLocalTime().ToString("dd.MM.yyyy · HH:mm:ss") ?? "";
         journalSelectionCaption.Text = selectionTitle.Text + "\n\n" + selectionResult.Text + "\n\n" + selectionTime.Text;
         print.Text = "Напечатать выбранную";

@@ -105,7 +105,7 @@ readonly Label lastCellTitle=new(),lastCellNumber=new(),observerReason=new();
  /// exist.
  /// </summary>
  void RefreshJobs(){var selected=jobs.SelectedItems.Count>0?((Receipt)jobs.SelectedItems[0].Tag).Card.Id:null;jobs.BeginUpdate();
-  jobs.Items.Clear();foreach(var r in core.Jobs()){var c=r.Card;var item=new ListViewItem(new[]{r.Received.ToLocalTime().ToString("HH:mm:ss"),c.Pvz?.Name??"ПВЗ не определён",c.Cell,Result(r)}){Tag=r};jobs.Items.Add(item);if(c.Id==selected)item.Selected=true;}
+  jobs.Items.Clear();foreach(var r in core.Jobs()){var c=r.Card;var item=new ListViewItem(new[]{r.Received.ToLocalTime().ToString("HH:mm:ss"),c.Pvz?.Name??"ПВЗ не определён",c.Cell,ResultCaption(r)}){Tag=r};jobs.Items.Add(item);if(c.Id==selected)item.Selected=true;}
   jobs.EndUpdate();if(jobs.SelectedItems.Count==0&&jobs.Items.Count>0)jobs.Items[0].Selected=true;
   UpdateStatus();FitHistoryAppearance();CaptureAutomaticJobs();}
  /// <summary>
@@ -113,7 +113,7 @@ readonly Label lastCellTitle=new(),lastCellNumber=new(),observerReason=new();
  /// ("repeat", "older") come before the recorded print status, and the queue block reason is shown
  /// only for non-synthetic cards.
  /// </summary>
- string Result(Receipt r){var attention=AttentionDecisionCaption(r.Card);if(attention!=null)return attention;
+ string ResultCaption(Receipt r){var attention=AttentionDecisionCaption(r.Card);if(attention!=null)return attention;
   if(r.Decision=="repeat")return r.Card.Synthetic?"Повтор товара — печать заблокирована":"Повтор ячейки в заданном интервале — печать заблокирована";
   if(r.Decision=="older")return"Позднее событие — проверка";
   var state=manual.Status(r.Card);
@@ -128,7 +128,7 @@ readonly Label lastCellTitle=new(),lastCellNumber=new(),observerReason=new();
    // disposed bitmap. The measured time covers rendering only, not printing.
    var sw=Stopwatch.StartNew();var shown=CardForPreview(r.Card);var preview=Labels.Preview(shown,currentTransport.Mode=="tspl"?currentTransport.Dpi:203);var old=picture.Image;picture.Image=preview;old?.Dispose();sw.Stop();
    var settings=shown.LabelSettings;
-   detail.Text=Result(r)+"\n"+(IsManualCell(r.Card)?"Без кода товара · ":"Код: "+r.Card.Barcode+" · ")+(IsManualCell(r.Card)?"ручная печать ячейки":BarcodePolicy.HasProductBarcode(r.Card)?"штрихкод товара":"без QR: код не подтверждён как товарный")+$"\nЯчейка: {r.Card.Cell} · {settings.Width} × {settings.Height} мм · {settings.Rotation}°\nОт подготовки до получения: {r.DeliveryMs:F0} мс (включая ожидание связи)\nОтрисовка: {sw.Elapsed.TotalMilliseconds:F0} мс. Это не время печати."+manual.Performance(r.Card);
+   detail.Text=ResultCaption(r)+"\n"+(IsManualCell(r.Card)?"Без кода товара · ":"Код: "+r.Card.Barcode+" · ")+(IsManualCell(r.Card)?"ручная печать ячейки":BarcodePolicy.HasProductBarcode(r.Card)?"штрихкод товара":"без QR: код не подтверждён как товарный")+$"\nЯчейка: {r.Card.Cell} · {settings.Width} × {settings.Height} мм · {settings.Rotation}°\nОт подготовки до получения: {r.DeliveryMs:F0} мс (включая ожидание связи)\nОтрисовка: {sw.Elapsed.TotalMilliseconds:F0} мс. Это не время печати."+manual.Performance(r.Card);
    var diagnostic=CardDiagnostic(r.Card,r.Decision);detail.Text+="\nПричина: "+diagnostic.Message+"\nЧто сделать: "+diagnostic.Action;var fallback=manual.Fallback(r.Card);if(fallback!=null)detail.Text+="\n"+fallback;UpdatePrintButton();
  }catch{detail.Text="Не удалось отобразить этикетку. Задание сохранено; печать отсутствует.";}}
  void UpdatePrintButton(){printer.Enabled=!printing&&!updating&&!rangePrinting&&!manualEntryOpen;UpdateRecoveryControls();UpdateTransportControls();UpdateLabelControls();automaticToggle.Enabled=!emergencyStopped&&!printing&&!updating&&!rangePrinting;rangeButton.Enabled=!emergencyStopped&&!printing&&!updating&&!manualEntryOpen&&!rangePrinting&&printer.SelectedItem!=null;var r=jobs.SelectedItems.Count>0?(Receipt)jobs.SelectedItems[0].Tag:null;
