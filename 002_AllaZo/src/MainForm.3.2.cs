@@ -119,7 +119,7 @@ namespace AllaZo
                 // Copies are limited to 1 through 20.
                 copies = new NumericUpDown
                 {
-                    Minimum = 1, Maximum = 20, Value = 1,
+                    Minimum = 1, Maximum = BarcodePrintJob.MaximumCopies, Value = 1,
                     Width = 70, AccessibleName = "Копий"
                 };
                 FlowLayoutPanel copiesRow = new()
