@@ -91,14 +91,14 @@ readonly Label lastCellTitle=new(),lastCellNumber=new(),observerReason=new();
   jobs.SelectedIndexChanged+=(_,_)=>{if(jobs.SelectedItems.Count>0)ShowReceipt((Receipt)jobs.SelectedItems[0].Tag);};
   // The one-second timer also flushes telemetry and timings. Flush failures are swallowed so that
   // a disk error cannot stop the status refresh or the capture of automatic jobs.
-  core.Changed+=Changed;timer.Tick+=(_,_)=>{RefreshPrinterHealth();UpdateStatus();try{manual.FlushTelemetry();}catch{}try{manual.FlushTimings();}catch{}CaptureAutomaticJobs();};timer.Start();FormClosed+=(_,_)=>{core.Changed-=Changed;license?.Dispose();timer.Dispose();try{manual.FlushTimings();}catch{}picture.Image?.Dispose();tray.Dispose();};
+  core.Changed+=CoreChanged;timer.Tick+=(_,_)=>{RefreshPrinterHealth();UpdateStatus();try{manual.FlushTelemetry();}catch{}try{manual.FlushTimings();}catch{}CaptureAutomaticJobs();};timer.Start();FormClosed+=(_,_)=>{core.Changed-=CoreChanged;license?.Dispose();timer.Dispose();try{manual.FlushTimings();}catch{}picture.Image?.Dispose();tray.Dispose();};
   // The print worker is stopped only when no test submit hook replaced it.
   Disposed+=(_,_)=>{tray.Dispose();trayBrandIcon.Dispose();appBrandIcon.Dispose();if(submit==null)PrintWorker.Stop();};RefreshJobs();InitializeAutomaticPrinting(testPrinter!=null||testSubmit!=null);InitializeTransport(testPrinter!=null||testSubmit!=null);InitializeLabelLayout(testPrinter!=null||testSubmit!=null);InitializeOnboarding(testPrinter!=null||testSubmit!=null);}
  /// <summary>
  /// Receipts are skipped entirely during range printing. BeginInvoke can still throw if the handle
  /// is destroyed between the check and the call, and that case is ignored.
  /// </summary>
- void Changed(){if(rangePrinting)return;if(!IsDisposed&&IsHandleCreated){try{BeginInvoke(new Action(RefreshJobs));}catch(InvalidOperationException){}}}
+ void CoreChanged(){if(rangePrinting)return;if(!IsDisposed&&IsHandleCreated){try{BeginInvoke(new Action(RefreshJobs));}catch(InvalidOperationException){}}}
  /// <summary>
  /// The selection is remembered by card Id because the list is rebuilt from scratch. If that card
  /// is gone, the first row is selected instead, so the detail pane is never left empty while jobs
