@@ -37,13 +37,13 @@ static class Smoke
         Directory.CreateDirectory(root); int checks=0; void check(bool ok){if(!ok)throw new Exception("Check "+checks); checks++;}
         int submissions=0;
         BarcodeChecks(root,check);
-        var c=new Coordinator(new StateStore(Path.Combine(root,"data")));
-        var first=Card(); check(c.Accept(first,false)=="accepted"); check(c.Accept(first,false)=="duplicate"); check(c.Jobs().Length==1);
+        var coordinator=new Coordinator(new StateStore(Path.Combine(root,"data")));
+        var first=Card(); check(coordinator.Accept(first,false)=="accepted"); check(coordinator.Accept(first,false)=="duplicate"); check(coordinator.Jobs().Length==1);
         // The same Id with a different cell must be reported as a conflict, not a duplicate; the
         // cell is restored so later checks reuse the original card.
-        first.Cell="1-1"; check(c.Accept(first,false)=="conflict"); first.Cell="325-11";
-        var bad=Card(); bad.LabelSettings.Width=0; check(c.Accept(bad,false)=="rejected");
-        var narrow=Card(); narrow.Cell="912"; narrow.LabelSettings=new() { Width=30,Height=20,Rotation=180,Qr="none" }; check(c.Accept(narrow,false)=="accepted");
+        first.Cell="1-1"; check(coordinator.Accept(first,false)=="conflict"); first.Cell="325-11";
+        var bad=Card(); bad.LabelSettings.Width=0; check(coordinator.Accept(bad,false)=="rejected");
+        var narrow=Card(); narrow.Cell="912"; narrow.LabelSettings=new() { Width=30,Height=20,Rotation=180,Qr="none" }; check(coordinator.Accept(narrow,false)=="accepted");
         // A second coordinator over the same data folder must see both accepted jobs and still
         // treat the first card as a duplicate, so acceptance state has to survive a restart.
         var restarted=new Coordinator(new StateStore(Path.Combine(root,"data"))); check(restarted.Jobs().Length==2); check(restarted.Accept(first,false)=="duplicate");
@@ -96,7 +96,7 @@ static class Smoke
         // selected automatically.
         check(PrinterPolicy.Select(visible,null)==-1);
         // A saved name differing only in case still resolves to an index in the filtered list.
-        check(PrinterPolicy.Select(visible,"xp-420b") is int legacy and >=0);
+        check(PrinterPolicy.Select(visible,"xp-420b")>=0);
         check(PrinterPolicy.Select(visible,"XP-370B")==-1);
         check(PrinterPolicy.Select(new[]{"XP-365B"},null)==0);
         string[] barcodePrinters={"TSC TE200","Zebra ZD220","Godex G500","Brother QL-800","EPSON TM-C3500",@"\\server\TSC TE200"};
@@ -109,7 +109,7 @@ static class Smoke
             var otherTransports=new TransportPreferences(Path.Combine(root,"other-transport"));
             check(otherTransports.Load(name).Mode=="windows");
             otherTransports.Save(name,new("windows",203,2,0));
-            check(new TransportPreferences(Path.Combine(root,"other-transport")).Load(name!).Mode=="windows");
+            check(new TransportPreferences(Path.Combine(root,"other-transport")).Load(name).Mode=="windows");
             var otherLabels=new LabelPreferences(Path.Combine(root,"other-label"));
             otherLabels.Save(name,new());
             check(new LabelPreferences(Path.Combine(root,"other-label")).Load(name)!=null);
@@ -259,13 +259,13 @@ static class Smoke
     /// </summary>
     static void BarcodeChecks(string root,Action<bool> check){
         var sizes=new[]{
-            new{V="ii0001234567",W=40,H=30,Dpi=203,R=0},
-            new{V="00012345",W=30,H=20,Dpi=203,R=0},
-            new{V="00Ab-1234",W=40,H=30,Dpi=300,R=180},
-            new{V=" 0012a ",W=40,H=30,Dpi=203,R=0}};
+            new{Value="ii0001234567",Width=40,Height=30,Dpi=203,Rotation=0},
+            new{Value="00012345",Width=30,Height=20,Dpi=203,Rotation=0},
+            new{Value="00Ab-1234",Width=40,Height=30,Dpi=300,Rotation=180},
+            new{Value=" 0012a ",Width=40,Height=30,Dpi=203,Rotation=0}};
         foreach(var s in sizes){
-            var settings=new LabelSettings(){Width=s.W,Height=s.H,Rotation=s.R};
-            var job=new BarcodePrintJob(s.V,settings,3);
+            var settings=new LabelSettings(){Width=s.Width,Height=s.Height,Rotation=s.Rotation};
+            var job=new BarcodePrintJob(s.Value,settings,3);
             using var image=job.Render(s.Dpi);
             var pixels=new byte[image.Width*image.Height*3];
             for(var y=0;y<image.Height;y++)for(var x=0;x<image.Width;x++){
@@ -277,7 +277,7 @@ static class Smoke
             var result=new BarcodeReaderGeneric().Decode(
                 pixels,image.Width,image.Height,RGBLuminanceSource.BitmapFormat.RGB24);
             check(result!=null && result.BarcodeFormat==BarcodeFormat.CODE_128 &&
-                  result.Text==s.V);
+                  result.Text==s.Value);
             var bytes=Tspl.EncodeBitmap(image,settings,new("tspl",s.Dpi,2,0),job.Copies);
             check(Encoding.ASCII.GetString(bytes, bytes.Length - 13, 13).EndsWith("PRINT 1,3\r\n"));
         }
