@@ -198,13 +198,13 @@ public static class Updates
 
     public static Process Launch(string stage,string target)
     {
-        ValidateTarget(target,stage);var s=Process.GetCurrentProcess();
-        var plan=new UpdatePlan{Target=Path.GetFullPath(target),ParentPid=s.Id,ParentStarted=s.StartTime.ToUniversalTime().Ticks};
+        ValidateTarget(target,stage);var self=Process.GetCurrentProcess();
+        var plan=new UpdatePlan{Target=Path.GetFullPath(target),ParentPid=self.Id,ParentStarted=self.StartTime.ToUniversalTime().Ticks};
         File.WriteAllBytes(Path.Combine(stage,"plan.json"),JsonSerializer.SerializeToUtf8Bytes(plan,Json));
         // Starts the helper from the candidate folder, not from the target, so the target's files
         // are not locked while they are replaced.
-        var launcher=Process.Start(new ProcessStartInfo(Path.Combine(stage,"candidate","VallaLix.exe")){UseShellExecute=false,CreateNoWindow=true,WorkingDirectory=stage,ArgumentList={"--apply-update",stage}})??throw new IOException("Обновлятор не запущен");
-        var helper=launcher;var deadline=DateTime.UtcNow.AddSeconds(20);
+        var helper=Process.Start(new ProcessStartInfo(Path.Combine(stage,"candidate","VallaLix.exe")){UseShellExecute=false,CreateNoWindow=true,WorkingDirectory=stage,ArgumentList={"--apply-update",stage}})??throw new IOException("Обновлятор не запущен");
+        var deadline=DateTime.UtcNow.AddSeconds(20);
         while(DateTime.UtcNow<deadline)
         {
             if(File.Exists(Path.Combine(stage,"prepared.txt")))return helper;
@@ -235,8 +235,8 @@ public static class Updates
                 throw new InvalidDataException("Неверная папка обновлятора");
             CheckPackage(Path.Combine(stage,"package.zip"),manifest);
             var verified=Path.Combine(stage,"verified");Extract(Path.Combine(stage,"package.zip"),verified);
-            var current=FileVersionInfo.GetVersionInfo(Path.Combine(plan.Target,"VallaLix.exe"));
-            var oldVersion=new Version(current.FileMajorPart,current.FileMinorPart,current.FileBuildPart);
+            var installed=FileVersionInfo.GetVersionInfo(Path.Combine(plan.Target,"VallaLix.exe"));
+            var oldVersion=new Version(installed.FileMajorPart,installed.FileMinorPart,installed.FileBuildPart);
             // Compares against the file version of the installed DLL rather than the running
             // build, so the package cannot install an older or equal version over what is on disk.
             if(Version.Parse(manifest.Version)<=oldVersion)throw new InvalidDataException("Откат версии через обновление запрещён");
@@ -258,9 +258,9 @@ public static class Updates
             // With Probe off, the mutex must be acquired here, which proves no other copy of the
             // program is running. It is released at once because only the check is needed, not the
             // lock.
-            using var singleton=new Mutex(true,InstanceActivation.MutexName,out var lockedByOther);
-            if(!plan.Probe&&!lockedByOther)throw new IOException("Другая копия программы запущена");
-            if(lockedByOther)singleton.ReleaseMutex();
+            using var singleton=new Mutex(true,InstanceActivation.MutexName,out var owned);
+            if(!plan.Probe&&!owned)throw new IOException("Другая копия программы запущена");
+            if(owned)singleton.ReleaseMutex();
             var backup=Path.Combine(stage,"previous");Directory.CreateDirectory(backup);
             var changed=new List<(string Relative,bool Existed)>();Process? started=null;
             try
@@ -344,8 +344,8 @@ public static class Updates
             root=Path.GetFullPath(root);
             if(!Path.GetFileName(root).Equals("updates",StringComparison.OrdinalIgnoreCase)||!Directory.Exists(root))return;
             Installer.ValidatePlainPath(root);
-            string? current=null;
-            try{current=Path.GetFullPath(File.ReadAllText(Path.Combine(root,"next-start.txt")));}catch{}
+            string? nextStart=null;
+            try{nextStart=Path.GetFullPath(File.ReadAllText(Path.Combine(root,"next-start.txt")));}catch{}
             var stages=new List<(string Path,DateTime Time,bool Success)>();
             foreach(var dir in Directory.GetDirectories(root))
             {
@@ -353,7 +353,7 @@ public static class Updates
                 {
                     if(!Guid.TryParseExact(Path.GetFileName(dir),"N",out _))continue;
                     var full=Path.GetFullPath(dir);
-                    if(full.Equals(current,StringComparison.OrdinalIgnoreCase)||
+                    if(full.Equals(nextStart,StringComparison.OrdinalIgnoreCase)||
                        Path.GetFullPath(currentPath).StartsWith(full+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))
                         continue;
                     Installer.ValidatePlainPath(full);
