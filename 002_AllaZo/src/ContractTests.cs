@@ -102,14 +102,14 @@ public static class InstallLaunch
             var attempt = remaining < TimeSpan.FromSeconds(1)
                 ? remaining
                 : TimeSpan.FromSeconds(1);
-            var token = request(attempt);
+            var reply = request(attempt);
             // Any reply other than busy or starting ends the wait at once; unsupported,
             // unavailable and unknown replies all count as an older copy that cannot take part in
             // the handoff.
-            if (token == "exiting") return InstallHandoff.Ready;
-            if (token is "unsupported" or "unavailable")
+            if (reply == "exiting") return InstallHandoff.Ready;
+            if (reply is "unsupported" or "unavailable")
                 return InstallHandoff.LegacyRunning;
-            if (token is not ("busy" or "starting"))
+            if (reply is not ("busy" or "starting"))
                 return InstallHandoff.LegacyRunning;
             // The 150 ms pause is skipped when time has run out, so a late reply does not add a
             // wasted sleep before returning Busy.
@@ -153,7 +153,7 @@ public static class InstallLaunch
 /// </summary>
 internal sealed class InstallRuntimeLease : IDisposable
 {
-    const string MutexName = "Local\\GarmevexLocalVirtual_03";
+    const string MutexName = InstanceActivation.MutexName;
     System.Threading.Mutex? mutex;
     InstallRuntimeLease(
         System.Threading.Mutex mutex)
@@ -317,7 +317,7 @@ internal sealed class InstallProgress : System.Windows.Forms.Form
 /// </summary>
 public sealed class InstanceLease : IDisposable
 {
-    const string MutexName = "Local\\GarmevexLocalVirtual_03";
+    const string MutexName = InstanceActivation.MutexName;
     readonly System.Threading.Mutex mutex;
     bool disposed;
 
@@ -391,10 +391,9 @@ public sealed class InstanceActivation : IDisposable
             using var identity = System.Security.Principal.WindowsIdentity.GetCurrent();
             var sid = identity.User?.Value
                 ?? throw new IOException("Не удалось определить пользователя Windows.");
-            var identitySource = sid;
             var identityHash = Convert.ToHexString(
                 System.Security.Cryptography.SHA256.HashData(
-                    System.Text.Encoding.UTF8.GetBytes(identitySource)))[..24];
+                    System.Text.Encoding.UTF8.GetBytes(sid)))[..24];
             return $"GarmevexPro_UI_v1_{identityHash}_{System.Diagnostics.Process.GetCurrentProcess().SessionId}";
         }
     }
