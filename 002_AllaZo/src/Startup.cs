@@ -32,7 +32,7 @@ public static partial class StartupPreferences
         try { using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RunPath); run = key?.GetValue(RunName); }
         catch { runReadable = false; }
         // Windows keeps an odd first byte for an entry the user switched off in Task Manager.
-        try { using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(ApprovalPath); if (key?.GetValue(RunName) is byte[] { Length: > 0 } flag) approval = (flag[0] & 1) == 1 ? StartupApproval.Disabled : StartupApproval.Enabled; }
+        try { using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(ApprovalPath); if (key?.GetValue(RunName) is byte[] { Length: > 0 } raw) approval = (raw[0] & 1) == 1 ? StartupApproval.Disabled : StartupApproval.Enabled; }
         catch { approval = StartupApproval.Unknown; }
         return new(preferenceReadable, saved, runReadable, run, approval);
     }

@@ -66,13 +66,13 @@ public static class StartupLog {
                     try {
                         if (line.Length > 16384) { skipped++; continue; }
                         using var json = JsonDocument.Parse(line);
-                        var p = json.RootElement;
-                        var at = p.GetProperty("at").GetDateTimeOffset();
-                        var id = p.GetProperty("id").GetString() ?? "";
-                        var phase = p.GetProperty("phase").GetString() ?? "";
-                        var version = p.GetProperty("version").GetString() ?? "";
-                        var exception = p.GetProperty("exception").GetString() ?? "";
-                        var hresult = p.GetProperty("hresult").GetInt32();
+                        var root = json.RootElement;
+                        var at = root.GetProperty("at").GetDateTimeOffset();
+                        var id = root.GetProperty("id").GetString() ?? "";
+                        var phase = root.GetProperty("phase").GetString() ?? "";
+                        var version = root.GetProperty("version").GetString() ?? "";
+                        var exception = root.GetProperty("exception").GetString() ?? "";
+                        var hresult = root.GetProperty("hresult").GetInt32();
                         // Records are rejected unless the id is 12 lowercase hex digits, the time
                         // falls between a year ago and five minutes ahead, the phase is one that
                         // Write can produce, and the version has three or four numeric parts.
@@ -80,7 +80,7 @@ public static class StartupLog {
                         // Only frame names that match a method or constructor of this assembly
                         // under AllaZo are kept, so text in the file that was edited or foreign
                         // never reaches the export.
-                        string[] safeFrames = p.TryGetProperty("frames", out var framesValue) && framesValue.ValueKind == JsonValueKind.Array ? framesValue.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.String).Select(x => x.GetString() ?? "").Where(frames.Contains).Take(20).ToArray() : Array.Empty<string>();
+                        string[] safeFrames = root.TryGetProperty("frames", out var framesValue) && framesValue.ValueKind == JsonValueKind.Array ? framesValue.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.String).Select(x => x.GetString() ?? "").Where(frames.Contains).Take(20).ToArray() : Array.Empty<string>();
                         // Exception names outside the known list are reported as plain
                         // System.Exception.
                         records.Add(new(at, id, phase, version, KnownExceptions.Contains(exception) ? exception : "System.Exception", hresult, safeFrames));

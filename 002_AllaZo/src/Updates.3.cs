@@ -199,9 +199,9 @@ public sealed class SlowUpdateStream : Stream
     /// <summary>
     /// Synchronous reads throw, so only the asynchronous path can be used.
     /// </summary>
-    public override int Read(byte[] b, int o, int c) => throw new NotSupportedException();
+    public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
     public override void Flush() { }
-    public override long Seek(long o, SeekOrigin s) => throw new NotSupportedException();
-    public override void SetLength(long v) => throw new NotSupportedException();
-    public override void Write(byte[] b, int o, int c) => throw new NotSupportedException();
+    public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+    public override void SetLength(long value) => throw new NotSupportedException();
+    public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
 }
