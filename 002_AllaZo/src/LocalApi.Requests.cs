@@ -31,8 +31,8 @@ public sealed partial class LocalApi
                 case "/status":
                 {
                     var compatible = PairingBroker.SupportedVersion(c.Request.Headers["X-Extension-Version"].ToString());
-                    rc.NoteClient(compatible);
-                    await c.Response.WriteAsJsonAsync(new { ok = true, version = BuildVersion.Text, status = Status(compatible), automatic_requested = rc.AutomaticRequested, automatic_printing = rc.AutomaticPrinting, automatic_wait_reason = rc.AutomaticWaitReason }, StateStore.Json);
+                    coordinator.NoteClient(compatible);
+                    await c.Response.WriteAsJsonAsync(new { ok = true, version = BuildVersion.Text, status = Status(compatible), automatic_requested = coordinator.AutomaticRequested, automatic_printing = coordinator.AutomaticPrinting, automatic_wait_reason = coordinator.AutomaticWaitReason }, StateStore.Json);
                     return;
                 }
                 case "/cards":
@@ -42,12 +42,12 @@ public sealed partial class LocalApi
                     string result;
                     // Cards reach automatic printing only while it is on and the client last
                     // reported a compatible version; the others are held.
-                    try { result = rc.Accept(card, rc.AutomaticPrinting && rc.AutomaticClientReady); }
-                    catch (Exception e) { var id = Log(e, "storage_error"); rc.NoteStorageFailure(id); await Error(c, 503, "storage_error", id); return; }
+                    try { result = coordinator.Accept(card, coordinator.AutomaticPrinting && coordinator.AutomaticClientReady); }
+                    catch (Exception e) { var id = Log(e, "storage_error"); coordinator.NoteStorageFailure(id); await Error(c, 503, "storage_error", id); return; }
                     if (result == "conflict") { await Error(c, 409, "card_conflict"); return; }
                     if (result == "rejected") { await Error(c, 400, "invalid_request"); return; }
-                    if (result == "busy") { await Error(c, 503, rc.LocalStatus().Code); return; }
-                    if (result == "accepted") rc.Telemetry?.Render(card);
+                    if (result == "busy") { await Error(c, 503, coordinator.LocalStatus().Code); return; }
+                    if (result == "accepted") coordinator.Telemetry?.Render(card);
                     await c.Response.WriteAsJsonAsync(new { ok = true, version = BuildVersion.Text, result }, StateStore.Json);
                     return;
                 }
@@ -55,7 +55,7 @@ public sealed partial class LocalApi
                 {
                     var notice = await Read<ObserverNotice>(c);
                     if (notice == null) { await Error(c, 400, "invalid_request"); return; }
-                    try { rc.Observe(notice); }
+                    try { coordinator.Observe(notice); }
                     catch (ArgumentException) { await Error(c, 400, "invalid_request"); return; }
                     await c.Response.WriteAsJsonAsync(new { ok = true, version = BuildVersion.Text }, StateStore.Json);
                     return;
@@ -65,8 +65,8 @@ public sealed partial class LocalApi
                     var poll = await Read<StagePoll>(c);
                     if (poll?.Ack == null) { await Error(c, 400, "invalid_request"); return; }
                     LocalStage[] stages;
-                    try { stages = rc.Telemetry?.Poll(poll.Device, poll.Ack) ?? []; }
-                    catch (Exception e) { var id = Log(e, "storage_error"); rc.NoteStorageFailure(id); await Error(c, 503, "storage_error", id); return; }
+                    try { stages = coordinator.Telemetry?.Poll(poll.Device, poll.Ack) ?? []; }
+                    catch (Exception e) { var id = Log(e, "storage_error"); coordinator.NoteStorageFailure(id); await Error(c, 503, "storage_error", id); return; }
                     await c.Response.WriteAsJsonAsync(new { ok = true, version = BuildVersion.Text, stages }, StateStore.Json);
                     return;
                 }
@@ -76,8 +76,8 @@ public sealed partial class LocalApi
                     if (batch == null || !batch.Valid()) { await Error(c, 400, "invalid_request"); return; }
                     // The ids that were stored (or were already there) are returned, so the client
                     // drops only those from its own queue.
-                    var accepted = batch.Events.Where(e => rc.Journal.RecordClient(batch.Device, e)).Select(e => e.Id).ToArray();
-                    if (batch.DiagnosticLost is int lost) rc.Journal.RecordClientSummary(batch.Device, lost);
+                    var accepted = batch.Events.Where(e => coordinator.Journal.RecordClient(batch.Device, e)).Select(e => e.Id).ToArray();
+                    if (batch.DiagnosticLost is int lost) coordinator.Journal.RecordClientSummary(batch.Device, lost);
                     await c.Response.WriteAsJsonAsync(new { ok = true, version = BuildVersion.Text, accepted }, StateStore.Json);
                     return;
                 }
@@ -139,7 +139,7 @@ public sealed partial class LocalApi
         else state = pairing.Poll(origin, request);
         // Here "invalid" can only mean another origin or secret for a known request id.
         if (state == "invalid") { await Error(c, 403, "pairing_rejected"); return; }
-        await c.Response.WriteAsJsonAsync(new { ok = true, version = BuildVersion.Text, state, token = !begin && state == "paired" ? rc.Settings.PairToken : null }, StateStore.Json);
+        await c.Response.WriteAsJsonAsync(new { ok = true, version = BuildVersion.Text, state, token = !begin && state == "paired" ? coordinator.Settings.PairToken : null }, StateStore.Json);
     }
 
     /// <summary>
@@ -149,7 +149,7 @@ public sealed partial class LocalApi
     private bool Paired(string presented)
     {
         var token = presented.StartsWith("YLV1.", StringComparison.Ordinal) ? presented.Substring(5) : presented;
-        return CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(token), Encoding.UTF8.GetBytes(rc.Settings.PairToken));
+        return CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(token), Encoding.UTF8.GetBytes(coordinator.Settings.PairToken));
     }
 
     /// <summary>A body that is not JSON, is malformed or has unknown fields reads as null.</summary>

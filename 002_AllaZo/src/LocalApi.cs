@@ -11,8 +11,8 @@ namespace AllaZo;
 /// </summary>
 public sealed partial class LocalApi : IAsyncDisposable
 {
-    private Coordinator rc;
-    private int rd;
+    private Coordinator coordinator;
+    private int port;
     private WebApplication? app;
     public Func<string, string, Task<string>>? Reprint;
     public Func<VirtualCard, Task<string>>? SimulatorPrint;
@@ -20,7 +20,7 @@ public sealed partial class LocalApi : IAsyncDisposable
     public Func<VirtualCard, string, Task<SimulatorSessionReply>>? SimulatorSessionPrint;
     public Func<string, Task<bool>>? ConfirmPairing;
     private readonly PairingBroker pairing = new(null);
-    public LocalApi(Coordinator core, int port = 18766) { rc = core; rd = port; }
+    public LocalApi(Coordinator core, int port = 18766) { coordinator = core; this.port = port; }
 
     private async Task DecidePairing(string id, string origin)
     {
@@ -32,21 +32,21 @@ public sealed partial class LocalApi : IAsyncDisposable
     }
     private object Status(bool compatible = true)
     {
-        var description = rc.LocalStatus(compatible);
+        var description = coordinator.LocalStatus(compatible);
         // The storage id is only exposed while the coordinator reports a storage fault.
-        return new { code = description.Code, message = description.Message, action = description.Action, storage_id = rc.StorageFault ? rc.StorageErrorId : null };
+        return new { code = description.Code, message = description.Message, action = description.Action, storage_id = coordinator.StorageFault ? coordinator.StorageErrorId : null };
     }
     private async Task Error(HttpContext c, int status, string code, string? id = null)
     {
         // Once the response has started or the client is gone, writing a status or body would
         // fail, so the error is dropped.
         if (c.Response.HasStarted || c.RequestAborted.IsCancellationRequested) return;
-        var sx = DiagnosticCatalog.For(code);
+        var description = DiagnosticCatalog.For(code);
         c.Response.StatusCode = status;
-        await c.Response.WriteAsJsonAsync(new { ok = false, version = BuildVersion.Text, error = new { code = sx.Code, message = sx.Message, action = sx.Action, storage_id = id } });
+        await c.Response.WriteAsJsonAsync(new { ok = false, version = BuildVersion.Text, error = new { code = description.Code, message = description.Message, action = description.Action, storage_id = id } });
     }
     private string Log(Exception e, string code)
-    { var p = StartupLog.Write("background", e, Path.Combine(rc.DataRoot, "logs")); rc.Journal.Record(code, "api", null, null, null, p); return p; }
+    { var errorId = StartupLog.Write("background", e, Path.Combine(coordinator.DataRoot, "logs")); coordinator.Journal.Record(code, "api", null, null, null, errorId); return errorId; }
     private static bool ValidCard(VirtualCard card)
     {
         // Cards that fail validation by throwing these exceptions are treated as invalid rather
@@ -57,12 +57,12 @@ public sealed partial class LocalApi : IAsyncDisposable
     }
     public async Task Start()
     {
-        var b = WebApplication.CreateSlimBuilder(new WebApplicationOptions { Args = [], ContentRootPath = AppContext.BaseDirectory });
-        b.Logging.ClearProviders();
+        var builder = WebApplication.CreateSlimBuilder(new WebApplicationOptions { Args = [], ContentRootPath = AppContext.BaseDirectory });
+        builder.Logging.ClearProviders();
         // Binding only to the loopback address keeps the service unreachable from other machines;
         // bodies over 64 KiB and headers slower than 5 seconds are rejected.
-        b.WebHost.ConfigureKestrel((o) => { o.Listen(System.Net.IPAddress.Loopback, rd); o.AddServerHeader = false; o.Limits.MaxRequestBodySize = 65536; o.Limits.RequestHeadersTimeout = TimeSpan.FromSeconds(5); });
-        app = b.Build();
+        builder.WebHost.ConfigureKestrel((o) => { o.Listen(System.Net.IPAddress.Loopback, port); o.AddServerHeader = false; o.Limits.MaxRequestBodySize = 65536; o.Limits.RequestHeadersTimeout = TimeSpan.FromSeconds(5); });
+        app = builder.Build();
         app.Run(HandleRequest);
         await app.StartAsync();
     }
