@@ -128,9 +128,9 @@ public sealed class Coordinator
             {
                 // Journals only when the reason changes, so a stream of the same notice writes one
                 // entry.
-                bool st = LastObserverNotice?.Reason != notice.Reason;
+                bool reasonChanged = LastObserverNotice?.Reason != notice.Reason;
                 LastObserverNotice = notice;
-                if (st) Journal.Record(notice.Reason switch { "no_cell" => "job_no_cell", "not_confirmed" => "job_not_confirmed", _ => "unknown" }, "program");
+                if (reasonChanged) Journal.Record(notice.Reason switch { "no_cell" => "job_no_cell", "not_confirmed" => "job_not_confirmed", _ => "unknown" }, "program");
             }
         }
         Touch();
@@ -184,15 +184,15 @@ public sealed class Coordinator
             var row = new Receipt { AutoEligible = automaticEligible, Card = JsonSerializer.Deserialize<VirtualCard>(payload, StateStore.Json)!, Hash = hash, Received = now, DeliveryMs = now.ToUnixTimeMilliseconds() - card.PreparedAt };
             // Snapshots taken for rollback if the save below fails.
             var oldJobs = store.State.Jobs.ToList(); var oldSeen = new Dictionary<string, string>(store.State.Seen); var oldLatest = new Dictionary<string, LatestPosition>(store.State.Latest);
-            string key2 = card.Device + ":" + (card.Pvz?.Id ?? "unknown") + ":" + card.ItemHash;
+            string positionKey = card.Device + ":" + (card.Pvz?.Id ?? "unknown") + ":" + card.ItemHash;
             // Rebuilds the latest positions from history in time order when the map is empty, so
             // later observations win.
             if (store.State.Latest.Count == 0) foreach (var r in store.State.Jobs.Where(r => r.Card.ObservedAt <= r.Received.AddSeconds(30) && r.Card.ObservedAt <= DateTimeOffset.UtcNow.AddSeconds(30)).OrderBy(x => x.Card.ObservedAt)) { var c = r.Card; store.State.Latest[c.Device + ":" + (c.Pvz?.Id ?? "unknown") + ":" + c.ItemHash] = new() { Cell = c.Cell, At = c.ObservedAt }; }
-            while (store.State.Latest.Count > 20) { var bounded = store.State.Latest; var oldest = store.State.Latest.MinBy(x => x.Value.At); bounded.Remove(oldest.Key); }
+            while (store.State.Latest.Count > 20) { var oldest = store.State.Latest.MinBy(x => x.Value.At); store.State.Latest.Remove(oldest.Key); }
             // An older time, or the same time in a different cell, is "older"; a synthetic card
             // for the cell already known is "repeat"; anything else stays ready.
             // An item pushed out of the bounded map keeps its newest known position from history.
-            var known = store.State.Latest.GetValueOrDefault(key2) ?? store.State.Jobs.Where(r => r.Decision != "older" && r.Card.Device + ":" + (r.Card.Pvz?.Id ?? "unknown") + ":" + r.Card.ItemHash == key2).Select(r => new LatestPosition { Cell = r.Card.Cell, At = r.Card.ObservedAt }).MaxBy(p => p.At);
+            var known = store.State.Latest.GetValueOrDefault(positionKey) ?? store.State.Jobs.Where(r => r.Decision != "older" && r.Card.Device + ":" + (r.Card.Pvz?.Id ?? "unknown") + ":" + r.Card.ItemHash == positionKey).Select(r => new LatestPosition { Cell = r.Card.Cell, At = r.Card.ObservedAt }).MaxBy(p => p.At);
             if (known is not null && known.At <= now.AddSeconds(30)) row.Decision = card.ObservedAt < known.At ? "older" : card.ObservedAt == known.At && card.Cell != known.Cell ? "older" : card.Synthetic && card.Cell == known.Cell ? "repeat" : "ready";
             if (!card.Synthetic && row.Decision != "older" && recentCells.TryGetValue(CellScope(card), out var recent))
             {
@@ -203,8 +203,8 @@ public sealed class Coordinator
                 if (seconds < 0) row.Decision = "older"; else if (repeatWindowSeconds > 0 && seconds < repeatWindowSeconds) row.Decision = "repeat";
             }
             // Older cards never move the item's known position.
-            if (row.Decision != "older") store.State.Latest[key2] = new() { Cell = card.Cell, At = card.ObservedAt };
-            while (store.State.Latest.Count > 20) { var bounded = store.State.Latest; var oldest = store.State.Latest.MinBy(x => x.Value.At); bounded.Remove(oldest.Key); }
+            if (row.Decision != "older") store.State.Latest[positionKey] = new() { Cell = card.Cell, At = card.ObservedAt };
+            while (store.State.Latest.Count > 20) { var oldest = store.State.Latest.MinBy(x => x.Value.At); store.State.Latest.Remove(oldest.Key); }
             store.State.Jobs.Add(row);
             store.State.Seen.Add(key, hash);
             // Seen is capped at 5000 by dropping the oldest key; the map is rebuilt without it, so no
