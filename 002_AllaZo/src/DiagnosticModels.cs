@@ -7,7 +7,7 @@ public static class DiagnosticCatalog {
     /// Codes are matched case-sensitively. The "unknown" entry must stay, because For falls back to
     /// it.
     /// </summary>
-    private static readonly Dictionary<string,(string Title,string Action)> Values=new(){
+    private static readonly Dictionary<string,(string Title,string Action)> Entries=new(){
         ["license_required"]=("Подписка не подтверждена","Откройте настройки → Подписка и оплата. Уже оплаченный срок повторно оплачивать не нужно."),["starting"]=("Программа запускается","Дождитесь готовности программы; очередь расширения сохраняется."),["ready"]=("Программа готова","Можно продолжать обычную работу."),["updating"]=("Идёт обновление программы","Дождитесь перезапуска; новые задания останутся в очереди."),["waiting_printer"]=("Ожидание принтера","Проверьте питание, USB, бумагу и выбранный принтер."),["printer_unavailable"]=("Принтер недоступен","Проверьте питание, USB, бумагу и очередь Windows."),["printer_restored"]=("Готовность принтера восстановлена","Проверьте сохранённые пропуски отдельно; неизвестные задания не повторяются."),["storage_error"]=("Ошибка сохранения данных","Проверьте свободное место и права доступа; сохраните отчёт поддержки."),["settings_error"]=("Ошибка чтения параметров печати","Проверьте настройки; подготовьте отчёт поддержки."),["internal_error"]=("Внутренняя ошибка программы","Передайте код ошибки и ZIP поддержки; не повторяйте неизвестную печать."),
         ["status_unknown"]=("Программа ответила ошибкой без уточнения причины","Откройте программу и сохраните ZIP поддержки; причина пока не установлена."),["connection_unavailable"]=("Связь с локальной программой не установлена","Проверьте, что программа запущена. Это не доказывает её закрытие или зависание."),["connection_lost"]=("Связь с локальной программой потеряна","Проверьте окно программы; расширение сохраняет очередь."),["connection_restored"]=("Связь с локальной программой восстановлена","Проверьте пропуски; неизвестные задания не повторяйте без сверки."),["request_timeout"]=("Не получен ответ локальной программы вовремя","Проверьте программу и очередь Windows; результат отправки может быть неизвестен."),["pairing_rejected"]=("Код локальной связи не принят","Проверьте код YLV1 этого компьютера. Серверный ключ YOL1 — другой."),["protocol_error"]=("Ответ локальной программы не распознан","Проверьте версии обеих частей и подготовьте отчёт поддержки."),
         ["request_rejected"]=("Задание отклонено программой","Откройте карантин и сохраните отчёт; автоматического повтора нет."),["request_conflict"]=("Обнаружен конфликт задания","Не повторяйте автоматически; подготовьте отчёт поддержки."),["request_failed"]=("Запрос к программе не выполнен","Проверьте состояние программы и сохраните отчёт поддержки."),["queue_full"]=("Очередь заполнена","Разберите сохранённые задания и проверьте доступность программы."),["queue_error"]=("Ошибка сохранения очереди","Проверьте диск и подготовьте отчёт; защитную историю не удаляйте."),
@@ -21,14 +21,14 @@ public static class DiagnosticCatalog {
     /// True only when the value equals a catalog title or action exactly, so only the catalog's own
     /// wording passes.
     /// </summary>
-    public static bool IsSafeText(string value)=>value is not null&&Values.Values.Any(v=>v.Title==value||v.Action==value);
-    public static bool IsKnown(string code)=>code is not null&&Values.ContainsKey(code);
+    public static bool IsSafeText(string value)=>value is not null&&Entries.Values.Any(v=>v.Title==value||v.Action==value);
+    public static bool IsKnown(string code)=>code is not null&&Entries.ContainsKey(code);
     /// <summary>
     /// The parameter is reassigned inside the first argument, and arguments are evaluated left to
-    /// right, so both Values lookups use the replaced key. An unknown or null code therefore gets
+    /// right, so both Entries lookups use the replaced key. An unknown or null code therefore gets
     /// the "unknown" entry instead of throwing KeyNotFoundException.
     /// </summary>
-    public static DiagnosticDescription For(string code)=>new(code=IsKnown(code)?code:"unknown",Values[code].Title,Values[code].Action);
+    public static DiagnosticDescription For(string code)=>new(code=IsKnown(code)?code:"unknown",Entries[code].Title,Entries[code].Action);
     /// <summary>
     /// The order decides the result. Uncertain, submitting and submitted states win over any
     /// decision or reason, so a job already handed to the driver is never reported as held or

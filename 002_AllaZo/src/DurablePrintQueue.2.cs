@@ -10,10 +10,10 @@ public sealed class DurablePrintQueue
     {
         Directory.CreateDirectory(root); file = Path.Combine(root, "print-queue-060.dpapi"); wal = Path.Combine(root, "print-queue-060.wal");
         bool migrated = false;
-        bool importOnly = File.Exists(Path.Combine(root, "print-queue-060.legacy-imported"));
+        bool legacyImported = File.Exists(Path.Combine(root, "print-queue-060.legacy-imported"));
         // Once legacy import has run, both files must exist; a missing one means lost history, and
         // an empty queue would quietly forget jobs.
-        if (importOnly && (!File.Exists(file) || !File.Exists(wal))) throw new InvalidDataException("Часть журнала очереди отсутствует. Восстановите журнал; автоматическое создание пустой очереди запрещено.");
+        if (legacyImported && (!File.Exists(file) || !File.Exists(wal))) throw new InvalidDataException("Часть журнала очереди отсутствует. Восстановите журнал; автоматическое создание пустой очереди запрещено.");
         if (File.Exists(file))
         {
             byte[] bytes = Dpapi.Unprotect(File.ReadAllBytes(file)); using JsonDocument document = JsonDocument.Parse(bytes);
@@ -37,7 +37,7 @@ public sealed class DurablePrintQueue
             // A job caught mid-submit may or may not have printed, so it is never retried
             // automatically.
             if (row.State == "submitting") Set(row.Card, "uncertain", "Передача прервалась. Проверьте принтер; автоматического повтора нет.");
-            else if (row.Card.ObservedAt < staleBefore && (row.State is "accepted" or "queued" || (row.State == "held" && row.Reason.StartsWith("Истекло время ожидания", StringComparison.Ordinal)))) Set(row.Card, "dismissed", "Истекло время ожидания: задание автоматически закрыто без отправки принтеру");
+            else if (row.Card.ObservedAt < staleBefore && (row.State is "accepted" or "queued" || (row.State == "held" && row.Reason.StartsWith("Истекло время ожидания", StringComparison.Ordinal)))) Set(row.Card, "dismissed", AutomaticPrintQueue.ExpiredReason);
             else if (row.State is "accepted" or "queued") Set(row.Card, "held", "Перезапуск: требуется подтверждение восстановления.");
         }
         ReconcileSuperseded();

@@ -52,8 +52,8 @@ public sealed class EventJournal
             // Replaying loss summaries oldest first leaves each device's latest reported count, so
             // an unchanged count is not recorded again.
             foreach (var e in known.Values.OrderBy(x => x.ReceivedAt))
-                if (e.Code == "diagnostics_loss" && e.Device != null && e.DiagnosticLost is int l)
-                    clientLost[e.Device] = l;
+                if (e.Code == "diagnostics_loss" && e.Device != null && e.DiagnosticLost is int lost)
+                    clientLost[e.Device] = lost;
         }
         catch
         {
