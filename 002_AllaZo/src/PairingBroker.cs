@@ -47,20 +47,20 @@ public sealed partial class PairingBroker(Func<DateTimeOffset>? utcNow = null)
     {
         // A decision applies only to a pending, unexpired entry from the same origin; anything
         // else is ignored.
-        lock (gate) if (entries.TryGetValue(id, out var x) && x.Origin == origin && x.Expires > clock() && x.State == "pending") x.State = approved ? "paired" : "denied";
+        lock (gate) if (entries.TryGetValue(id, out var entry) && entry.Origin == origin && entry.Expires > clock() && entry.State == "pending") entry.State = approved ? "paired" : "denied";
     }
     public string Poll(string origin, PairingRequest request)
     {
         lock (gate)
         {
             if (!ValidOrigin(origin) || !Valid(request)) return "invalid";
-            if (!entries.TryGetValue(request.RequestId, out var x)) return "expired";
-            if (x.Origin != origin || !CryptographicOperations.FixedTimeEquals(x.SecretHash, Hash(request.Secret))) return "invalid";
+            if (!entries.TryGetValue(request.RequestId, out var entry)) return "expired";
+            if (entry.Origin != origin || !CryptographicOperations.FixedTimeEquals(entry.SecretHash, Hash(request.Secret))) return "invalid";
             // Expired entries are removed when polled, so a later poll returns "expired" as well.
-            if (x.Expires <= clock()) { entries.Remove(request.RequestId); return "expired"; }
+            if (entry.Expires <= clock()) { entries.Remove(request.RequestId); return "expired"; }
             // "paired" is reported once; later polls see "consumed", so a single approval cannot
             // be collected twice.
-            string result = x.State; if (result == "paired") x.State = "consumed"; return result;
+            string result = entry.State; if (result == "paired") entry.State = "consumed"; return result;
         }
     }
     private sealed class Entry

@@ -13,13 +13,13 @@ public TelemetryStore(string root){Directory.CreateDirectory(root);file=Path.Com
 /// either the old or new file whole.
 /// </summary>
 void Save(){var sealedBytes=Dpapi.Protect(JsonSerializer.SerializeToUtf8Bytes(state,StateStore.Json));using(var f=new FileStream(file+".tmp",FileMode.Create,FileAccess.Write,FileShare.None,4096,FileOptions.WriteThrough)){f.Write(sealedBytes);f.Flush(true);}File.Move(file+".tmp",file,true);}
-public bool Record(LocalStage e){lock(gate){
+public bool Record(LocalStage stage){lock(gate){
  // A repeated Id counts as success without re-adding; the queue refuses new stages past 1000
  // pending, and Seen keeps only the newest 5000 Ids, dropping the oldest first.
- if(state.Seen.Contains(e.Id))return true;if(state.Pending.Count>=1000)return false;var oldSeen=state.Seen.ToList();state.Pending.Add(e);state.Seen.Add(e.Id);if(state.Seen.Count>5000)state.Seen.RemoveAt(0);
+ if(state.Seen.Contains(stage.Id))return true;if(state.Pending.Count>=1000)return false;var oldSeen=state.Seen.ToList();state.Pending.Add(stage);state.Seen.Add(stage.Id);if(state.Seen.Count>5000)state.Seen.RemoveAt(0);
  // If the write fails, the pending entry and the Seen list are rolled back so memory matches the
  // file on disk.
- try{Save();return true;}catch{state.Pending.Remove(e);state.Seen=oldSeen;return false;}}}
+ try{Save();return true;}catch{state.Pending.Remove(stage);state.Seen=oldSeen;return false;}}}
 /// <summary>
 /// Removes only the acknowledged stages belonging to this device; other devices' entries stay even
 /// if their Ids are listed.
@@ -32,6 +32,6 @@ public LocalStage[] Poll(string device,string[] ack){lock(gate){var old=state.Pe
 /// Render time is measured even when preview fails, and the stage is still recorded with a
 /// render_error result.
 /// </summary>
-public void Render(VirtualCard card){var e=LocalStage.For(card,"label_render","rendered");var w=Stopwatch.StartNew();try{using(Labels.Preview(card,203)){}}catch{e.Result="render_error";}w.Stop();e.RenderMs=Math.Round(w.Elapsed.TotalMilliseconds,3);e.TotalMs=e.RenderMs;Record(e);}
+public void Render(VirtualCard card){var stage=LocalStage.For(card,"label_render","rendered");var watch=Stopwatch.StartNew();try{using(Labels.Preview(card,203)){}}catch{stage.Result="render_error";}watch.Stop();stage.RenderMs=Math.Round(watch.Elapsed.TotalMilliseconds,3);stage.TotalMs=stage.RenderMs;Record(stage);}
 }
 public sealed class StagePoll{public string Device{get;set;}="";public string[] Ack{get;set;}=[];}
