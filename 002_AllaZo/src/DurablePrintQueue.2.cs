@@ -56,17 +56,17 @@ public sealed class DurablePrintQueue
         foreach (string line in System.Text.Encoding.ASCII.GetString(data, 0, validLength).Split('\n', StringSplitOptions.RemoveEmptyEntries))
         {
             if (line.Length > 65536) throw new InvalidDataException("Запись очереди повреждена");
-            QueueMutation m;
-            try { m = JsonSerializer.Deserialize<QueueMutation>(Dpapi.Unprotect(Convert.FromBase64String(line)), StateStore.Json) ?? throw new InvalidDataException(); }
+            QueueMutation mutation;
+            try { mutation = JsonSerializer.Deserialize<QueueMutation>(Dpapi.Unprotect(Convert.FromBase64String(line)), StateStore.Json) ?? throw new InvalidDataException(); }
             catch (Exception ex) { throw new InvalidDataException("Журнал очереди повреждён; автоматическая печать остановлена", ex); }
             // Records at or below the snapshot revision were already folded into the checkpoint
             // file, so a WAL left over from a crash between the two Atomic writes replays
             // harmlessly.
-            if (m.Revision <= revision) continue;
+            if (mutation.Revision <= revision) continue;
             // Revisions must rise by exactly one; a gap or an invalid entry stops loading rather
             // than building a queue from partial history.
-            if (m.Revision != revision + 1 || !ValidEntry(m.Key, m.Entry)) throw new InvalidDataException("Нарушена последовательность журнала очереди");
-            records[m.Key] = m.Entry; revision = m.Revision; changes++;
+            if (mutation.Revision != revision + 1 || !ValidEntry(mutation.Key, mutation.Entry)) throw new InvalidDataException("Нарушена последовательность журнала очереди");
+            records[mutation.Key] = mutation.Entry; revision = mutation.Revision; changes++;
         }
         if (validLength < data.Length)
         {
