@@ -10,10 +10,10 @@ public sealed class DurablePrintQueue
     {
         Directory.CreateDirectory(root); file = Path.Combine(root, "print-queue-060.dpapi"); wal = Path.Combine(root, "print-queue-060.wal");
         bool migrated = false;
-        bool importOnly = File.Exists(Path.Combine(root, "print-queue-060.legacy-imported"));
+        bool legacyImported = File.Exists(Path.Combine(root, "print-queue-060.legacy-imported"));
         // Once legacy import has run, both files must exist; a missing one means lost history, and
         // an empty queue would quietly forget jobs.
-        if (importOnly && (!File.Exists(file) || !File.Exists(wal))) throw new InvalidDataException("Часть журнала очереди отсутствует. Восстановите журнал; автоматическое создание пустой очереди запрещено.");
+        if (legacyImported && (!File.Exists(file) || !File.Exists(wal))) throw new InvalidDataException("Часть журнала очереди отсутствует. Восстановите журнал; автоматическое создание пустой очереди запрещено.");
         if (File.Exists(file))
         {
             byte[] bytes = Dpapi.Unprotect(File.ReadAllBytes(file)); using JsonDocument document = JsonDocument.Parse(bytes);
@@ -37,7 +37,7 @@ public sealed class DurablePrintQueue
             // A job caught mid-submit may or may not have printed, so it is never retried
             // automatically.
             if (row.State == "submitting") Set(row.Card, "uncertain", "Передача прервалась. Проверьте принтер; автоматического повтора нет.");
-            else if (row.Card.ObservedAt < staleBefore && (row.State is "accepted" or "queued" || (row.State == "held" && row.Reason.StartsWith("Истекло время ожидания", StringComparison.Ordinal)))) Set(row.Card, "dismissed", "Истекло время ожидания: задание автоматически закрыто без отправки принтеру");
+            else if (row.Card.ObservedAt < staleBefore && (row.State is "accepted" or "queued" || (row.State == "held" && row.Reason.StartsWith("Истекло время ожидания", StringComparison.Ordinal)))) Set(row.Card, "dismissed", AutomaticPrintQueue.ExpiredReason);
             else if (row.State is "accepted" or "queued") Set(row.Card, "held", "Перезапуск: требуется подтверждение восстановления.");
         }
         ReconcileSuperseded();
@@ -56,17 +56,17 @@ public sealed class DurablePrintQueue
         foreach (string line in System.Text.Encoding.ASCII.GetString(data, 0, validLength).Split('\n', StringSplitOptions.RemoveEmptyEntries))
         {
             if (line.Length > 65536) throw new InvalidDataException("Запись очереди повреждена");
-            QueueMutation m;
-            try { m = JsonSerializer.Deserialize<QueueMutation>(Dpapi.Unprotect(Convert.FromBase64String(line)), StateStore.Json) ?? throw new InvalidDataException(); }
+            QueueMutation mutation;
+            try { mutation = JsonSerializer.Deserialize<QueueMutation>(Dpapi.Unprotect(Convert.FromBase64String(line)), StateStore.Json) ?? throw new InvalidDataException(); }
             catch (Exception ex) { throw new InvalidDataException("Журнал очереди повреждён; автоматическая печать остановлена", ex); }
             // Records at or below the snapshot revision were already folded into the checkpoint
             // file, so a WAL left over from a crash between the two Atomic writes replays
             // harmlessly.
-            if (m.Revision <= revision) continue;
+            if (mutation.Revision <= revision) continue;
             // Revisions must rise by exactly one; a gap or an invalid entry stops loading rather
             // than building a queue from partial history.
-            if (m.Revision != revision + 1 || !ValidEntry(m.Key, m.Entry)) throw new InvalidDataException("Нарушена последовательность журнала очереди");
-            records[m.Key] = m.Entry; revision = m.Revision; changes++;
+            if (mutation.Revision != revision + 1 || !ValidEntry(mutation.Key, mutation.Entry)) throw new InvalidDataException("Нарушена последовательность журнала очереди");
+            records[mutation.Key] = mutation.Entry; revision = mutation.Revision; changes++;
         }
         if (validLength < data.Length)
         {
