@@ -96,14 +96,14 @@ public static class Labels
             {
                 // Rotating 180 degrees about the origin sends the label off the canvas, so it is
                 // first shifted by its full width and height to land back in view.
-                graphics.TranslateTransform((float)settings.Width, (float)settings.Height);
+                graphics.TranslateTransform(settings.Width, settings.Height);
                 graphics.RotateTransform(180);
             }
             graphics.TranslateTransform((float)settings.Left, (float)settings.Top);
             var w = (float)settings.Width; var h = (float)settings.Height; var x = (float)settings.Left; var y = (float)settings.Top;
-            // b is the footer rule's y, 5 mm above the bottom edge; r is the height left for the
+            // footerY is the footer rule's y, 5 mm above the bottom edge; codeHeight is the height left for the
             // cell code and QR above that rule, less a 3 mm gap.
-            var b = h - y - 5f; var r = b - 3f; var right = w - 3f - x;
+            var footerY = h - y - 5f; var codeHeight = footerY - 3f; var right = w - 3f - x;
             // Codes starting with "П-" get the three-line shelf layout and return early, so the
             // QR, the footer rule and the Rotation-free sizing below never apply to them.
             if (card.Cell.StartsWith("П-", StringComparison.Ordinal))
@@ -120,10 +120,10 @@ public static class Labels
             // Longer cell codes cap the QR width at a smaller share of the label, leaving more
             // room for the text: 3 characters allow 40%, 9 or more only 27%.
             float ratio = card.Cell.Length <= 3 ? .4f : card.Cell.Length <= 5 ? .34f : card.Cell.Length <= 8 ? .3f : .27f;
-            // The QR never exceeds r, so it stays a square above the footer rule.
-            float qr = settings.Qr == "right" ? Math.Min(r, w * ratio) : 0f;
+            // The QR never exceeds codeHeight, so it stays a square above the footer rule.
+            float qr = settings.Qr == "right" ? Math.Min(codeHeight, w * ratio) : 0f;
             float textArea = right - (qr > 0 ? qr + 1f : 0f);
-            using (var font = new Font("Arial", r / .73f, FontStyle.Bold, GraphicsUnit.Millimeter))
+            using (var font = new Font("Arial", codeHeight / .73f, FontStyle.Bold, GraphicsUnit.Millimeter))
             using (var format = new StringFormat(StringFormat.GenericTypographic))
             {
                 var real = graphics.MeasureString(card.Cell, font, int.MaxValue, format);
@@ -136,7 +136,7 @@ public static class Labels
                 graphics.ScaleTransform(scale, 1f);
                 // The negative offset lifts the glyphs to trim the font's top internal leading, so
                 // the code sits near the top edge.
-                graphics.DrawString(card.Cell, font, Brushes.Black, 0f, -r * .16f, format);
+                graphics.DrawString(card.Cell, font, Brushes.Black, 0f, -codeHeight * .16f, format);
                 graphics.Restore(state);
             }
             if (qr > 0)
@@ -148,8 +148,8 @@ public static class Labels
                 // each module is 0.8 mm.
                 var module = qr / matrix.Count;
                 var left = w - x - 1.5f - qr;
-                // The QR is centred vertically within the r-high band.
-                var top = 1.5f + (r - qr) / 2f;
+                // The QR is centred vertically within the codeHeight-high band.
+                var top = 1.5f + (codeHeight - qr) / 2f;
                 for (var row = 0; row < matrix.Count; row++)
                 {
                     for (var col = 0; col < matrix.Count; col++)
@@ -158,7 +158,7 @@ public static class Labels
                     }
                 }
             }
-            using (var pen = new Pen(Color.Black, .2f)) graphics.DrawLine(pen, 1.5f, b, w - x - 1.5f, b);
+            using (var pen = new Pen(Color.Black, .2f)) graphics.DrawLine(pen, 1.5f, footerY, w - x - 1.5f, footerY);
             using (var font = new Font("Arial", Math.Min(3.7f, right / 10f), FontStyle.Regular, GraphicsUnit.Millimeter))
             using (var format = new StringFormat { Alignment = StringAlignment.Center })
                 graphics.DrawString("labels.example", font, Brushes.Black, new PointF((w - x) / 2f, h - y - 4.8f), format);
