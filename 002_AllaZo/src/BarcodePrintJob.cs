@@ -9,6 +9,7 @@ namespace AllaZo;
 public sealed record BarcodePrintJob(string Code,LabelSettings Settings,int Copies)
 {
  public const int MaximumLength=80,MaximumCopies=20;
+ private const int QuietZoneModules=20;
  /// <summary>
  /// Only printable ASCII from space to tilde is allowed, and the code must not be all spaces.
  /// </summary>
@@ -18,9 +19,9 @@ public sealed record BarcodePrintJob(string Code,LabelSettings Settings,int Copi
   if(!Valid()||dpi is not(203 or 300))throw new ArgumentException("Введите код латиницей, цифрами или символами с обычной клавиатуры.");
   // Millimetres to pixels: 25 mm at 203 dpi gives round(199.8) = 200.
   var bits=new Code128Writer().encode(Code);int Pixels(double millimeters)=>(int)Math.Round(millimeters*dpi/25.4);
-  // Module width divides the usable area by the symbol length plus MaximumCopies extra modules,
+  // Module width divides the usable area by the symbol length plus QuietZoneModules extra modules,
   // leaving spare margin; left and top include a fixed 1 mm inset.
-  int width=Pixels(Settings.Width),height=Pixels(Settings.Height),left=Pixels(Settings.Left)+Pixels(1),top=Pixels(Settings.Top)+Pixels(1),area=width-left-Pixels(1),module=area/(bits.Length+MaximumCopies);
+  int width=Pixels(Settings.Width),height=Pixels(Settings.Height),left=Pixels(Settings.Left)+Pixels(1),top=Pixels(Settings.Top)+Pixels(1),area=width-left-Pixels(1),module=area/(bits.Length+QuietZoneModules);
   // Bars narrower than two pixels are refused rather than printed.
   if(module<2)throw new ArgumentException("Код не помещается. Выберите более широкую этикетку в настройках принтера.");
   var bitmap=new Bitmap(width,height);
