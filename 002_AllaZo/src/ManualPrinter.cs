@@ -150,12 +150,12 @@ public sealed class ManualPrinter
         lock (gate)
         {
             var r = records.GetValueOrDefault(Key(c));
-            var family = timings.Find(Key(c));
+            var timing = timings.Find(Key(c));
             // Without a measured total only the timing-store caption is shown, or an empty string
             // if there is none.
-            if (r?.TotalMs is not double total) return family?.Caption() ?? "";
+            if (r?.TotalMs is not double total) return timing?.Caption() ?? "";
             var method = r.Method == "tspl" ? "TSPL / RAW" : r.Method == "windows" ? "Windows" : "прежний замер";
-            return $"\nСпособ: {method}\nПодготовка и сохранение (прежний замер): {r.PreflightMs:F1} мс · Рисование: {r.RenderMs:F1} мс\nПередача: {r.DriverMs:F1} мс · До ответа обработчика без финального сохранения: {total:F1} мс\nВыход бумаги этим замером не подтверждается." + family?.Caption();
+            return $"\nСпособ: {method}\nПодготовка и сохранение (прежний замер): {r.PreflightMs:F1} мс · Рисование: {r.RenderMs:F1} мс\nПередача: {r.DriverMs:F1} мс · До ответа обработчика без финального сохранения: {total:F1} мс\nВыход бумаги этим замером не подтверждается." + timing?.Caption();
         }
     }
 
@@ -284,7 +284,7 @@ public sealed class ManualPrinter
         if (!document.PrinterSettings.IsValid) throw new InvalidOperationException("Принтер недоступен.");
         // Copies are produced by PrintPage pages, not by the driver, so the driver count stays at
         // 1.
-        document.PrinterSettings.Copies = (short)1;
+        document.PrinterSettings.Copies = 1;
         document.DocumentName = documentName;
         document.PrintController = new StandardPrintController();
         document.OriginAtMargins = false;
