@@ -38,7 +38,7 @@ public static class PrintWorker
     private static readonly SemaphoreSlim gate = new(1, 1);
     private static Process? child;
     private static string session = "";
-    private const int Limit = 65_536;
+    private const int MaxLineLength = 65_536;
 
     /// <summary>
     /// JSON, then DPAPI, then Base64 produces a single line with no newline in it, which the
@@ -48,16 +48,16 @@ public static class PrintWorker
         => Convert.ToBase64String(Dpapi.Protect(JsonSerializer.SerializeToUtf8Bytes(value, StateStore.Json)));
     public static T Decode<T>(string line)
     {
-        if (line.Length > Limit) throw new InvalidDataException("Сообщение обработчика слишком большое");
+        if (line.Length > MaxLineLength) throw new InvalidDataException("Сообщение обработчика слишком большое");
         return JsonSerializer.Deserialize<T>(Dpapi.Unprotect(Convert.FromBase64String(line)), StateStore.Json) ?? throw new InvalidDataException("Пустой ответ обработчика");
     }
 
     private static string? ReadBounded(TextReader reader)
     {
         var value = new StringBuilder();
-        // The loop allows Limit + 1 reads. A line of exactly 65,536 characters followed by '\n' is
+        // The loop allows MaxLineLength + 1 reads. A line of exactly 65,536 characters followed by '\n' is
         // accepted; a longer one throws.
-        for (var i = 0; i <= Limit; i++)
+        for (var i = 0; i <= MaxLineLength; i++)
         {
             var code = reader.Read();
             // End of stream with nothing read returns null, meaning the other side closed. A
