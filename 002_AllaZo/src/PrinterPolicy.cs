@@ -90,7 +90,7 @@ sealed class PrintIdentityLedger
     private readonly LinkedList<(string Key, string Bucket)> missLru = new();
     private readonly Dictionary<string, LinkedListNode<(string Key, string Bucket)>> misses = new(StringComparer.Ordinal);
     private readonly Dictionary<string, HashSet<string>> missesByBucket = new(StringComparer.OrdinalIgnoreCase);
-    private int bucket;
+    private int nextBucket;
     private long clock;
     public int DiskReads { get; private set; }
     public PrintIdentityLedger(string root) { this.root = root; }
@@ -189,7 +189,7 @@ sealed class PrintIdentityLedger
     {
         // Buckets are visited round robin, one per call; after 256 calls every file has been
         // visited once.
-        var file = Path.Combine(root, (bucket++ % 256).ToString("X2") + ".dpapi");
+        var file = Path.Combine(root, (nextBucket++ % 256).ToString("X2") + ".dpapi");
         var rows = Clone(Read(file));
         var changed = false;
         foreach (var value in rows.Values.Where(v => v.PendingEvent != null))
