@@ -126,11 +126,11 @@ public static class Labels
             using (var font = new Font("Arial", codeHeight / .73f, FontStyle.Bold, GraphicsUnit.Millimeter))
             using (var format = new StringFormat(StringFormat.GenericTypographic))
             {
-                var real = graphics.MeasureString(card.Cell, font, int.MaxValue, format);
+                var natural = graphics.MeasureString(card.Cell, font, int.MaxValue, format);
                 // Text is squeezed horizontally only, never wider than 75% of its natural width,
                 // and shrunk further when it would overflow textArea.
-                var scale = Math.Min(.75f, textArea / real.Width);
-                var left = (textArea - real.Width * scale) / 2f;
+                var scale = Math.Min(.75f, textArea / natural.Width);
+                var left = (textArea - natural.Width * scale) / 2f;
                 var state = graphics.Save();
                 graphics.TranslateTransform(1.5f + left, 0f);
                 graphics.ScaleTransform(scale, 1f);
