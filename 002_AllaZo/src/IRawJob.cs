@@ -9,7 +9,7 @@ public interface IRawJob : IDisposable
     void Open(string printer, string title);
     void StartPage();
     /// <summary>
-    /// Returns an int, presumably the number of bytes accepted.
+    /// Returns the number of bytes the spooler accepted.
     /// </summary>
     int Write(byte[] bytes);
     void EndPage();
