@@ -277,7 +277,7 @@ public sealed class ManualPrinter
         finally { timing(preflight, driver); }
     }
 
-    internal static void SubmitBitmap(Bitmap bitmap, LabelSettings s, string printer, string documentName, int copies, Action<double>? timing = null)
+    internal static void SubmitBitmap(Bitmap bitmap, LabelSettings settings, string printer, string documentName, int copies, Action<double>? timing = null)
     {
         using var document = new PrintDocument();
         document.PrinterSettings.PrinterName = printer;
@@ -289,7 +289,7 @@ public sealed class ManualPrinter
         document.PrintController = new StandardPrintController();
         document.OriginAtMargins = false;
         document.DefaultPageSettings.PaperSize = new PaperSize("ЯчейкаПро",
-            (int)Math.Round(s.Width / 25.4 * 100), (int)Math.Round(s.Height / 25.4 * 100));
+            (int)Math.Round(settings.Width / 25.4 * 100), (int)Math.Round(settings.Height / 25.4 * 100));
         document.DefaultPageSettings.Margins = new Margins(0, 0, 0, 0);
         document.DefaultPageSettings.Landscape = false;
         var pagesRemaining = copies;
@@ -297,14 +297,14 @@ public sealed class ManualPrinter
         {
             // A page more than 1 mm away from the label size means the driver ignored the paper
             // size, and printing stops.
-            if (e.Graphics is null || Math.Abs(e.PageBounds.Width * 25.4 / 100 - s.Width) > 1
-                || Math.Abs(e.PageBounds.Height * 25.4 / 100 - s.Height) > 1)
+            if (e.Graphics is null || Math.Abs(e.PageBounds.Width * 25.4 / 100 - settings.Width) > 1
+                || Math.Abs(e.PageBounds.Height * 25.4 / 100 - settings.Height) > 1)
                 throw new InvalidOperationException("Драйвер не применил размер этикетки.");
             e.Graphics.PageUnit = GraphicsUnit.Millimeter;
             // Shifting by the hard margins makes drawing start at the physical page edge, matching
             // the zero margins set above.
             e.Graphics.TranslateTransform(-e.PageSettings.HardMarginX * 25.4f / 100, -e.PageSettings.HardMarginY * 25.4f / 100);
-            e.Graphics.DrawImage(bitmap, new RectangleF(0, 0, s.Width, s.Height));
+            e.Graphics.DrawImage(bitmap, new RectangleF(0, 0, settings.Width, settings.Height));
             // Each page uses one copy; printing ends when the count reaches zero.
             e.HasMorePages = --pagesRemaining > 0;
         };
