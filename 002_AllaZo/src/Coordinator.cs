@@ -116,7 +116,7 @@ public sealed class Coordinator
     }
     public void Resume() { lock (Gate) Maintenance = false; Changed?.Invoke(); }
     public string DataRoot => store.Root;
-    public SavedState Settings => store.State;
+    public SavedState State => store.State;
     public DateTimeOffset? LastContact { get; private set; }
     public ObserverNotice? LastObserverNotice { get; private set; }
     public void Observe(ObserverNotice notice)

@@ -139,7 +139,7 @@ public sealed partial class LocalApi
         else state = pairing.Poll(origin, request);
         // Here "invalid" can only mean another origin or secret for a known request id.
         if (state == "invalid") { await Error(c, 403, "pairing_rejected"); return; }
-        await c.Response.WriteAsJsonAsync(new { ok = true, version = BuildVersion.Text, state, token = !begin && state == "paired" ? coordinator.Settings.PairToken : null }, StateStore.Json);
+        await c.Response.WriteAsJsonAsync(new { ok = true, version = BuildVersion.Text, state, token = !begin && state == "paired" ? coordinator.State.PairToken : null }, StateStore.Json);
     }
 
     /// <summary>
@@ -149,7 +149,7 @@ public sealed partial class LocalApi
     private bool Paired(string presented)
     {
         var token = presented.StartsWith("YLV1.", StringComparison.Ordinal) ? presented.Substring(5) : presented;
-        return CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(token), Encoding.UTF8.GetBytes(coordinator.Settings.PairToken));
+        return CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(token), Encoding.UTF8.GetBytes(coordinator.State.PairToken));
     }
 
     /// <summary>A body that is not JSON, is malformed or has unknown fields reads as null.</summary>

@@ -343,5 +343,5 @@ public sealed partial class MainForm : Form
     bool SetupReprintQueueReady() => setupState.TrialId == null || SetupProgress.SafeTrialRetry(manual.Status(SetupTrial()), KnownQueueOutcome(SetupTrial()));
     void PersistSetupState() => setupStore?.Save(setupState);
     void OpenSetupMarketplace() => OpenUrl("https://setup.example/site/ozon");
-    void CopyPairToken() => Clipboard.SetText("YLV1." + core.Settings.PairToken);
+    void CopyPairToken() => Clipboard.SetText("YLV1." + core.State.PairToken);
 }

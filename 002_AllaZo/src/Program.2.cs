@@ -175,7 +175,7 @@ static class Smoke
             var next=Card(); next.Device=template.Device; next.ItemHash=index.ToString("x64"); next.ObservedAt=template.ObservedAt.AddSeconds(index);
             check(bounded.Accept(next,false)=="accepted");
         }
-        check(bounded.Settings.Latest.Count==20);
+        check(bounded.State.Latest.Count==20);
         // Hash 0 was pushed out of the latest-20 window, so seeing it again counts as "ready"
         // instead of a repeat.
         var refreshed=Card(); refreshed.Device=template.Device; refreshed.ItemHash=0.ToString("x64"); refreshed.ObservedAt=template.ObservedAt.AddSeconds(30);

@@ -238,7 +238,7 @@ internal static class Smoke {
             Check(bounded.Accept(update, false) == "accepted");
         }
         // 21 distinct hashes for one device leave only 20 entries in Latest.
-        Check(bounded.Settings.Latest.Count == 20);
+        Check(bounded.State.Latest.Count == 20);
         VirtualCard activeUpdate = Card();
         activeUpdate.Device = active.Device;
         activeUpdate.ItemHash = 0.ToString("x64");

@@ -92,13 +92,13 @@ public static class UpdateSmoke
         // Settings saves and updater quiescing share one coordinator.
         var store = new StateStore(Path.Combine(root, "data"));
         var coordinator = new Coordinator(store, null);
-        var token = coordinator.Settings.PairToken;
+        var token = coordinator.State.PairToken;
         // While quiesced, incoming cards must report "busy" rather than being processed.
         coordinator.Quiesce("starting");
         Check(coordinator.Accept(new VirtualCard(), false) == "busy");
         coordinator.Resume();
         // Pausing and resuming must keep the pairing token unchanged.
-        Check(coordinator.Settings.PairToken == token);
+        Check(coordinator.State.PairToken == token);
         Check(coordinator.Accept(new VirtualCard(), false) == "rejected");
         // Bounded body copy accepts its exact cap and refuses short or oversized bodies.
         using (var sourceExact = new MemoryStream([1, 2, 3]))

@@ -27,7 +27,7 @@ public class LocalApiTests
         var poll = w.Send("pair/poll", request, Origin, token: null);
         for (var until = DateTime.UtcNow.AddSeconds(20); poll.Body.GetProperty("state").GetString() == "pending" && DateTime.UtcNow < until;) poll = w.Send("pair/poll", request, Origin, token: null);
         Assert.Equal("paired", poll.Body.GetProperty("state").GetString());
-        Assert.Equal(w.Core.Settings.PairToken, poll.Body.GetProperty("token").GetString());
+        Assert.Equal(w.Core.State.PairToken, poll.Body.GetProperty("token").GetString());
         var again = w.Send("pair/poll", request, Origin, token: null).Body;
         Assert.Equal("consumed", again.GetProperty("state").GetString());
         Assert.Equal(JsonValueKind.Null, again.GetProperty("token").ValueKind);
@@ -225,7 +225,7 @@ public class LocalApiTests
         {
             var request = new HttpRequestMessage(body == null ? HttpMethod.Get : HttpMethod.Post, address + path);
             if (body != null) request.Content = new StringContent(JsonSerializer.Serialize(body, body.GetType(), StateStore.Json), Encoding.UTF8, "application/json");
-            if (token != null) request.Headers.Add("X-Pair-Token", token == "" ? Core.Settings.PairToken : token);
+            if (token != null) request.Headers.Add("X-Pair-Token", token == "" ? Core.State.PairToken : token);
             if (origin != null) request.Headers.Add("Origin", origin);
             if (version != null) request.Headers.Add("X-Extension-Version", version);
             var reply = Task.Run(async () =>
