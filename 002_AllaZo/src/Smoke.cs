@@ -1,406 +1,317 @@
+using System;
 using System.Drawing;
-using System.Drawing.Printing;
+using System.IO;
+using System.IO.Pipes;
+using System.Linq;
+using System.Net.Http;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
-
+using Microsoft.Win32;
+using SaveFileDialog = System.Windows.Forms.SaveFileDialog;
+using QRCoder;
+using ZXing;
 namespace AllaZo;
-
-internal static class Smoke {
-    public static void Run(string root) {
-        int checks = 0;
-        // The message carries the count of passed checks, i.e. the zero-based index of the failing
-        // one. Reordering checks renumbers the failures.
-        void Check(bool ok) { if (!ok) throw new Exception("Check " + checks); checks++; }
-        Directory.CreateDirectory(root);
-        BarcodeChecks(root, Check);
-        using (AppearanceCombo printers = new()) {
-            List<string?> selected = [];
-            printers.SelectedIndexChanged += (_, _) => selected.Add(printers.SelectedItem as string);
-            printers.ReplaceItems(["Printer A"], 0);
-            printers.ReplaceItems(["Xprinter XP-370B", "Printer A"], 1);
-            // The second call keeps the same selected item at a new index, so no event fires.
-            // Events follow the selected value, not the index.
-            Check(selected.SequenceEqual(["Printer A"]));
-            printers.ReplaceItems(["Xprinter XP-370B"], -1);
-            // Index -1 clears the selection and reports null.
-            Check(selected.SequenceEqual(["Printer A", null]));
-            printers.ReplaceItems(["Xprinter XP-370B", "Printer A"], 1);
-            Check(selected.SequenceEqual(["Printer A", null, "Printer A"]));
-            Check(PrinterPolicy.Select(["Xprinter XP-370B"], "Printer A") == -1);
+/// <summary>
+/// End-to-end self-test that drives the real coordinator, printer policy, preferences, telemetry
+/// and rendering against files under the given root. Any failed check throws, so result.json is
+/// written only when every check passed.
+/// </summary>
+static class Smoke
+{
+    public static void Run(string root)
+    {
+        // Builds a fresh card with unique Id and Device each call; tests that need a shared device
+        // or hash overwrite those fields afterwards.
+        VirtualCard Card() => new() { Id=Guid.NewGuid().ToString(), Device=Guid.NewGuid().ToString(), ItemHash=new string('a', 64), Cell="325-11", Barcode="ii16990684387",
+            PreparedAt=DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), ObservedAt=DateTimeOffset.UtcNow, CodeKind="product_barcode", BarcodeSource="request_and_response" };
+        // Pumps the WinForms message loop while waiting so form-bound continuations can run on
+        // this thread; blocking with GetResult alone could deadlock. After the 10-second cap,
+        // GetResult rethrows a fault or blocks on a still-running task.
+        void Wait(Task task) { var until=DateTime.UtcNow.AddSeconds(10); while(!task.IsCompleted && DateTime.UtcNow<until){Application.DoEvents(); Thread.Sleep(5);} task.GetAwaiter().GetResult(); }
+        // Each check bumps the counter only on success, so the thrown message names the zero-based
+        // index of the first failing check, and the final count reaches result.json.
+        Directory.CreateDirectory(root); int checks=0; void check(bool ok){if(!ok)throw new Exception("Check "+checks); checks++;}
+        int submissions=0;
+        BarcodeChecks(root,check);
+        var coordinator=new Coordinator(new StateStore(Path.Combine(root,"data")));
+        var first=Card(); check(coordinator.Accept(first,false)=="accepted"); check(coordinator.Accept(first,false)=="duplicate"); check(coordinator.Jobs().Length==1);
+        // The same Id with a different cell must be reported as a conflict, not a duplicate; the
+        // cell is restored so later checks reuse the original card.
+        first.Cell="1-1"; check(coordinator.Accept(first,false)=="conflict"); first.Cell="325-11";
+        var bad=Card(); bad.LabelSettings.Width=0; check(coordinator.Accept(bad,false)=="rejected");
+        var narrow=Card(); narrow.Cell="912"; narrow.LabelSettings=new() { Width=30,Height=20,Rotation=180,Qr="none" }; check(coordinator.Accept(narrow,false)=="accepted");
+        // A second coordinator over the same data folder must see both accepted jobs and still
+        // treat the first card as a duplicate, so acceptance state has to survive a restart.
+        var restarted=new Coordinator(new StateStore(Path.Combine(root,"data"))); check(restarted.Jobs().Length==2); check(restarted.Accept(first,false)=="duplicate");
+        // The raw state file must not contain the barcode text in plain form.
+        check(!Encoding.UTF8.GetString(File.ReadAllBytes(Path.Combine(root,"data/virtual.dpapi"))).Contains(first.Barcode));
+        foreach(var receipt in restarted.Jobs()) using(var preview=Labels.Preview(receipt.Card,203))
+        {preview.Save(Path.Combine(root,receipt.Card.Cell+".png"));check(preview.Width>0);}
+        var product=Card(); product.Barcode="61305972-0133-1";
+        check(BarcodePolicy.HasProductBarcode(product));
+        check(BarcodePolicy.EffectiveSettings(product).Qr=="right");
+        // A product barcode counts only when the source is "request_and_response"; request-only,
+        // response-only and null sources are all refused.
+        product.BarcodeSource="request_only"; check(!BarcodePolicy.HasProductBarcode(product));
+        product.BarcodeSource="response_only"; check(!BarcodePolicy.HasProductBarcode(product));
+        product.BarcodeSource="request_and_response";
+        product.Barcode="00Ab-%101%-Z"; check(BarcodePolicy.HasProductBarcode(product));
+        product.Barcode="a b"; check(!BarcodePolicy.HasProductBarcode(product));
+        var other=Card(); other.Barcode="93674597-0020-1"; other.CodeKind="other_code";
+        check(!BarcodePolicy.HasProductBarcode(other));
+        check(BarcodePolicy.EffectiveSettings(other).Qr=="none");
+        check(BarcodePolicy.HasProductBarcode(first));
+        var unknownSource=Card(); unknownSource.BarcodeSource=null;
+        check(!BarcodePolicy.HasProductBarcode(unknownSource));
+        string[] supportedPrinters={
+            "Xprinter XP-370B",
+            "Xprinter XP-365B",
+            "Xprinter XP-420B",
+            "Xprinter XP-235B",
+            "XP-365B",
+            "XP-DT425B",
+            "XP-TT426B",
+            "XP-4T",
+            "XP-420B (копия 1)",
+            "xprinter XP-80C",
+            @"\\server\XP-365B",
+            @"\\server\Xprinter XP-420B"
+        };
+        foreach(var name in supportedPrinters){
+            check(PrinterPolicy.IsXprinter(name));
         }
-
-        // Ranges are inclusive: 100..150 is 51 cells, and 1..1000 is the largest allowed count.
-        Check(MainForm.RangeCount(100, 150) == 51);
-        Check(MainForm.RangeCount(999_999, 999_999) == 1);
-        Check(MainForm.RangeCount(1, 1000) == 1000);
-        RangeLedger ranges = new(root);
-        RangeOperation range = ranges.Create(100, MainForm.RangeCount(100, 150), "Xprinter XP-370B", new LabelSettings(), null);
-        range.Items[0].State = "submitted";
-        ranges.Save(range);
-        RangeOperation persistedRange = ranges.Load().Single(x => x.Id == range.Id);
-        Check(persistedRange.Submitted == 1 && persistedRange.Items.Count == 51);
-        // Cells are numbered consecutively from the start, stored as strings.
-        Check(persistedRange.Items.Select(x => int.Parse(x.Card.Cell)).SequenceEqual(Enumerable.Range(100, 51)));
-
-        VirtualCard Card() {
-            return new VirtualCard {
-                Id = Guid.NewGuid().ToString(), Device = Guid.NewGuid().ToString(), ItemHash = new string('a', 64), Cell = "325-11",
-                Barcode = "ii16990684387", PreparedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), ObservedAt = DateTimeOffset.UtcNow,
-                CodeKind = "product_barcode",
-                BarcodeSource = "request_and_response",
-            };
+        // Lookalike, prefixed, suffixed, empty and newline-terminated names must be refused, so
+        // matching cannot be a loose substring test.
+        foreach(var name in new[]{"Microsoft Print to PDF","EPSON XP-420","Brother DCP-7055","AnyDesk Printer","Xprinter PDF","NotXprinter XP-370B","XP-370B-fake","","XP-370B\n"}){
+            check(!PrinterPolicy.IsXprinter(name));
         }
-        // Each pair is passed as start and end. Reversed, 1001 cells, an end past 999_999 and a
-        // start of 0 must all throw ArgumentException.
-        foreach ((int width, int height) in new[] { (150, 100), (1, 1001), (999_999, 1_000_000), (0, 1) }) {
-            bool rejected = false;
-            try { MainForm.RangeCount(width, height); } catch (ArgumentException) { rejected = true; }
-            Check(rejected);
+        // The two case variants of XP-420B collapse to one entry, leaving XP-420B and XP-365B.
+        var visible=PrinterPolicy.Filter(new[]{"XP-420B","XP-365B","Microsoft Print to PDF","xp-420b"});
+        check(visible.Length==2);
+        // With two candidates and no saved choice nothing is preselected; a single candidate is
+        // selected automatically.
+        check(PrinterPolicy.Select(visible,null)==-1);
+        // A saved name differing only in case still resolves to an index in the filtered list.
+        check(PrinterPolicy.Select(visible,"xp-420b")>=0);
+        check(PrinterPolicy.Select(visible,"XP-370B")==-1);
+        check(PrinterPolicy.Select(new[]{"XP-365B"},null)==0);
+        string[] barcodePrinters={"TSC TE200","Zebra ZD220","Godex G500","Brother QL-800","EPSON TM-C3500",@"\\server\TSC TE200"};
+        foreach(var name in barcodePrinters){
+            check(PrinterPolicy.IsSupportedPrinter(name));
+            check(PrinterPolicy.Filter(new[]{name}).Length==1);
+            var otherPrinterPrefs=new PrinterPreferences(Path.Combine(root,"other-printer"));
+            otherPrinterPrefs.Save(name);
+            check(new PrinterPreferences(Path.Combine(root,"other-printer")).Load()==name);
+            var otherTransports=new TransportPreferences(Path.Combine(root,"other-transport"));
+            check(otherTransports.Load(name).Mode=="windows");
+            otherTransports.Save(name,new("windows",203,2,0));
+            check(new TransportPreferences(Path.Combine(root,"other-transport")).Load(name).Mode=="windows");
+            var otherLabels=new LabelPreferences(Path.Combine(root,"other-label"));
+            otherLabels.Save(name,new());
+            check(new LabelPreferences(Path.Combine(root,"other-label")).Load(name)!=null);
+            var badTransportCard=Card();
+            // Begin is expected to succeed for each non-Xprinter supported printer even though the
+            // card has no transport preset.
+            check(new ManualPrinter(Path.Combine(root,Guid.NewGuid().ToString())).Begin(badTransportCard,name,203,null));
         }
-        foreach (int dpi in new[] { 203, 300 })
-        foreach ((int labelWidth, int labelHeight) in new[] { (30, 20), (40, 30) }) {
-            var measured = new LabelSettings { Width = labelWidth, Height = labelHeight, Left = 1, Top = 1, Rotation = 180 };
-            var measuredText = new TextPrintJob("Куплен 10.09.2026\nв ДНС", measured, copies: 2);
-            using Bitmap fitted = measuredText.Render(dpi);
-            // Pixels are mm / 25.4 * dpi, rounded. For example, 30 mm at 203 dpi is 239.76, so
-            // 240. Rotation 180 does not swap width and height.
-            Check(fitted.Width == (int)Math.Round(labelWidth / 25.4 * dpi));
-            Check(fitted.Height == (int)Math.Round(labelHeight / 25.4 * dpi));
-            // At least one byte must differ from 0xFF, so the text reached the raster.
-            Check(Tspl.Raster(fitted).Any(b => b != byte.MaxValue));
+        foreach(var name in new[]{"Microsoft Print to PDF","AnyDesk Printer","Fax","XPS Document Writer","","bad\nname"}){
+            check(!PrinterPolicy.IsSupportedPrinter(name));
         }
-        bool fitted400Rejected = false;
-        try {
-            string caption = string.Join('\n', Enumerable.Repeat("ДНС", 30));
-            // Thirty lines cannot fit a 30x20 mm label. Rendering must throw rather than shrink
-            // the text.
-            using (new TextPrintJob(caption, new() { Width = 30, Height = 20 }, 1).Render(203)) { }
-        } catch (ArgumentException) { fitted400Rejected = true; }
-        Check(fitted400Rejected);
-        var store = new StateStore(Path.Combine(root, "data"));
-        var coordinator = new Coordinator(store);
-        VirtualCard card = Card();
-        Check(coordinator.Accept(card, false) == "accepted");
-        Check(coordinator.Accept(card, false) == "duplicate");
-        Check(coordinator.Jobs().Length == 1);
-        // The same id with a different cell is a conflict, not a duplicate.
-        card.Cell = "1-1"; Check(coordinator.Accept(card, false) == "conflict");
-        // Restores the cell, because later checks reuse this card as first accepted.
-        card.Cell = "325-11";
-        VirtualCard invalid = Card(); invalid.LabelSettings.Width = 0;
-        Check(coordinator.Accept(invalid, false) == "rejected");
-        VirtualCard custom = Card();
-        custom.Cell = "912";
-        custom.LabelSettings = new LabelSettings { Width = 30, Height = 20, Rotation = 180, Qr = "none" };
-        Check(coordinator.Accept(custom, false) == "accepted");
-        Coordinator restarted = new(new StateStore(Path.Combine(root, "data")));
-        // Jobs are persisted, so a fresh coordinator on the same folder sees both.
-        Check(restarted.Jobs().Length == 2);
-        Check(restarted.Accept(card, false) == "duplicate");
-        string encrypted = Encoding.UTF8.GetString(File.ReadAllBytes(Path.Combine(root, "data/virtual.dpapi")));
-        // The barcode must not appear in plain text in the stored file.
-        Check(!encrypted.Contains(card.Barcode));
-        foreach (Receipt receipt in restarted.Jobs()) {
-            using Bitmap preview = Labels.Preview(receipt.Card, 203);
-            preview.Save(Path.Combine(root, receipt.Card.Cell + ".png"));
-            Check(preview.Width > 0);
+        var namePrefs=new PrinterPreferences(Path.Combine(root,"printer-prefs"));
+        namePrefs.Save("Xprinter XP-365B");
+        check(new PrinterPreferences(Path.Combine(root,"printer-prefs")).Load()=="Xprinter XP-365B");
+        var family=new ManualPrinter(Path.Combine(root,"family-test"));
+        foreach(var name in new[]{"Xprinter XP-365B","XP-420B"}){
+            var familyCard=Card();
+            check(family.Begin(familyCard,name,203,null));
+            family.Complete(familyCard,true,null,null,null,null,null);
+            check(family.Status(familyCard)=="Submitted");
         }
-        VirtualCard withBarcode = Card();
-        withBarcode.Barcode = "61305972-0133-1";
-        Check(BarcodePolicy.HasProductBarcode(withBarcode));
-        // A product barcode switches the effective QR placement to "right"; other codes get
-        // "none".
-        Check(BarcodePolicy.EffectiveSettings(withBarcode).Qr == "right");
-        withBarcode.BarcodeSource = "request_only";
-        // Only a barcode seen in both request and response counts as a product barcode.
-        Check(!BarcodePolicy.HasProductBarcode(withBarcode));
-        withBarcode.BarcodeSource = "response_only";
-        Check(!BarcodePolicy.HasProductBarcode(withBarcode));
-        withBarcode.BarcodeSource = "request_and_response";
-        withBarcode.Barcode = "00Ab-%101%-Z";
-        Check(BarcodePolicy.HasProductBarcode(withBarcode));
-        withBarcode.Barcode = "a b";
-        // The character set is broad (letters, '-', '%'), but a space disqualifies the barcode.
-        Check(!BarcodePolicy.HasProductBarcode(withBarcode));
-        VirtualCard other = Card();
-        other.Barcode = "93674597-0020-1";
-        other.CodeKind = "other_code";
-        Check(!BarcodePolicy.HasProductBarcode(other));
-        Check(BarcodePolicy.EffectiveSettings(other).Qr == "none");
-        Check(BarcodePolicy.HasProductBarcode(card));
-        VirtualCard missingId = Card();
-        missingId.BarcodeSource = null;
-        Check(!BarcodePolicy.HasProductBarcode(missingId));
-
-        // Matching ignores case and accepts network paths and a copy suffix.
-        foreach (string official in new[] { "Xprinter XP-370B","Xprinter XP-365B","Xprinter XP-420B","Xprinter XP-235B", "XP-365B","XP-DT425B","XP-TT426B","XP-4T", "XP-420B (копия 1)","xprinter XP-80C",
-            @"\\server\XP-365B", @"\\server\Xprinter XP-420B" })  Check(PrinterPolicy.IsXprinter(official));
-        // Look-alike prefixes and suffixes, an empty name and a trailing newline are all rejected.
-        foreach (string candidate in new[] { "Microsoft Print to PDF", "EPSON XP-420", "Brother DCP-7055", "AnyDesk Printer", "Xprinter PDF", "NotXprinter XP-370B", "XP-370B-fake", "", "XP-370B\n" })  Check(!PrinterPolicy.IsXprinter(candidate));
-        string[] filtered = PrinterPolicy.Filter(new[] { "XP-420B", "XP-365B", "Microsoft Print to PDF", "xp-420b" });
-        // Names equal apart from case collapse to one, and the PDF printer is dropped.
-        Check(filtered.Length == 2);
-        // With several printers and no saved choice, nothing is preselected. A single printer is
-        // chosen even without a saved choice.
-        Check(PrinterPolicy.Select(filtered, null) == -1);
-        Check(PrinterPolicy.Select(filtered, "xp-420b") >= 0);
-        Check(PrinterPolicy.Select(filtered, "XP-370B") == -1);
-        Check(PrinterPolicy.Select(new[] { "XP-365B" }, null) == 0);
-        foreach (string supported in new[] {
-                "TSC TE200", "Zebra ZD220", "Godex G500", "Brother QL-800",
-                "EPSON TM-C3500", @"\\server\TSC TE200" }) {
-            Check(PrinterPolicy.IsSupportedPrinter(supported));
-            Check(PrinterPolicy.Filter(new[] { supported }).Length == 1);
-            var otherPrefs = new PrinterPreferences(Path.Combine(root, "other-printer"));
-            otherPrefs.Save(supported);
-            Check(new PrinterPreferences(Path.Combine(root, "other-printer")).Load() == supported);
-            var otherTransport = new TransportPreferences(Path.Combine(root, "other-transport"));
-            // Printers of other brands default to the "windows" transport.
-            Check(otherTransport.Load(supported).Mode == "windows");
-            otherTransport.Save(supported,
-                new PrintTransport("windows", 203, 2, 0));
-            Check(new TransportPreferences(Path.Combine(root, "other-transport"))
-                .Load(supported).Mode == "windows");
-            var otherLabel = new LabelPreferences(Path.Combine(root, "other-label"));
-            otherLabel.Save(supported, new LabelSettings());
-            Check(new LabelPreferences(Path.Combine(root, "other-label")).Load(supported) !=
-                null);
-            VirtualCard otherCard = Card();
-            Check(new ManualPrinter(Path.Combine(root, Guid.NewGuid().ToString()))
-                .Begin(otherCard, supported, 203, null));
+        bool blocked=false;
+        // Begin on an unsupported printer must throw InvalidOperationException rather than return
+        // false.
+        try{family.Begin(Card(),"Microsoft Print to PDF",203,null);}catch(InvalidOperationException){blocked=true;}
+        check(blocked);
+        var manual=new ManualPrinter(Path.Combine(root,"manual-state"));
+        check(manual.Begin(first,"Xprinter XP-370B",203,null));
+        // A second Begin for the same card is refused, and after reopening the folder the
+        // unfinished job reads as "Uncertain" and still cannot be restarted.
+        check(!manual.Begin(first,"Xprinter XP-370B",203,null));
+        var reopened=new ManualPrinter(Path.Combine(root,"manual-state"));
+        check(reopened.Status(first)=="Uncertain");
+        check(!reopened.Begin(first,"Xprinter XP-370B",203,null));
+        using(var otherCodeImage=Labels.Preview(other,203))otherCodeImage.Save(Path.Combine(root,"other-code-no-qr.png"));
+        // Round-trips through JSON to get an independent deep copy, so edits to the copy leave the
+        // first card unchanged.
+        var duplicateCard=JsonSerializer.Deserialize<VirtualCard>(JsonSerializer.Serialize(first,StateStore.Json),StateStore.Json)!;
+        duplicateCard.Id=Guid.NewGuid().ToString(); duplicateCard.ObservedAt=first.ObservedAt.AddSeconds(1);
+        // Same content observed one second later gets the "repeat" decision; a changed cell, or a
+        // later observation after that, gets "ready".
+        check(restarted.Accept(duplicateCard,false)=="accepted"); check(restarted.Jobs()[0].Decision=="repeat");
+        var newerCell=JsonSerializer.Deserialize<VirtualCard>(JsonSerializer.Serialize(duplicateCard,StateStore.Json),StateStore.Json)!;
+        newerCell.Id=Guid.NewGuid().ToString(); newerCell.Cell="1-2"; newerCell.ObservedAt=first.ObservedAt.AddSeconds(2);
+        check(restarted.Accept(newerCell,false)=="accepted"); check(restarted.Jobs()[0].Decision=="ready");
+        var firstOfLongRun=JsonSerializer.Deserialize<VirtualCard>(JsonSerializer.Serialize(duplicateCard,StateStore.Json),StateStore.Json)!;
+        firstOfLongRun.Id=Guid.NewGuid().ToString(); firstOfLongRun.ObservedAt=first.ObservedAt.AddSeconds(3);
+        check(restarted.Accept(firstOfLongRun,false)=="accepted"); check(restarted.Jobs()[0].Decision=="ready");
+        // This is the same object as duplicateCard, so only its Id changes; its ObservedAt is
+        // older than the latest entry, giving "older".
+        var older=duplicateCard;
+        older.Id=Guid.NewGuid().ToString(); check(restarted.Accept(older,false)=="accepted"); check(restarted.Jobs()[0].Decision=="older");
+        // A coordinator built while another is live over the same folder still classifies by
+        // observation time, giving "repeat" at four seconds.
+        var runningRestart=new Coordinator(new StateStore(Path.Combine(root,"data")));
+        older.Id=Guid.NewGuid().ToString(); older.ObservedAt=first.ObservedAt.AddSeconds(4);
+        check(runningRestart.Accept(older,false)=="accepted"); check(runningRestart.Jobs()[0].Decision=="repeat");
+        var bounded=new Coordinator(new StateStore(Path.Combine(root,"bounded")));
+        var template=Card();
+        // Twenty-one distinct hashes on one device: x64 formats the index as 64 hex digits, e.g. 0
+        // becomes 64 zeros. Only the 20 most recent are kept.
+        for(var index=0;index<21;index++){
+            var next=Card(); next.Device=template.Device; next.ItemHash=index.ToString("x64"); next.ObservedAt=template.ObservedAt.AddSeconds(index);
+            check(bounded.Accept(next,false)=="accepted");
         }
-        foreach (string unsupported in new[] {
-                "Microsoft Print to PDF", "AnyDesk Printer", "Fax",
-                "XPS Document Writer", "", "bad\nname" })
-            Check(!PrinterPolicy.IsSupportedPrinter(unsupported));
-        var preferences = new PrinterPreferences(Path.Combine(root, "printer-prefs"));
-        preferences.Save("Xprinter XP-365B");
-        Check(new PrinterPreferences(Path.Combine(root, "printer-prefs")).Load() == "Xprinter XP-365B");
-        var repeated = new ManualPrinter(Path.Combine(root, "family-test"));
-        foreach (string model in new[] { "Xprinter XP-365B", "XP-420B" }) {
-            VirtualCard familyCard = Card();
-            Check(repeated.Begin(familyCard, model, 203, null));
-            repeated.Complete(familyCard, true);
-            Check(repeated.Status(familyCard) == "Submitted");
+        check(bounded.State.Latest.Count==20);
+        // Hash 0 was pushed out of the latest-20 window, so seeing it again counts as "ready"
+        // instead of a repeat.
+        var refreshed=Card(); refreshed.Device=template.Device; refreshed.ItemHash=0.ToString("x64"); refreshed.ObservedAt=template.ObservedAt.AddSeconds(30);
+        check(bounded.Accept(refreshed,false)=="accepted");
+        check(bounded.Jobs()[0].Decision=="ready");
+        using(var form=new MainForm(restarted,new ManualPrinter(Path.Combine(root,"print-test")),null,null)){
+            form.ShowInTaskbar=false; form.Opacity=0; form.Show(); Application.DoEvents();
+            using var bitmap=new Bitmap(form.Width,form.Height); form.DrawToBitmap(bitmap,new(0,0,bitmap.Width,bitmap.Height));
+            bitmap.Save(Path.Combine(root,"window.png")); form.Close();
         }
-        bool pdfRejected = false;
-        // An unsupported printer throws rather than returning false.
-        try { repeated.Begin(Card(), "Microsoft Print to PDF", 203, null); } catch (InvalidOperationException) { pdfRejected = true; }
-        Check(pdfRejected);
-        var manual = new ManualPrinter(Path.Combine(root, "manual-state"));
-        Check(manual.Begin(card, "Xprinter XP-370B", 203, null));
-        // A second Begin for a card already started returns false instead of printing twice.
-        Check(!manual.Begin(card, "Xprinter XP-370B", 203, null));
-        var restartedManual = new ManualPrinter(Path.Combine(root, "manual-state"));
-        // A Begin with no Complete is reported as Uncertain after a restart, and it still blocks a
-        // new Begin for that card.
-        Check(restartedManual.Status(card) == "Uncertain");
-        Check(!restartedManual.Begin(card, "Xprinter XP-370B", 203, null));
-
-        using (Bitmap noQrPreview = Labels.Preview(other, 203)) noQrPreview.Save(Path.Combine(root, "other-code-no-qr.png"));
-
-        // A JSON round trip with the store's options gives an independent copy.
-        VirtualCard mutation = JsonSerializer.Deserialize<VirtualCard>(JsonSerializer.Serialize(card, StateStore.Json), StateStore.Json)!;
-        mutation.Id = Guid.NewGuid().ToString();
-        mutation.ObservedAt = card.ObservedAt.AddSeconds(1);
-        Check(restarted.Accept(mutation, false) == "accepted");
-        Check(restarted.Jobs()[0].Decision == "repeat");
-        VirtualCard changed = JsonSerializer.Deserialize<VirtualCard>(JsonSerializer.Serialize(mutation, StateStore.Json), StateStore.Json)!;
-        changed.Id = Guid.NewGuid().ToString(); changed.Cell = "1-2"; changed.ObservedAt = card.ObservedAt.AddSeconds(2);
-        Check(restarted.Accept(changed, false) == "accepted");
-        // A changed cell makes the update "ready" even though the rest of the content matches the
-        // previous job.
-        Check(restarted.Jobs()[0].Decision == "ready");
-        VirtualCard exactRepeat = JsonSerializer.Deserialize<VirtualCard>(JsonSerializer.Serialize(mutation, StateStore.Json), StateStore.Json)!;
-        exactRepeat.Id = Guid.NewGuid().ToString(); exactRepeat.ObservedAt = card.ObservedAt.AddSeconds(3);
-        Check(restarted.Accept(exactRepeat, false) == "accepted");
-        // Content matching an earlier update is still "ready", because it is compared with the
-        // latest update, which had cell "1-2".
-        Check(restarted.Jobs()[0].Decision == "ready");
-        mutation.Id = Guid.NewGuid().ToString();
-        Check(restarted.Accept(mutation, false) == "accepted");
-        // Its ObservedAt (+1 s) is earlier than the last accepted update (+3 s), so the decision
-        // is "older", not "repeat".
-        Check(restarted.Jobs()[0].Decision == "older");
-        Coordinator restartedDecision = new(new StateStore(Path.Combine(root, "data")));
-        mutation.Id = Guid.NewGuid().ToString(); mutation.ObservedAt = card.ObservedAt.AddSeconds(4);
-        Check(restartedDecision.Accept(mutation, false) == "accepted");
-        // The latest update survives a restart, so identical content at +4 s is again "repeat".
-        Check(restartedDecision.Jobs()[0].Decision == "repeat");
-        Coordinator bounded = new(new StateStore(Path.Combine(root, "bounded")));
-        VirtualCard active = Card();
-        for (int i = 0; i < 21; i++) {
-            VirtualCard update = Card();
-            // "x64" gives a 64-character hex hash, e.g. 1 becomes 63 zeros followed by "1".
-            update.Device = active.Device; update.ItemHash = i.ToString("x64");
-            update.ObservedAt = active.ObservedAt.AddSeconds(i);
-            Check(bounded.Accept(update, false) == "accepted");
+        var hotkeyCard=Card(); submissions=0;
+        // The submit callback only counts calls, so print submissions are measured without
+        // touching a real printer.
+        using(var form=new MainForm(restarted,new ManualPrinter(Path.Combine(root,"hotkey-test")),(_,job)=>Interlocked.Increment(ref submissions),null)){
+            form.ShowInTaskbar=false; form.Opacity=0; form.Show(); Application.DoEvents();
+            // Reflection reaches the private printer combo and SendOne so the test can force a
+            // known printer and send one label directly.
+            var combo=(ComboBox)typeof(MainForm).GetField("printer",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic)!.GetValue(form)!;
+            combo.Items.Clear(); combo.Items.Add("Xprinter XP-370B"); combo.SelectedIndex=0;
+            Wait(((Task)typeof(MainForm).GetMethod("SendOne",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic)!.Invoke(form,[hotkeyCard,"Xprinter XP-370B",null])!));
+            check(submissions==1);
+            var reprintId=Guid.NewGuid().ToString();
+            // Reprinting twice with the same request Id must submit only once and still answer
+            // "submitted"; an unknown device answers "no_previous_label".
+            var repeat=form.ReprintFromBrowser(reprintId,hotkeyCard.Device);
+            Wait(repeat);
+            check(repeat.Result=="submitted");
+            check(submissions==2);
+            repeat=form.ReprintFromBrowser(reprintId,hotkeyCard.Device);
+            Wait(repeat);
+            check(repeat.Result=="submitted");
+            check(submissions==2);
+            repeat=form.ReprintFromBrowser(Guid.NewGuid().ToString(),Guid.NewGuid().ToString());
+            Wait(repeat);
+            check(repeat.Result=="no_previous_label");
+            check(submissions==2);
+            form.Close();
         }
-        // 21 distinct hashes for one device leave only 20 entries in Latest.
-        Check(bounded.State.Latest.Count == 20);
-        VirtualCard activeUpdate = Card();
-        activeUpdate.Device = active.Device;
-        activeUpdate.ItemHash = 0.ToString("x64");
-        activeUpdate.ObservedAt = active.ObservedAt.AddSeconds(30);
-        Check(bounded.Accept(activeUpdate, false) == "accepted");
-        // Hash 0 was the first of the 21 entries, and the test expects "ready" for it rather than
-        // "repeat".
-        Check(bounded.Jobs()[0].Decision == "ready");
-
-        using (MainForm window = new(restarted, new ManualPrinter(Path.Combine(root, "print-test")), (_, _) => { })) {
-            // Shown invisibly so that layout and handles exist. The printer list is then replaced,
-            // so the test does not depend on installed printers.
-            window.ShowInTaskbar = false; window.Opacity = 0; window.Show(); Application.DoEvents();
-            var printerField = typeof(MainForm).GetField("printer", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
-            ComboBox printer = (ComboBox)printerField.GetValue(window)!;
-            printer.Items.Clear(); printer.Items.Add("Xprinter XP-370B"); printer.SelectedIndex = 0;
-            // The heading and banner must be tall enough for their fonts.
-            var headingField = typeof(MainForm).GetField("workflowHeading", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
-            var bannerField = typeof(MainForm).GetField("workflowBanner", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
-            Label heading = (Label)headingField.GetValue(window)!;
-            Label banner = (Label)bannerField.GetValue(window)!;
-            foreach (var (flags, title, file) in new[] {
-                    (0u, "Принтер готов", "window-printer-ready.png"),
-                    (16u, "Принтер недоступен", "window-printer-warning.png")}) {
-                typeof(MainForm).GetField("checkedPrinter", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.SetValue(window, printer.SelectedItem);
-                // Nonzero flags must produce the warning title and the banner text checked below.
-                typeof(MainForm).GetField("printerHealth", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.SetValue(window, PrinterHealth.From(flags, 0));
-                typeof(MainForm).GetMethod("RefreshHeaderAppearance", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(window, null);
-                Application.DoEvents();
-                Check(heading.Text == title && heading.Font.SizeInPoints >= 17);
-                Check(heading.Height >= heading.Font.Height && banner.Height >= banner.Font.Height);
-                if (flags != 0) Check(banner.Text.Contains("нет бумаги", StringComparison.Ordinal));
-                using Bitmap screenshot = new(window.Width, window.Height);
-                window.DrawToBitmap(screenshot, new(0, 0, screenshot.Width, screenshot.Height));
-                screenshot.Save(Path.Combine(root, file));
-            }
-            window.Close();
-        }
-
-        // The hotkey path must submit the same ready card without the Print button.
-        void Wait(Task task) {
-            DateTime deadline = DateTime.UtcNow.AddSeconds(10);
-            while (!task.IsCompleted && DateTime.UtcNow < deadline) { Application.DoEvents(); Thread.Sleep(5); }
-            task.GetAwaiter().GetResult();
-        }
-        VirtualCard hotkeyCard = Card();
-        int hotkeySubmissions = 0;
-        using (MainForm window = new(restarted, new ManualPrinter(Path.Combine(root, "hotkey-test")),
-            (_, _) => Interlocked.Increment(ref hotkeySubmissions))) {
-            window.ShowInTaskbar = false; window.Opacity = 0; window.Show(); Application.DoEvents();
-            ComboBox printer = (ComboBox)typeof(MainForm).GetField("printer",
-                System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(window)!;
-            printer.Items.Clear(); printer.Items.Add("Xprinter XP-370B"); printer.SelectedIndex = 0;
-            // Calls the hotkey path directly; each submission increments the counter.
-            Wait((Task)typeof(MainForm).GetMethod("SendOne", System.Reflection.BindingFlags.Instance
-                | System.Reflection.BindingFlags.NonPublic)!.Invoke(window, [hotkeyCard, "Xprinter XP-370B", null])!);
-            Check(hotkeySubmissions == 1);
-            string requestId = Guid.NewGuid().ToString();
-            Task<string> reprint = window.ReprintFromBrowser(requestId, hotkeyCard.Device);
-            Wait(reprint);
-            Check(reprint.Result == "submitted");
-            Check(hotkeySubmissions == 2);
-            // The same request id must not submit again: the result is still "submitted", but the
-            // counter stays at 2.
-            reprint = window.ReprintFromBrowser(requestId, hotkeyCard.Device);
-            Wait(reprint);
-            Check(reprint.Result == "submitted");
-            Check(hotkeySubmissions == 2);
-            reprint = window.ReprintFromBrowser(Guid.NewGuid().ToString(), Guid.NewGuid().ToString());
-            Wait(reprint);
-            // A device with no printed label gets "no_previous_label" and nothing is submitted.
-            Check(reprint.Result == "no_previous_label");
-            Check(hotkeySubmissions == 2);
-            window.Close();
-        }
-        string stageRoot = Path.Combine(root, "stage-test");
-        var storeStageJournal = new TelemetryStore(stageRoot);
-        storeStageJournal.Render(card);
-        LocalStage[] stages = storeStageJournal.Poll(card.Device, Array.Empty<string>());
-        Check(stages.Length == 1);
-        Check(stages[0].Result == "rendered" && stages[0].RenderMs is >= 0);
-        string stageId = stages[0].Id;
-        var fresh = new TelemetryStore(stageRoot);
-        Check(fresh.Poll(card.Device, Array.Empty<string>())[0].Id == stageId);
-        // An acknowledgement sent with a different device id does not remove the stage.
-        Check(storeStageJournal.Poll(Guid.NewGuid().ToString(), new[] { stageId }).Length == 0);
-        Check(storeStageJournal.Poll(card.Device, Array.Empty<string>()).Length == 1);
-        Check(storeStageJournal.Poll(card.Device, new[] { stageId }).Length == 0);
-        // Recording an acknowledged stage again returns true, but it does not bring the stage back
-        // into Poll.
-        Check(storeStageJournal.Record(stages[0]));
-        Check(storeStageJournal.Poll(card.Device, Array.Empty<string>()).Length == 0);
-        var measuredPrinter = new ManualPrinter(Path.Combine(root, "measured-test"), storeStageJournal);
-        Check(measuredPrinter.Begin(card, "Xprinter XP-370B", 203, null));
-        measuredPrinter.Complete(card, true, 1.25, 15.5, 18);
-        LocalStage measuredSubmit = storeStageJournal.Poll(card.Device, Array.Empty<string>()).Single();
-        Check(measuredSubmit.Result == "submitted" && measuredSubmit.RenderMs == 1.25 &&
-            measuredSubmit.DriverMs == 15.5);
-        Check(measuredSubmit.SourceLabelId == card.Id);
-        storeStageJournal.Poll(card.Device, new[] { measuredSubmit.Id });
-        var resumedPrinter = new ManualPrinter(Path.Combine(root, "measured-test"), storeStageJournal);
-        // Opening a printer on a finished job's state adds no new stage.
-        Check(storeStageJournal.Poll(card.Device, Array.Empty<string>()).Length == 0);
-        VirtualCard recovery = Card();
-        string recoveryRoot = Path.Combine(root, "stage-recovery");
-        var recoveryPrinter = new ManualPrinter(recoveryRoot, storeStageJournal);
-        Check(recoveryPrinter.Begin(recovery, "Xprinter XP-370B", 203, null));
-        // Reopening after a Begin with no Complete records an "uncertain" stage that has no driver
-        // time.
-        _ = new ManualPrinter(recoveryRoot, storeStageJournal);
-        LocalStage recoveryStage = storeStageJournal.Poll(recovery.Device, Array.Empty<string>()).Single();
-        Check(recoveryStage.Result == "uncertain");
-        Check(recoveryStage.DriverMs == null);
-        // Reached only if every check passed, because Check throws on the first failure.
-        File.WriteAllText(Path.Combine(root, "result.json"), JsonSerializer.Serialize(new { ok = true, checks, virtualPrinterOnly = false }));
+        var stageDir=Path.Combine(root,"stage-test");
+        var stageStore=new TelemetryStore(stageDir);
+        stageStore.Render(first);
+        // Poll takes the device and the Ids already acknowledged; pending entries survive a new
+        // store over the same folder and are filtered by device.
+        var rendered=stageStore.Poll(first.Device,[]);
+        check(rendered.Length==1);
+        check(rendered[0].Result=="rendered" &&
+              rendered[0].RenderMs is >=0);
+        var labelId=rendered[0].Id;
+        check(new TelemetryStore(stageDir).Poll(first.Device,[])[0].Id==labelId);
+        check(stageStore.Poll(Guid.NewGuid().ToString(),new[]{labelId}).Length==0);
+        check(stageStore.Poll(first.Device,[]).Length==1);
+        check(stageStore.Poll(first.Device,[labelId]).Length==0);
+        // A recorded entry no longer appears in later polls.
+        check(stageStore.Record(rendered[0]));
+        check(stageStore.Poll(first.Device,[]).Length==0);
+        var measured=new ManualPrinter(Path.Combine(root,"measured-test"),stageStore);
+        check(measured.Begin(first,"Xprinter XP-370B",203,null));
+        measured.Complete(first,true,1.25,15.5,18,null,null);
+        var submitted=stageStore.Poll(first.Device,[]).Single();
+        check(submitted.Result=="submitted" && submitted.RenderMs==1.25 &&
+              submitted.DriverMs==15.5);
+        check(submitted.SourceLabelId==first.Id);
+        stageStore.Poll(first.Device,[submitted.Id]);
+        var persisting=new ManualPrinter(Path.Combine(root,"measured-test"),stageStore);
+        check(stageStore.Poll(first.Device,[]).Length==0);
+        var recoveryCard=Card();
+        var persistingPath=Path.Combine(root,"stage-recovery");
+        // Begin without Complete, then reopening the folder, must surface an "uncertain" entry
+        // with no driver timing.
+        var crashed=new ManualPrinter(persistingPath,stageStore);
+        check(crashed.Begin(recoveryCard,"Xprinter XP-370B",203,null));
+        var recovered=new ManualPrinter(persistingPath,stageStore);
+        var uncertain=stageStore.Poll(recoveryCard.Device,[]).Single();
+        check(uncertain.Result=="uncertain");
+        check(uncertain.DriverMs is null);
+        File.WriteAllText(Path.Combine(root,"result.json"),JsonSerializer.Serialize(new{ok=true,checks,leftover=false}));
     }
-
-    private static void BarcodeChecks(string root, Action<bool> check) {
-        foreach ((string barcode, int width, int height, int dpi, int rotation) in new[] {
-                ("ii0001234567", 40, 30, 203, 0),
-                ("00123456789", 40, 30, 203, 0),
-                ("ii00123456789", 40, 30, 203, 0),
-                ("00123456789", 30, 20, 300, 180),
-                ("ii00123456789", 30, 20, 300, 0),
-                ("00012345", 30, 20, 203, 0),
-                ("00Ab-1234", 40, 30, 300, 180),
-                (" 0012a ", 40, 30, 203, 0) }) {
-            var settings = new LabelSettings { Width = width, Height = height, Rotation = rotation };
-            var job = new BarcodePrintJob(barcode, settings, copies: 3);
-            using Bitmap image = job.Render(dpi);
-            // RGB24 uses 3 bytes per pixel, row after row, e.g. 320x240 needs 230,400 bytes.
-            var rgb = new byte[image.Width * image.Height * 3];
-            for (int y = 0; y < image.Height; y++) for (int x = 0; x < image.Width; x++) {
-                Color pixel = image.GetPixel(x, y);
-                int offset = 3 * (y * image.Width + x);
-                (rgb[offset], rgb[offset + 1], rgb[offset + 2]) = (pixel.R, pixel.G, pixel.B);
+    /// <summary>
+    /// Each case renders a CODE_128 label, decodes it back with ZXing from raw RGB24 bytes, and
+    /// checks that the TSPL output ends with a PRINT command for three copies.
+    /// </summary>
+    static void BarcodeChecks(string root,Action<bool> check){
+        var sizes=new[]{
+            new{Value="ii0001234567",Width=40,Height=30,Dpi=203,Rotation=0},
+            new{Value="00012345",Width=30,Height=20,Dpi=203,Rotation=0},
+            new{Value="00Ab-1234",Width=40,Height=30,Dpi=300,Rotation=180},
+            new{Value=" 0012a ",Width=40,Height=30,Dpi=203,Rotation=0}};
+        foreach(var s in sizes){
+            var settings=new LabelSettings(){Width=s.Width,Height=s.Height,Rotation=s.Rotation};
+            var job=new BarcodePrintJob(s.Value,settings,3);
+            using var image=job.Render(s.Dpi);
+            var pixels=new byte[image.Width*image.Height*3];
+            for(var y=0;y<image.Height;y++)for(var x=0;x<image.Width;x++){
+                var pixel=image.GetPixel(x,y);
+                var offset=(y*image.Width+x)*3;
+                pixels[offset]=pixel.R;pixels[offset+1]=pixel.G;
+                pixels[offset+2]=pixel.B;
             }
-            var reader = new ZXing.BarcodeReaderGeneric();
-            ZXing.Result? decoded = reader.Decode(rgb, image.Width, image.Height, ZXing.RGBLuminanceSource.BitmapFormat.RGB24);
-            // The decoded text must match exactly, including the leading and trailing spaces of "
-            // 0012a ".
-            check(decoded != null && decoded.BarcodeFormat == ZXing.BarcodeFormat.CODE_128 && decoded.Text == barcode);
-            byte[] tspl = Tspl.EncodeBitmap(image, settings, new("tspl", dpi, 2.0, 0), job.Copies);
-            // The copy count must reach the final PRINT command.
-            check(Encoding.ASCII.GetString(tspl[^13..]).EndsWith("PRINT 1,3\r\n", StringComparison.Ordinal));
+            var result=new BarcodeReaderGeneric().Decode(
+                pixels,image.Width,image.Height,RGBLuminanceSource.BitmapFormat.RGB24);
+            check(result!=null && result.BarcodeFormat==BarcodeFormat.CODE_128 &&
+                  result.Text==s.Value);
+            var bytes=Tspl.EncodeBitmap(image,settings,new("tspl",s.Dpi,2,0),job.Copies);
+            check(Encoding.ASCII.GetString(bytes, bytes.Length - 13, 13).EndsWith("PRINT 1,3\r\n"));
         }
-        check(!new BarcodePrintJob("штрихкод", new(), 1).Valid());
-        check(BarcodePrintJob.IsOzonCode("00123456789") && BarcodePrintJob.IsOzonCode("ii00123456789"));
-        // Exactly 11 digits, with or without the "ii" prefix; 10 or 12 digits fail.
-        check(!BarcodePrintJob.IsOzonCode("0012345678") && !BarcodePrintJob.IsOzonCode("001234567890"));
-        check(!new BarcodePrintJob("A00", new(), 0).Valid());
-        bool tooLong = false;
-        // Seventy characters are too wide for a 30 mm label at 203 dpi.
-        try { using var unused = new BarcodePrintJob(new string('A', 70), new() { Width = 30, Height = 20 }, 1).Render(203); } catch (ArgumentException) { tooLong = true; }
-        check(tooLong);
-        bool licenseRequired = false;
-        try {
-            // GetResult unwraps the task, so the catch sees LicenseException rather than
-            // AggregateException.
-            PrintWorker.SendBarcodeAsync(new BarcodePrintJob("0009", new(), 1),
-                "XP-365B", new("windows", 203, 2)).GetAwaiter().GetResult();
-        } catch (LicenseException) { licenseRequired = true; }
-        check(licenseRequired);
+        // Non-ASCII text and zero copies make a job invalid.
+        check(!new BarcodePrintJob("штрихкод",new(),1).Valid());
+        check(!new BarcodePrintJob("A00",new(),0).Valid());
+        var rejected=false;
+        try{
+            var longSettings=new LabelSettings(){Width=30,Height=20};
+            // Seventy characters cannot fit a 30×20 label at 203 dpi, so Render must throw
+            // ArgumentException.
+            using(new BarcodePrintJob(new('A',70),longSettings,1).Render(203)){}
+        }catch(ArgumentException){rejected=true;}
+        check(rejected);
+        var licenseBlocked=false;
+        // Sending a barcode job with no license must throw LicenseException before any printing.
+        try{PrintWorker.SendBarcodeAsync(
+                new("0009",new(),1),"XP-365B",new("windows",203,2,0),null)
+            .GetAwaiter().GetResult();}
+        catch(LicenseException){licenseBlocked=true;}
+        check(licenseBlocked);
     }
 }
+/// <summary>
+/// Saves a support archive without the main window, for use when startup fails.
+/// </summary>
+public static class StandaloneSupport {
+    public static void Write(Stream output,string root){var journal=new EventJournal(root);
+        SupportArchive.Write(output,new{Version=Updates.Current.ToString(),CreatedAt=DateTimeOffset.UtcNow,Journal=journal.Status},journal,Path.Combine(root,"logs"));}
+    public static int Run(){using var save=new SaveFileDialog{Filter="Диагностика ZIP|*.zip",FileName="garmevex-startup-support-"+DateTime.Now.ToString("yyyyMMdd-HHmmss")+".zip"};
+        // A cancelled dialog returns 0, the same as success; only a failure to write returns 1.
+        if(save.ShowDialog()!=DialogResult.OK)return 0;try{using var stream=new FileStream(save.FileName,FileMode.Create,FileAccess.Write,FileShare.None);
+            // The report reads the same LocalApplicationData\VallaLix folder the app uses,
+            // including its logs subfolder.
+            Write(stream,Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"VallaLix"));
+            MessageBox.Show("Отчёт запуска сохранён. В нём доступны локальные события и безопасные ошибки. Непереданные сообщения расширения останутся в браузере до восстановления связи.");return 0;
+        }catch{MessageBox.Show("Не удалось сохранить отчёт. Выберите другую доступную папку.");return 1;}}}

@@ -5,7 +5,7 @@
  *            StartDocPrinterW, StartPagePrinter, WritePrinter, EndPagePrinter, EndDocPrinter,
  *            AbortPrinter  (NativeRawJob.cs)
  *   user32   GetLastActivePopup, IsWindowVisible, GetWindowThreadProcessId, SetForegroundWindow,
- *            AllowSetForegroundWindow  (InstanceActivation in ContractTests.cs)
+ *            AllowSetForegroundWindow  (InstanceActivation in InstallLaunch.cs)
  * Protection: AES-256-GCM (OpenSSL libcrypto) under a random 32-byte key that is made on first use
  * in ${XDG_DATA_HOME:-$HOME/.local/share}/.winapi-dpapi.key (mode 0600, owned by the user), so
  * only that user can unprotect. Printers are CUPS queues, reached through lpstat and lp; a raw
