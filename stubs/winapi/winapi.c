@@ -1,5 +1,5 @@
 /* Stands in for the Windows DLL functions that AllaZo P/Invokes, for Mono on Linux
- * (mapped by <dllmap> in 002_AllaZo/App.config):
+ * (mapped by <dllmap> in AllaZo/App.config):
  *   crypt32  CryptProtectData, CryptUnprotectData; kernel32 LocalFree  (JsonState.cs Dpapi)
  *   winspool OpenPrinterW, GetPrinterA/GetPrinterW level 2, ClosePrinter  (PrinterHealthQuery.cs)
  *            StartDocPrinterW, StartPagePrinter, WritePrinter, EndPagePrinter, EndDocPrinter,
