@@ -25,11 +25,11 @@ internal static class Setup {
   /// Each run unpacks into a fresh GUID-named subfolder under the temp root, so it does not collide
   /// with an earlier run.
   /// </summary>
-  void Run(){string target=null;try{string root=Path.Combine(Path.GetTempPath(),"GarmevexProSetup");Plain(root);Directory.CreateDirectory(root);target=Path.Combine(root,Guid.NewGuid().ToString("N"));Extract(target);
-   Action hide=delegate{status.Text="Подтвердите установку в открывшемся окне…";Hide();};BeginInvoke(hide);
+  void Run(){string target=null;try{string root=Path.Combine(Path.GetTempPath(),"GarmevexProSetup");ValidatePlainPath(root);Directory.CreateDirectory(root);target=Path.Combine(root,Guid.NewGuid().ToString("N"));Extract(target);
+   BeginInvoke(new Action(delegate{status.Text="Подтвердите установку в открывшемся окне…";Hide();}));
    using(Process p=Process.Start(new ProcessStartInfo(Path.Combine(target,"VallaLix.exe"),"--install"){UseShellExecute=false,WorkingDirectory=target}))
    {if(p==null)throw new IOException("Не удалось запустить установку.");p.WaitForExit();ExitCode=p.ExitCode;}
-  }catch(Exception e){ExitCode=1;Invoke(new Action(delegate{Show();MessageBox.Show(this,"Установка не завершена.\n"+e.Message,"ЯчейкаПро",MessageBoxButtons.OK,MessageBoxIcon.Error);}));}finally{if(target!=null)try{Plain(target);if(Directory.Exists(target))Directory.Delete(target,true);}catch{}BeginInvoke(new Action(delegate{done=true;Close();}));}}
+  }catch(Exception e){ExitCode=1;Invoke(new Action(delegate{Show();MessageBox.Show(this,"Установка не завершена.\n"+e.Message,"ЯчейкаПро",MessageBoxButtons.OK,MessageBoxIcon.Error);}));}finally{if(target!=null)try{ValidatePlainPath(target);if(Directory.Exists(target))Directory.Delete(target,true);}catch{}BeginInvoke(new Action(delegate{done=true;Close();}));}}
  }
  [STAThread] static int Main(string[] args) {
   // Exit code 2 means bad arguments or a failed verification; otherwise the installer's own exit
@@ -42,12 +42,12 @@ internal static class Setup {
  /// Walks from the full path up to the drive root and fails if any existing folder on the way is a
  /// reparse point; folders that do not exist yet are skipped.
  /// </summary>
- static void Plain(string path){var d=new DirectoryInfo(Path.GetFullPath(path));while(d!=null){if(d.Exists && (d.Attributes&FileAttributes.ReparsePoint)!=0)throw new IOException("Папка установки содержит перенаправление.");d=d.Parent;}}
+ static void ValidatePlainPath(string path){var d=new DirectoryInfo(Path.GetFullPath(path));while(d!=null){if(d.Exists && (d.Attributes&FileAttributes.ReparsePoint)!=0)throw new IOException("Папка установки содержит перенаправление.");d=d.Parent;}}
  /// <summary>
  /// The folder must not exist yet, and with FileMode.CreateNew below, no existing file is ever
  /// overwritten.
  /// </summary>
- internal static void Extract(string target){target=Path.GetFullPath(target);Plain(target);if(Directory.Exists(target))throw new IOException("Папка распаковки уже существует.");
+ internal static void Extract(string target){target=Path.GetFullPath(target);ValidatePlainPath(target);if(Directory.Exists(target))throw new IOException("Папка распаковки уже существует.");
   // The hash reads the resource stream to its end, so Position is reset to 0 before ZipArchive
   // reads it again.
   using(Stream input=Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip")){if(input==null)throw new IOException("Вложенная программа не найдена.");using(SHA256 sha=SHA256.Create()){string h=BitConverter.ToString(sha.ComputeHash(input)).Replace("-","").ToLowerInvariant();if(h!=Hash)throw new IOException("Установочный файл повреждён. Скачайте его заново.");}input.Position=0;
