@@ -8,14 +8,14 @@ static class Programs
     public static readonly string Root = FindRoot();
     public static string Configuration => new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
     public static string VallaLix => Path.Combine(Root, "AllaZo", "bin", Configuration, "net48", "VallaLix.exe");
-    public static string Setup => Path.Combine(Root, "001_part", "bin", Configuration, "net48", "Setup.exe");
+    public static string Setup => Path.Combine(Root, "Setup", "bin", Configuration, "net48", "Setup.exe");
     public const string Printer = "XP-365B";
     public static string PrinterFolder => Environment.GetEnvironmentVariable("LABEL_PRINTER_OUT") ?? "/tmp/label-printer";
 
     static string FindRoot()
     {
         var folder = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(folder.FullName, "001_part"))) folder = folder.Parent!;
+        while (!Directory.Exists(Path.Combine(folder.FullName, "Setup"))) folder = folder.Parent!;
         return folder.FullName;
     }
 
